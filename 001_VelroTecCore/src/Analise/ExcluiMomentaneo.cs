@@ -1,0 +1,1 @@
+namespace VelroTec.Core.Analise;

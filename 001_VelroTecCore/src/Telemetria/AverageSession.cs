@@ -1,0 +1,4 @@
+using System.Runtime.CompilerServices;
+using VelroTec.Core.Nucleo;
+
+namespace VelroTec.Core.Telemetria;

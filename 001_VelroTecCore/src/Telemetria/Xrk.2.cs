@@ -1,0 +1,6 @@
+using VelroTec.Core.Database;
+using VelroTec.Core.Enderecos;
+using VelroTec.Core.Nucleo;
+using VelroTec.Core.Telemetria;
+
+namespace VelroTec.Core.Telemetria;

@@ -1,0 +1,5 @@
+namespace VelroTec.App.Paginas;
+
+public sealed partial class AnalysisPage
+{
+}
