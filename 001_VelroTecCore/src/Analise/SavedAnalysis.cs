@@ -42,7 +42,7 @@ public sealed record SavedAnalysis(List<string> Sessions, List<LapKey> Selected,
             .Raw("ignored", J.Arr(Ignored.Select(Lap)));
         // Range is written only when set, as a two-number array [start, end].
         if (Range is { } rg)
-            j.Raw("range", J.Arr(J.Num(rg.Item1), J.Num(rg.Item2)));
+            j.Raw("range", J.Arr(new[] { J.Num(rg.Item1), J.Num(rg.Item2) }));
         return j.ToString();
     }
 

@@ -137,8 +137,8 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
 
     async Task<byte[]> ReadPages(AlfanoCommand cmd, int n, CancellationToken ct)
     {
-        // The filter allows up to 3 retries (4 requests in all) for poor connection, bad checksum
-        // or timeout. Any other error, or a 4th failure, passes up to the caller.
+        // The filter allows up to 3 retries (4 requests in all) for a short reply (poor connection),
+        // bad checksum or timeout. Any other error, or a 4th failure, passes up to the caller.
         for (var attempt = 0; ; attempt++)
         {
             try
@@ -146,7 +146,7 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
                 return AlfanoProtocol.PagesPayload(await _bus.Request(Id, cmd, ct: ct), n);
             }
             catch (AlfanoException e) when (e.Kind
-                is AlfanoErrorKind.PoorConnection or AlfanoErrorKind.BadChecksum
+                is AlfanoErrorKind.ShortReply or AlfanoErrorKind.BadChecksum
                    or AlfanoErrorKind.Timeout && attempt < 3)
             {
                 DashLog.Write($"alfano: {e.Kind} na leitura, tentativa {attempt + 2}");

@@ -6,6 +6,8 @@ public sealed partial class AlfanoException : Exception, IDeviceGoneError
 {
     public AlfanoErrorKind Kind { get; }
 
+    public AlfanoException(AlfanoErrorKind kind) : base(Text(kind)) => Kind = kind;
+
     /// <summary>
     /// Only a timeout or a lost connection count as the device being gone; checksum, short-reply
     /// and file errors leave the link usable.

@@ -36,6 +36,8 @@ public static class DashText
 		DeviceState.Connected => "Conectado",
 		DeviceState.Downloading => "Baixando",
 		DeviceState.Done => "Concluído",
+		DeviceState.Recording => "Gravando",
+		DeviceState.WrongNetwork => "Outra rede",
 		_ => "Offline",
 	};
 }

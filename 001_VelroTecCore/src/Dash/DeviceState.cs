@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using VelroTec.Core.Database;
-using VelroTec.Core.Enderecos;
 using VelroTec.Core.Nucleo;
 
 namespace VelroTec.Core.Dash;
@@ -14,4 +13,4 @@ public enum ConnectionStatus { Connected, Offline, Downloading, NeedsRestart }
 
 public enum CardButton { None, Connect, Connecting, Disconnect, Disconnecting }
 
-public enum DeviceState { Searching, Connecting, Connected, Downloading, Done, Offline }
+public enum DeviceState { Searching, Connecting, Connected, Downloading, Done, Offline, Recording, WrongNetwork }

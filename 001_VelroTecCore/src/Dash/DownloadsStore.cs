@@ -502,7 +502,7 @@ public sealed class DownloadsStore
                                           || DisconnectedDeviceIds.Contains(d.Id))
                               .Select(d => new AvailableDash(
                                   d.Id, d.Info.DisplayName,
-                                  d.Info.Serial != 0 ? d.Info.Serial.ToString(System.Globalization.CultureInfo.InvariantCulture) : null))
+                                  d.Info.Serial != 0 ? d.Info.Serial.ToString(System.Globalization.CultureInfo.InvariantCulture) : null, null))
                               .ToList();
             foreach (var network in NearbyNetworks)
             {
@@ -532,8 +532,8 @@ public sealed class DownloadsStore
     public DeviceState State(DeviceEntry e) => e.Status switch
     {
         ConnectionStatus.Downloading => DeviceState.Downloading,
-        ConnectionStatus.Connected => IsRefreshing || IsConnecting(e) ? DeviceState.Preparing : DoneDeviceIds.Contains(e.Id) ? DeviceState.Done : DeviceState.Connected,
-        _ => IsConnecting(e) ? DeviceState.Preparing : DeviceState.Offline
+        ConnectionStatus.Connected => IsRefreshing || IsConnecting(e) ? DeviceState.Connecting : DoneDeviceIds.Contains(e.Id) ? DeviceState.Done : DeviceState.Connected,
+        _ => IsConnecting(e) ? DeviceState.Connecting : DeviceState.Offline
     };
 
     public OverallProgress? OverallProgress

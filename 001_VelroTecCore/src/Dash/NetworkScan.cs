@@ -23,6 +23,8 @@ public sealed partial class WiFiException : Exception
 {
     public WiFiFailure Failure { get; }
 
+    public WiFiException(WiFiFailure failure, string? detail = null) : base(detail ?? failure.ToString()) => Failure = failure;
+
     /// <summary>
     /// Whether the join was refused for a wrong password.
     /// </summary>
@@ -31,7 +33,7 @@ public sealed partial class WiFiException : Exception
     /// <summary>
     /// False only where the failure names a cause other than the password.
     /// </summary>
-    public static bool MayBeWrongPassword(Exception e) => e is not WiFiException { Failure: WiFiFailure.NetworkNotFound or WiFiFailure.Timeout or WiFiFailure.PermissionDenied or WiFiFailure.Unsupported };
+    public static bool MayBeWrongPassword(Exception e) => e is not WiFiException { Failure: WiFiFailure.NetworkNotFound or WiFiFailure.Timeout or WiFiFailure.AccessRevoked or WiFiFailure.Unsupported };
 }
 
 /// <summary>

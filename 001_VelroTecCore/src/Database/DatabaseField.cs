@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using VelroTec.Core.Engine;
 using VelroTec.Core.Formato;
 using VelroTec.Core.Telemetria;
 
@@ -14,4 +13,4 @@ public enum DatabaseField { Driver, Championship, Track, Kart }
 /// </summary>
 public enum DatabaseGrouping { Driver, Championship, Track, Kart, Device, Month }
 
-public enum DatabaseSort { Newest, BestLap }
+public enum DatabaseSort { Newest, BestLap, OldestFirst }

@@ -93,7 +93,8 @@ namespace VelroTec.Core.Database
 
         public static string Title(this DatabaseSort s) => s switch
         {
-            DatabaseSort.Date => "Mais recentes",
+            DatabaseSort.Newest => "Mais recentes",
+            DatabaseSort.OldestFirst => "Mais antigas",
             _ => "Melhor volta"
         };
     }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using VelroTec.Core.Telemetria;
-using VelroTec.Core.Updates;
 
 namespace VelroTec.Core.Database;
 
@@ -259,10 +258,14 @@ public sealed partial class SessionDatabase
     /// Sessions without a date sort last under Newest, and sessions without a positive best lap
     /// sort last under best lap. Ties break on id, so the order is stable between runs.
     /// </summary>
-    public static List<DatabaseEntry> Sorted(IEnumerable<DatabaseEntry> entries, DatabaseSort sort) =>
-        sort == DatabaseSort.Newest
-            ? entries.OrderByDescending(e => e.Session.StartDate ?? DateTime.MinValue).ThenByDescending(e => e.Id, StringComparer.Ordinal).ToList()
-            : entries.OrderBy(e => e.Session.BestLapMs is > 0 ? e.Session.BestLapMs.Value : long.MaxValue).ThenBy(e => e.Id, StringComparer.Ordinal).ToList();
+    public static List<DatabaseEntry> Sorted(IEnumerable<DatabaseEntry> entries, DatabaseSort sort) => sort switch
+    {
+        DatabaseSort.Newest =>
+            entries.OrderByDescending(e => e.Session.StartDate ?? DateTime.MinValue).ThenByDescending(e => e.Id, StringComparer.Ordinal).ToList(),
+        DatabaseSort.OldestFirst =>
+            entries.OrderBy(e => e.Session.StartDate ?? DateTime.MaxValue).ThenBy(e => e.Id, StringComparer.Ordinal).ToList(),
+        _ => entries.OrderBy(e => e.Session.BestLapMs is > 0 ? e.Session.BestLapMs.Value : long.MaxValue).ThenBy(e => e.Id, StringComparer.Ordinal).ToList()
+    };
 
     /// <summary>
     /// Splits the list into named sections. Month groups read newest first; an unknown

@@ -16,7 +16,7 @@ public static class Codec
         w.I64(l.Number);
         w.F64(l.Start);
         w.F64(l.End);
-        // The reader maps 0 to Out, 2 to Pit and any other byte to Timed, so these codes must stay
+        // The reader maps 0 to Out, 2 to In and any other byte to Timed, so these codes must stay
         // paired with the Lap reader below.
         w.U8(l.Kind switch { LapKind.Out => 0, LapKind.Timed => 1, _ => 2 });
     }
@@ -84,7 +84,7 @@ public static class Codec
     }
 
     public static XrkLap Lap(this WireReader r)
-        => new(r.Int(), r.F64(), r.F64(), r.U8() switch { 0 => LapKind.Out, 2 => LapKind.Pit, _ => LapKind.Timed });
+        => new(r.Int(), r.F64(), r.F64(), r.U8() switch { 0 => LapKind.Out, 2 => LapKind.In, _ => LapKind.Timed });
 
     /// <summary>
     /// Lap numbers are written as I64, but the reader takes them with Int.

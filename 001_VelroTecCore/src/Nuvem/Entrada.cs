@@ -24,7 +24,7 @@ public abstract record CloudEntry
     /// is-new, user id, optional email), and any other value means sign in.
     /// </summary>
     public static CloudEntry Decide(string baseRoot, string? session) =>
-        Nucleo.Nucleo.Call(Op.ContaEntrada,
+        Nucleo.Call(Op.ContaEntrada,
             w => { w.Str(baseRoot); w.OptStr(session); },
             r => r.U8() == 1 ? new App(r.Str(), r.Bool(), r.Str(), r.OptStr()) : (CloudEntry)new SignIn());
 }

@@ -1,5 +1,4 @@
 using VelroTec.Core.Database;
-using VelroTec.Core.Enderecos;
 using VelroTec.Core.Nucleo;
 using VelroTec.Core.Telemetria;
 

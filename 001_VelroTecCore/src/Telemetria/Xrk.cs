@@ -1,11 +1,5 @@
 namespace VelroTec.Core.Telemetria;
 
-public enum LapKind
-{
-    Timed,
-    Short,
-}
-
 public sealed record XrkLap(
     int Number,
     double Start,

@@ -35,14 +35,14 @@ public static class XrkReader
         // Only errors in the Xrk domain become user-facing messages; other core failures propagate
         // unchanged.
         try { return Nucleo.Nucleo.Call(Op.XrkParse, w => w.Data(data), Codec.Session); }
-        catch (NucleoException ex) when (ex.Domain == (uint)NucleoDomain.Xrk) { throw Error(ex); }
+        catch (NucleoException ex) when (ex.Domain == NucleoException.Xrk) { throw Error(ex); }
     }
 
     /// <summary>Reads an .alf already in memory.</summary>
     public static XrkSession Alfano(byte[] data)
     {
         try { return Nucleo.Nucleo.Call(Op.AlfanoParse, w => w.Data(data), Codec.Session); }
-        catch (NucleoException ex) when (ex.Domain is (uint)NucleoDomain.Xrk or (uint)NucleoDomain.Alfano)
+        catch (NucleoException ex) when (ex.Domain is NucleoException.Xrk or NucleoException.Alfano)
         { throw Error(ex); }
     }
 
