@@ -6,6 +6,7 @@
 //! do domínio Bridge (99), nunca uma queda do processo.
 
 pub mod codec;
+pub mod geo;
 pub mod wire;
 
 mod alfano;
