@@ -250,7 +250,7 @@ impl Log {
                 let (c, tc) = (chans[0], i32at(b, p + 2));
                 let (s, step) = (self.defs[&c].size, self.defs[&c].period);
                 for (i, d) in b[p + 10..p + total - 1].chunks_exact(s.max(1)).enumerate() {
-                    self.push(c, tc + i as i32 * step, d);
+                    self.push(c, tc.wrapping_add((i as i32).wrapping_mul(step)), d);
                 }
             }
             b'G' => {
@@ -295,8 +295,8 @@ fn gps_fixes(raw: &[u8]) -> Res<Vec<(i32, [f64; 7], Option<f64>)>> {
         let (mut tc, itow) = (i32at(r, 0), u32at(r, 4));
         if let Some((ptc, pitow)) = prev {
             let dt = itow.wrapping_sub(pitow) as i32;
-            if (tc.wrapping_sub(ptc) - dt).abs() > 1000 {
-                tc = ptc + dt;
+            if (tc as i64 - ptc as i64 - dt as i64).abs() > 1000 {
+                tc = ptc.wrapping_add(dt);
             }
             if tc <= ptc {
                 continue;
@@ -340,12 +340,12 @@ pub fn parse(b: &[u8]) -> Res<Session> {
         match laps.last().copied() {
             _ if seg != 0 => continue,
             Some((last, _, prev_end)) if num == last + 2 => {
-                laps.push((last + 1, prev_end, end - dur));
+                laps.push((last + 1, prev_end, end.wrapping_sub(dur)));
             }
             Some((last, _, _)) if num != last + 1 => continue,
             _ => {}
         }
-        laps.push((num, end - dur, end));
+        laps.push((num, end.wrapping_sub(dur), end));
     }
     laps.retain(|&(_, s, e)| e > s);
     if laps.is_empty() {

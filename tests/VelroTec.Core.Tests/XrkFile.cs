@@ -6,7 +6,7 @@ namespace VelroTec.Core.Tests;
 
 /// <summary>
 /// Writes an <see cref="XrkSession"/> as a MyChron .xrk by the public layout (shared/notes/formats.md §1):
-/// a CNF with one CHS+CDE per channel, the text tags, then `(S` samples, LAP markers and GPS records
+/// a CNF with one CHS+CDE per channel, the text tags, then `(M` bursts (evenly spaced channels) or `(S` samples, LAP markers and GPS records
 /// in time order. Reads back the same when the session starts at time 0, times are whole ms, channel
 /// ids are the names in lower case, values fit a float (stepped channels: whole numbers), the first
 /// lap is Out, the last In and the others Timed.
@@ -41,6 +41,7 @@ public static class XrkFile
             chs[20] = (byte)(c.Stepped ? 0 : 6); // i32 or f32
             Encoding.ASCII.GetBytes(c.Name.Length > 8 ? c.Name[..8] : c.Name).CopyTo(chs, 24);
             Encoding.ASCII.GetBytes(c.Name.Length > 23 ? c.Name[..23] : c.Name).CopyTo(chs, 32);
+            BitConverter.TryWriteBytes(chs.AsSpan(64), Step(c) * 1000); // period µs
             chs[72] = 4;
             Tag(cnf, "CHS ", chs);
             Tag(cnf, "CDE ", [(byte)i, (byte)(i >> 8), 0, 0, 0, 0]);
@@ -57,16 +58,18 @@ public static class XrkFile
         for (int i = 0; i < s.Channels.Count; i++)
         {
             var c = s.Channels[i];
-            for (int k = 0; k < c.Times.Length; k++)
+            for (int k = 0, n; k < c.Times.Length; k += n)
             {
-                int tc = Ms(c.Times[k]);
-                var m = new byte[13];
-                m[0] = (byte)'('; m[1] = (byte)'S'; m[12] = (byte)')';
-                BitConverter.TryWriteBytes(m.AsSpan(2), tc);
-                BitConverter.TryWriteBytes(m.AsSpan(6), (ushort)i);
-                if (c.Stepped) BitConverter.TryWriteBytes(m.AsSpan(8), (int)Math.Round(c.Values[k]));
-                else BitConverter.TryWriteBytes(m.AsSpan(8), (float)c.Values[k]);
-                msgs.Add((tc, m));
+                // (S tc chan value) or (M tc chan count values…)
+                n = Step(c) > 0 ? Math.Min(20, c.Times.Length - k) : 1;
+                var m = new List<byte> { (byte)'(', (byte)(n > 1 ? 'M' : 'S') };
+                m.AddRange(BitConverter.GetBytes(Ms(c.Times[k])));
+                m.AddRange(BitConverter.GetBytes((ushort)i));
+                if (n > 1) m.AddRange(BitConverter.GetBytes((ushort)n));
+                for (int j = k; j < k + n; j++)
+                    m.AddRange(c.Stepped ? BitConverter.GetBytes((int)Math.Round(c.Values[j])) : BitConverter.GetBytes((float)c.Values[j]));
+                m.Add((byte)')');
+                msgs.Add((Ms(c.Times[k]), m.ToArray()));
             }
         }
         foreach (var l in s.Laps)
@@ -85,6 +88,14 @@ public static class XrkFile
     }
 
     static int Ms(double t) => Clock + (int)Math.Round(t * 1000);
+
+    // Evenly spaced channels go as M bursts of this period (ms); 0 = single S samples.
+    static int Step(TelemetryChannel c)
+    {
+        var ms = c.Times.Select(Ms).ToArray();
+        int d = ms.Length > 1 ? ms[1] - ms[0] : 0;
+        return d > 0 && ms.Zip(ms.Skip(1)).All(p => p.Second - p.First == d) ? d : 0;
+    }
 
     // 56 bytes: logger tc + u-blox NAV-SOL (ECEF cm, cm/s); speed km/h, course degrees.
     static byte[] Gps(GpsSample g)

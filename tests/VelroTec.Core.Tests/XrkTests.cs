@@ -4,7 +4,7 @@ namespace VelroTec.Core.Tests;
 
 public class XrkTests
 {
-    // Three laps around a 300 m circle, RPM and speed every 0.25 s, a gear channel, GPS at 10 Hz.
+    // Three laps, RPM and speed every 0.25 s (M bursts), gear at irregular times (S samples), GPS at 10 Hz.
     internal static XrkSession Session(bool laps = true, bool gps = true)
     {
         double[] t = Enumerable.Range(0, 601).Select(i => i * 0.25).ToArray();
@@ -16,7 +16,8 @@ public class XrkTests
             [
                 new("rpm", "RPM", "rpm", t, t.Select(x => 9000 + 1000 * Math.Round(Math.Sin(x), 2)).ToArray()),
                 new("speed", "Speed", "km/h", t, t.Select(x => 60 + 0.5 * (int)(x * 10 % 40)).ToArray()),
-                new("gear", "Gear", "gear", t, t.Select(x => (double)((int)x % 4 + 1)).ToArray(), stepped: true),
+                new("gear", "Gear", "gear", Enumerable.Range(0, 40).Select(i => (i * 3700 + i % 3 * 400) / 1000.0).ToArray(),
+                    Enumerable.Range(0, 40).Select(i => (double)(i % 4 + 1)).ToArray(), stepped: true),
             ],
         };
         if (laps) s.Laps = [new(1, 0, 52.3, LapKind.Out), new(2, 52.3, 101.75, LapKind.Timed), new(3, 101.75, 150, LapKind.In)];
@@ -81,4 +82,48 @@ public class XrkTests
         };
         Assert.Equal(kind, Assert.Throws<XrkException>(() => XrkReader.Parse(b)).Kind);
     }
+
+    [Fact]
+    public void RepeatedMarkersAndSamplesAreDroppedAndASkippedLapIsFilledIn()
+    {
+        var s = Session();
+        s.Laps = [new(1, 0, 50, LapKind.Out), new(1, 0, 50, LapKind.Out), new(3, 80, 130, LapKind.In)];
+        s.Channels = [new("water", "Water", "C", [0, 0.5, 0.5, 2], [50, 51, 99, 52])];
+        var r = XrkReader.Parse(XrkFile.Bytes(s));
+        Assert.Equal([new(1, 0, 50, LapKind.Out), new(2, 50, 80, LapKind.Timed), new XrkLap(3, 80, 130, LapKind.In)], r.Laps);
+        Assert.Equal([50, 51, 52], r.Channels[0].Values);
+    }
+
+    [Fact]
+    public void GpsTimecodeWithCorruptHighBitsFollowsTheReceiverClock()
+    {
+        var s = Session();
+        var b = XrkFile.Bytes(s);
+        // The 500th GPS record: its logger timecode jumps by 65536 ms (byte 2 of the i32, +1), checksum kept.
+        int p = -1;
+        for (int k = 0; k < 500; k++) p = b.AsSpan(p + 1).IndexOf("<hGPS "u8) + p + 1;
+        b[p + 14]++;
+        b[p + 12 + 56 + 5]++;
+        Assert.Equal(s.Gps[499].T, XrkReader.Parse(b).Gps[499].T);
+    }
+
+    [Fact]
+    public void GpsChannelsHoldEachQuantityAtTheSampleTimes()
+    {
+        var g = Session().Gps.Take(3).ToList();
+        g[1] = g[1] with { Course = null };
+        var ch = Telemetry.GpsChannels(g);
+        var speed = ch.Single(c => c.Name == "GPS Speed");
+        Assert.Equal(g.Select(x => x.T), speed.Times);
+        Assert.Equal(g.Select(x => x.Speed), speed.Values);
+        Assert.Equal([g[0].T, g[2].T], ch.Single(c => c.Name == "GPS Heading").Times);
+        Assert.True(ch.Single(c => c.Name == "GPS Nsat").Stepped);
+    }
+
+    [Theory]
+    [InlineData(15, "rpm")]
+    [InlineData(0x8F, "rpm")]
+    [InlineData(0x95, "V")]
+    [InlineData(99, "")]
+    public void UnitFollowsTheQuantityCode(byte q, string unit) => Assert.Equal(unit, XrkReader.Unit(q));
 }
