@@ -90,12 +90,15 @@ public static class ChannelCatalog
     public static List<TelemetryChannel> Channels(XrkSession s, IReadOnlyCollection<MathChannel> mine = null)
     {
         mine ??= Array.Empty<MathChannel>();
+        // The GPS quantities ("GPS Speed", "GPS Heading"…) count as recorded channels, so the
+        // GPS-derived channels are computed from them although the track itself is cut below.
+        var recorded = s.Channels.Concat(Telemetry.GpsChannels(s.Gps)).ToList();
         var needs = Nu.Value(Op.CatalogNeeds,
-            w => { w.Strs(s.Channels.Select(c => c.Name).ToList()); Codec.Maths(w, mine); },
+            w => { w.Strs(recorded.Select(c => c.Name).ToList()); Codec.Maths(w, mine); },
             r => r.Strs()).ToHashSet();
         // Names are matched in lower case, so the engine's list of needed channels is expected in
         // lower case; recorded channels it does not name are left out of the request.
-        var kept = s.Channels.Where(c => needs.Contains(c.Name.ToLowerInvariant())).ToList();
+        var kept = recorded.Where(c => needs.Contains(c.Name.ToLowerInvariant())).ToList();
         // Only the first and last GPS fixes are sent once there are more than two; sessions with
         // two or fewer fixes go as they are.
         List<GpsSample> gps = s.Gps.Count <= 2 ? s.Gps : [s.Gps[0], s.Gps[^1]];
