@@ -1,3 +1,5 @@
+using System.Text;
+using VelroTec.Core.Analise;
 using VelroTec.Core.Telemetria;
 
 namespace VelroTec.Core.Tests;
@@ -18,6 +20,25 @@ public class MathTests
             ],
             Gps = [new GpsSample(0, -23.5, -46.6, 0), new GpsSample(10, -23.5, -46.6, 0)],
         };
+    }
+
+    [Fact]
+    public void AnImportedAjmcIsComputedOnTheSessionAsItIsOpened()
+    {
+        var mine = MathEngine.ImportAjmc(Encoding.UTF8.GetBytes("""
+            [{"generated_channel_name": "RPM k", "formula": "\"RPM\" / 1000", "unit": "krpm", "frequency": 20},
+             {"name": "Fast", "formula": "IF(speed GT 65, 1, 0)", "frequency": 4}]
+            """));
+        var path = XrkFile.Write(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xrk"), XrkTests.Session());
+        var s = AnalysisModel.WithMath(XrkReader.Read(path), mine);
+        File.Delete(path);
+        var (rpm, speed) = (s.Channel("rpm")!, s.Channel("speed")!);
+        foreach (var t in new[] { 10.0, 33.3, 140 })
+        {
+            Assert.Equal(rpm.ValueAt(t)!.Value / 1000, s.Channel("math:RPM k")!.ValueAt(t)!.Value, 6);
+            Assert.Equal(speed.ValueAt(t) > 65 ? 1 : 0, s.Channel("math:Fast")!.ValueAt(t));
+        }
+        Assert.Equal(68.04, s.Channel("gpsSpeed")!.ValueAt(70)!.Value, 0.05);
     }
 
     [Fact]
