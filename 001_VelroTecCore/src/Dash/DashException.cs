@@ -1,6 +1,6 @@
 namespace VelroTec.Core.Dash;
 
-public sealed class DashException : Exception
+public sealed class DashException : Exception, IDeviceGoneError
 {
     public DashErrorKind Kind { get; }
     public string Detail { get; }
@@ -30,6 +30,9 @@ public sealed class DashException : Exception
         DashErrorKind.HandshakeFailed or
         DashErrorKind.ProtocolError or
         DashErrorKind.BadChecksum;
+
+    /// <summary>O painel saiu do ar: a conexão caiu, não abriu ou ficou muda (também pelo vigia de inatividade).</summary>
+    public bool DeviceIsGone => Kind is DashErrorKind.Timeout or DashErrorKind.ConnectionClosed or DashErrorKind.ConnectionFailed or DashErrorKind.DownloadStalled;
 
     /// The localized message for an error kind.
     public static string Text(DashErrorKind kind, string m = "", int s = 0) => kind switch

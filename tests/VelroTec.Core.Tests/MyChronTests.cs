@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using VelroTec.Core.Dash;
+using VelroTec.Core.Database;
+using VelroTec.Stubs.MyChron;
+
+namespace VelroTec.Core.Tests;
+
+/// <summary>Download de um MyChron pelo Wi-Fi contra o dublê (stubs/MyChron) em 127.0.0.1.</summary>
+public sealed class MyChronTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("mychron-").FullName;
+    private readonly MyChronDash _dash;
+
+    public MyChronTests()
+    {
+        // Três "sessões" de bytes soltos, de tamanhos e dias diferentes.
+        for (var i = 1; i <= 3; i++)
+        {
+            var path = Path.Combine(_dir, $"a_000{i}.xrk");
+            File.WriteAllBytes(path, Enumerable.Range(0, 3000 * i).Select(b => (byte)(b * i)).ToArray());
+            File.SetLastWriteTime(path, new DateTime(2024, 5, i, 10, 30, 0));
+        }
+        _dash = new MyChronDash(_dir) { Stride = 1024 };
+        _dash.Start();
+    }
+
+    public void Dispose()
+    {
+        _dash.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private AimClientConfig Config => new()
+    {
+        Host = "127.0.0.1", TcpPort = _dash.TcpPort, UdpPort = _dash.UdpPort, ConnectTimeout = TimeSpan.FromSeconds(2),
+        ReadTimeout = TimeSpan.FromSeconds(2), ListTimeout = TimeSpan.FromSeconds(5), TransferTimeout = TimeSpan.FromSeconds(10),
+        RetryDelays = [],
+    };
+
+    private async Task<IDashClient> Client() =>
+        Assert.Single(await new DashDirectory(() => Task.FromResult<string?>("AiM-MYC6-6013123"), Config).ClientsAsync());
+
+    [Fact]
+    public async Task FindsTheDashAndListsItsSessions()
+    {
+        var client = await Client();
+        var info = await client.DeviceInfoAsync();
+        Assert.Equal((MyChronDash.DefaultName, MyChronDash.DefaultSerial, DeviceModel.MyChron6, 9),
+                     (info.Name, info.Serial, info.Model, info.StcpVersion));
+        var list = await client.ListSessionsAsync();
+        Assert.Equal(["a_0003.xrk|03/05/2024|10:30:00|9000", "a_0002.xrk|02/05/2024|10:30:00|6000", "a_0001.xrk|01/05/2024|10:30:00|3000"],
+                     list.Select(s => s.Id));
+    }
+
+    [Fact]
+    public async Task DownloadsByteIdenticalInChunks()
+    {
+        var seen = new List<long>();
+        var path = await (await Client()).DownloadAsync(new DashSession("a_0003.xrk", 9000, "03/05/2024", "10:30:00", 0), (r, _) => seen.Add(r));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "a_0003.xrk")), File.ReadAllBytes(path));
+        File.Delete(path);
+        Assert.Equal(9, seen.Count);
+        Assert.Equal(9000, seen[^1]);
+    }
+
+    [Fact]
+    public async Task MissingFileIsNotFound()
+    {
+        var e = await Assert.ThrowsAsync<DashException>(() => Client().Result.DownloadAsync(new DashSession("a_0009.xrk", 10, "", "", 0), (_, _) => { }));
+        Assert.Equal(DashErrorKind.FileNotFound, e.Kind);
+    }
+
+    [Fact]
+    public async Task CancelMidTransferLeavesNoPartFile()
+    {
+        _dash.ChunkDelay = TimeSpan.FromMilliseconds(50);
+        using var cts = new CancellationTokenSource();
+        var client = await Client();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            client.DownloadAsync(new DashSession("a_0002.xrk", 6000, "", "", 0), (r, _) => cts.Cancel(), cts.Token));
+        Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "VelroTec"), "*-a_0002.xrk.part"));
+    }
+
+    [Fact]
+    public async Task DashStoppedMidDownloadIsGone()
+    {
+        _dash.ChunkDelay = TimeSpan.FromMilliseconds(50);
+        var client = await Client();
+        var clock = Stopwatch.StartNew();
+        var e = await Assert.ThrowsAsync<DashException>(() =>
+            client.DownloadAsync(new DashSession("a_0003.xrk", 9000, "", "", 0), (r, _) => _dash.Dispose()));
+        Assert.True(((IDeviceGoneError)e).DeviceIsGone, e.Message);
+        Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public void HelloFrameIsTheDocumentedBytes()
+    {
+        byte[] hello = [0x3C, 0x68, 0x53, 0x54, 0x43, 0x50, 8, 0, 0, 0, 0, 0x3E, 0, 0, 0, 0, 6, 8, 0, 0, 0x3C, 0x53, 0x54, 0x43, 0x50, 0x0E, 0, 0x3E];
+        Assert.Equal(hello, AimProtocol.Hello().Encoded());
+        // Lixo antes do quadro sai; um quadro com a soma errada é descartado com erro.
+        var d = new StcpDecoder();
+        d.Append([1, 2, .. hello, .. hello[..^3], 0x0F, 0, 0x3E]);
+        Assert.Equal(AimProtocol.HelloPayload, d.Next()!.Payload);
+        Assert.Equal(DashErrorKind.BadChecksum, Assert.Throws<DashException>(() => d.Next()).Kind);
+        Assert.Null(d.Next());
+    }
+
+    [Fact]
+    public void DashListingColumnsAreReadByName()
+    {
+        var csv = "name,size,date,hour,nlap,nbest,best,pilota,track_name,veicolo,valid,\r\n"
+                + "a_0053.xrz,477678,14/06/2025,09:12:40,12,7,54321,Ana,Interlagos,,1,\r\n"
+                + "a_0052.xrz,1000,13/06/2025,18:00:00,0,,,,,,,\r\n";
+        var list = SessionListParser.Parse(System.Text.Encoding.ASCII.GetBytes(csv));
+        Assert.Equal(new DashSession("a_0053.xrz", 477678, "14/06/2025", "09:12:40", 12, 7, 54321, "Ana", "Interlagos"), list[0]);
+        Assert.Equal(new DashSession("a_0052.xrz", 1000, "13/06/2025", "18:00:00", 0), list[1]);
+    }
+
+    [Theory]
+    [InlineData("../etc")]
+    [InlineData("a_0001_with_a_long_name.xrk")]
+    public void UnsafeOrLongNamesAreRefused(string name) =>
+        Assert.Equal(DashErrorKind.InvalidFileName, Assert.Throws<DashException>(() => AimProtocol.ReadFileRequest(name)).Kind);
+}
