@@ -28,8 +28,9 @@ pub fn call(op: u32, r: &mut Reader, w: &mut Writer) -> Res<()> {
         104 => w.bool(valid_name(&r.str()?)),
         105 => {
             let name = r.str()?;
-            w.bool(valid_name(&name));
-            if valid_name(&name) {
+            let ok = valid_name(&name);
+            w.bool(ok);
+            if ok {
                 w.data(&command(2, 4, &format!("{}{}", PATH_PREFIX, name)));
             }
         }
