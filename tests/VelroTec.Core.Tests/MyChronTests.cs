@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using VelroTec.Core.Dash;
 using VelroTec.Core.Database;
+using VelroTec.Core.Telemetria;
 using VelroTec.Stubs.MyChron;
 
 namespace VelroTec.Core.Tests;
@@ -13,14 +14,15 @@ public sealed class MyChronTests : IDisposable
 
     public MyChronTests()
     {
-        // Três "sessões" de bytes soltos, de tamanhos e dias diferentes.
+        // Três sessões .xrk de dias e melhores voltas diferentes.
         for (var i = 1; i <= 3; i++)
-        {
-            var path = Path.Combine(_dir, $"a_000{i}.xrk");
-            File.WriteAllBytes(path, Enumerable.Range(0, 3000 * i).Select(b => (byte)(b * i)).ToArray());
-            File.SetLastWriteTime(path, new DateTime(2024, 5, i, 10, 30, 0));
-        }
-        _dash = new MyChronDash(_dir) { Stride = 1024 };
+            XrkFile.Write(Path.Combine(_dir, $"a_000{i}.xrk"), new XrkSession
+            {
+                Driver = "Ana", Track = "Granja Viana", Date = $"05/0{i}/24", Time = "10:30:00",
+                Laps = [new(1, 0, 60, LapKind.Out), new(2, 60, 110.5 + i, LapKind.Timed), new(3, 110.5 + i, 170, LapKind.In)],
+                Gps = [.. Enumerable.Range(0, 18 * i).Select(k => new GpsSample(k * 10.0 / i, -23.5 + k * 1e-4, -46.8, 60))],
+            });
+        _dash = new MyChronDash(_dir) { Stride = 64 };
         _dash.Start();
     }
 
@@ -37,6 +39,8 @@ public sealed class MyChronTests : IDisposable
         RetryDelays = [],
     };
 
+    private long Size(int i) => new FileInfo(Path.Combine(_dir, $"a_000{i}.xrk")).Length;
+
     private async Task<IDashClient> Client() =>
         Assert.Single(await new DashDirectory(() => Task.FromResult<string?>("AiM-MYC6-6013123"), Config).ClientsAsync());
 
@@ -48,19 +52,19 @@ public sealed class MyChronTests : IDisposable
         Assert.Equal((MyChronDash.DefaultName, MyChronDash.DefaultSerial, DeviceModel.MyChron6, 9),
                      (info.Name, info.Serial, info.Model, info.StcpVersion));
         var list = await client.ListSessionsAsync();
-        Assert.Equal(["a_0003.xrk|03/05/2024|10:30:00|9000", "a_0002.xrk|02/05/2024|10:30:00|6000", "a_0001.xrk|01/05/2024|10:30:00|3000"],
-                     list.Select(s => s.Id));
+        Assert.Equal(new[] { 3, 2, 1 }.Select(i => $"a_000{i}.xrk 0{i}/05/2024 10:30:00 {Size(i)} 3 {50500 + 1000 * i}"),
+                     list.Select(s => $"{s.FileName} {s.Date} {s.Time} {s.Size} {s.Laps} {s.BestLapMs}"));
     }
 
     [Fact]
     public async Task DownloadsByteIdenticalInChunks()
     {
         var seen = new List<long>();
-        var path = await (await Client()).DownloadAsync(new DashSession("a_0003.xrk", 9000, "03/05/2024", "10:30:00", 0), (r, _) => seen.Add(r));
+        var path = await (await Client()).DownloadAsync(new DashSession("a_0003.xrk", Size(3), "03/05/2024", "10:30:00", 0), (r, _) => seen.Add(r));
         Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "a_0003.xrk")), File.ReadAllBytes(path));
         File.Delete(path);
-        Assert.Equal(9, seen.Count);
-        Assert.Equal(9000, seen[^1]);
+        Assert.Equal((Size(3) + 63) / 64, seen.Count);
+        Assert.Equal(Size(3), seen[^1]);
     }
 
     [Fact]
@@ -77,7 +81,7 @@ public sealed class MyChronTests : IDisposable
         using var cts = new CancellationTokenSource();
         var client = await Client();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            client.DownloadAsync(new DashSession("a_0002.xrk", 6000, "", "", 0), (r, _) => cts.Cancel(), cts.Token));
+            client.DownloadAsync(new DashSession("a_0002.xrk", Size(2), "", "", 0), (r, _) => cts.Cancel(), cts.Token));
         Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "VelroTec"), "*-a_0002.xrk.part"));
     }
 
@@ -88,7 +92,7 @@ public sealed class MyChronTests : IDisposable
         var client = await Client();
         var clock = Stopwatch.StartNew();
         var e = await Assert.ThrowsAsync<DashException>(() =>
-            client.DownloadAsync(new DashSession("a_0003.xrk", 9000, "", "", 0), (r, _) => _dash.Dispose()));
+            client.DownloadAsync(new DashSession("a_0003.xrk", Size(3), "", "", 0), (r, _) => _dash.Dispose()));
         Assert.True(((IDeviceGoneError)e).DeviceIsGone, e.Message);
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5));
     }
