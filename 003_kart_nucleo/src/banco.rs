@@ -1,6 +1,6 @@
 //! Banco local (ops 120–134): documentos JSON por coleção e id, com ordem opcional, mais um mapa
-//! de metadados; um banco por pasta (`<raiz>/banco`, a chave é o caminho como o C# o passa), uma
-//! única instância aberta por pasta neste processo.
+//! de metadados; um banco por pasta (`<raiz>/banco`), uma única instância aberta por pasta neste
+//! processo; as ops que acham a pasta fechada a abrem.
 //!
 //! Formato na pasta — texto UTF-8, uma linha por registro, campos separados por TAB; dentro de um
 //! campo `\`, TAB, LF e CR são escritos `\\`, `\t`, `\n`, `\r`:
@@ -12,15 +12,16 @@
 //!
 //! Cada gravação escreve o arquivo inteiro num `.tmp` e o renomeia por cima do antigo: o arquivo
 //! nunca fica pela metade, e a memória só muda depois de o disco aceitar.
-//! Para a nuvem (conta.rs): `records` dá tudo com tempo e lápides, `apply` aplica registros vindos
-//! de fora (o mais novo ganha), `confirm` marca o que foi enviado. O segundo número de
-//! `BancoSummary` é o de mudanças ainda não enviadas (o `Pending` do `CloudSync`).
+//! Para a nuvem (conta.rs), as funções `pub` tomam a pasta do banco (`<raiz>/banco`): `collections`
+//! e `records` dão tudo com tempo e lápides, `apply` aplica registros vindos de fora (o mais novo
+//! ganha; `pending` como vier), `confirm` marca o que foi enviado, `meta`/`set_meta`. O segundo
+//! número de `BancoSummary` é o de mudanças ainda não enviadas (o `Pending` do `CloudSync`).
 
 use crate::wire::{Fault, Reader, Res, Writer, BANCO};
 use std::collections::btree_map::Entry;
 use std::collections::{BTreeMap, BTreeSet};
 use std::fs;
-use std::path::Path;
+use std::path::{Path, PathBuf};
 use std::sync::Mutex;
 
 /// Um registro de uma coleção; `json` nulo é uma lápide.
@@ -47,10 +48,16 @@ fn io(e: std::io::Error) -> Fault {
     Fault::new(BANCO, 1, format!("banco: {}", e))
 }
 
+/// A chave de uma pasta: o caminho sem `/` final nem separadores misturados, para a mesma pasta
+/// escrita de dois jeitos ser uma só instância.
+fn key(folder: &str) -> String {
+    Path::new(folder).components().collect::<PathBuf>().to_string_lossy().into_owned()
+}
+
 /// Roda `f` sobre o banco da pasta; abre (lê os arquivos) se ainda não estiver aberto.
 fn with<T>(folder: &str, f: impl FnOnce(&mut Store) -> Res<T>) -> Res<T> {
     let mut open = OPEN.lock().unwrap_or_else(|e| e.into_inner());
-    let s = match open.entry(folder.to_string()) {
+    let s = match open.entry(key(folder)) {
         Entry::Occupied(e) => e.into_mut(),
         Entry::Vacant(e) => e.insert(load(Path::new(folder))?),
     };
@@ -249,13 +256,13 @@ pub fn call(op: u32, r: &mut Reader, w: &mut Writer) -> Res<()> {
         120 => {
             let folder = r.str()?;
             fs::create_dir_all(&folder).map_err(io)?;
-            let fresh = !OPEN.lock().unwrap_or_else(|e| e.into_inner()).contains_key(&folder);
+            let fresh = !OPEN.lock().unwrap_or_else(|e| e.into_inner()).contains_key(&key(&folder));
             with(&folder, |_| Ok(()))?;
             w.bool(fresh);
         }
         // BancoClose: tudo já está no disco; só esquece a instância.
         122 => {
-            OPEN.lock().unwrap_or_else(|e| e.into_inner()).remove(&r.str()?);
+            OPEN.lock().unwrap_or_else(|e| e.into_inner()).remove(&key(&r.str()?));
         }
         // BancoList: os itens vivos, os com ordem primeiro (crescente), o resto por id.
         124 => {
