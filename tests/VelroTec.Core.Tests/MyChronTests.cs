@@ -10,6 +10,7 @@ namespace VelroTec.Core.Tests;
 public sealed class MyChronTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("mychron-").FullName;
+    private readonly string _lib = Directory.CreateTempSubdirectory("mychron-lib-").FullName;
     private readonly MyChronDash _dash;
 
     public MyChronTests()
@@ -30,6 +31,7 @@ public sealed class MyChronTests : IDisposable
     {
         _dash.Dispose();
         Directory.Delete(_dir, true);
+        Directory.Delete(_lib, true);
     }
 
     private AimClientConfig Config => new()
@@ -41,60 +43,91 @@ public sealed class MyChronTests : IDisposable
 
     private long Size(int i) => new FileInfo(Path.Combine(_dir, $"a_000{i}.xrk")).Length;
 
-    private async Task<IDashClient> Client() =>
-        Assert.Single(await new DashDirectory(() => Task.FromResult<string?>("AiM-MYC6-6013123"), Config).ClientsAsync());
+    private async Task<IDashClient> Client() => Assert.Single(await new DashDirectory(new MockWiFiScanner().CurrentSsidAsync, Config).ClientsAsync());
+
+    /// <summary>Uma biblioteca nova que acha o dublê como o programa acha os painéis.</summary>
+    private DownloadsStore Store()
+    {
+        var dir = new DashDirectory(new MockWiFiScanner().CurrentSsidAsync, Config);
+        return new DownloadsStore(new SessionDatabase(_lib))
+        {
+            DiscoverClients = async () => [.. await dir.ClientsAsync()],
+            Timeouts = new DownloadTimeouts { Inactivity = TimeSpan.FromSeconds(2), Listing = TimeSpan.FromSeconds(5) },
+        };
+    }
 
     [Fact]
-    public async Task FindsTheDashAndListsItsSessions()
+    public async Task FindsTheDashAndReadsItsIdentity()
     {
-        var client = await Client();
-        var info = await client.DeviceInfoAsync();
+        var info = await (await Client()).DeviceInfoAsync();
         Assert.Equal((MyChronDash.DefaultName, MyChronDash.DefaultSerial, DeviceModel.MyChron6, 9),
                      (info.Name, info.Serial, info.Model, info.StcpVersion));
-        var list = await client.ListSessionsAsync();
+    }
+
+    [Fact]
+    public async Task DownloadsNewSessionsIntoTheLibraryOnce()
+    {
+        var store = Store();
+        var auto = new AutoDownloadCoordinator(store, AutoDownloadMode.SameNetwork, scanner: new MockWiFiScanner(), location: new MockLocationAuthorizer());
+        Assert.Equal(3, Assert.Single(await auto.RunOnce()).Downloaded.Count);
         Assert.Equal(new[] { 3, 2, 1 }.Select(i => $"a_000{i}.xrk 0{i}/05/2024 10:30:00 {Size(i)} 3 {50500 + 1000 * i}"),
-                     list.Select(s => $"{s.FileName} {s.Date} {s.Time} {s.Size} {s.Laps} {s.BestLapMs}"));
+                     store.Sessions.Select(r => $"{r.Session.FileName} {r.Session.Date} {r.Session.Time} {r.Session.Size} {r.Session.Laps} {r.Session.BestLapMs}"));
+        var entries = store.Database.Entries();
+        Assert.Equal(3, entries.Count);
+        Assert.All(entries, e => Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, e.Session.FileName)), File.ReadAllBytes(e.FilePath)));
+        Assert.All(entries, e => Assert.Equal(MyChronDash.DefaultSerial.ToString(), e.DeviceId));
+        Assert.Empty((await store.DownloadNew()).Downloaded);
     }
 
     [Fact]
-    public async Task DownloadsByteIdenticalInChunks()
+    public async Task RenameAndForgetTheDashAndItsDownloads()
     {
-        var seen = new List<long>();
-        var path = await (await Client()).DownloadAsync(new DashSession("a_0003.xrk", Size(3), "03/05/2024", "10:30:00", 0), (r, _) => seen.Add(r));
-        Assert.Equal(File.ReadAllBytes(Path.Combine(_dir, "a_0003.xrk")), File.ReadAllBytes(path));
-        File.Delete(path);
-        Assert.Equal((Size(3) + 63) / 64, seen.Count);
-        Assert.Equal(Size(3), seen[^1]);
-    }
-
-    [Fact]
-    public async Task MissingFileIsNotFound()
-    {
-        var e = await Assert.ThrowsAsync<DashException>(() => Client().Result.DownloadAsync(new DashSession("a_0009.xrk", 10, "", "", 0), (_, _) => { }));
-        Assert.Equal(DashErrorKind.FileNotFound, e.Kind);
+        var store = Store();
+        await store.Refresh();
+        await store.DownloadNew();
+        var id = MyChronDash.DefaultSerial.ToString();
+        store.Rename(id, "Kart 7");
+        Assert.Equal("Kart 7", store.Title(Assert.Single(store.Devices)));
+        store.ForgetDownloads(id, deleteFiles: false);
+        Assert.Empty(store.Database.Entries());
+        Assert.All(store.Sessions, r => Assert.Equal(SessionStatus.New, r.Status));
+        store.Forget(id);
+        Assert.Empty(store.Devices);
     }
 
     [Fact]
     public async Task CancelMidTransferLeavesNoPartFile()
     {
+        var store = Store();
+        await store.Refresh();
         _dash.ChunkDelay = TimeSpan.FromMilliseconds(50);
-        using var cts = new CancellationTokenSource();
-        var client = await Client();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
-            client.DownloadAsync(new DashSession("a_0002.xrk", Size(2), "", "", 0), (r, _) => cts.Cancel(), cts.Token));
-        Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "VelroTec"), "*-a_0002.xrk.part"));
+        store.Changed += () => { if (store.Sessions.Any(r => r.Progress > 0)) store.CancelDownload(); };
+        Assert.Empty((await store.DownloadNew()).Downloaded);
+        Assert.All(store.Sessions, r => Assert.Equal(SessionStatus.New, r.Status));
+        Assert.Empty(Directory.GetFiles(_lib, "*.xrk*", SearchOption.AllDirectories));
+        Assert.Empty(Directory.GetFiles(Path.Combine(Path.GetTempPath(), "VelroTec"), "*-a_0003.xrk.part"));
     }
 
     [Fact]
-    public async Task DashStoppedMidDownloadIsGone()
+    public async Task DashStoppedMidDownloadGoesOffline()
     {
+        var store = Store();
+        await store.Refresh();
         _dash.ChunkDelay = TimeSpan.FromMilliseconds(50);
-        var client = await Client();
+        store.Changed += () => { if (store.Sessions.Any(r => r.Progress > 0)) _dash.Dispose(); };
         var clock = Stopwatch.StartNew();
-        var e = await Assert.ThrowsAsync<DashException>(() =>
-            client.DownloadAsync(new DashSession("a_0003.xrk", Size(3), "", "", 0), (r, _) => _dash.Dispose()));
-        Assert.True(((IDeviceGoneError)e).DeviceIsGone, e.Message);
+        var summary = await store.DownloadNew();
         Assert.True(clock.Elapsed < TimeSpan.FromSeconds(5));
+        Assert.Equal((0, 0), (summary.Downloaded.Count, summary.Failed.Count));
+        Assert.Equal(ConnectionStatus.Offline, Assert.Single(store.Devices).Status);
+        Assert.Empty(Directory.GetFiles(_lib, "*.xrk*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task MissingFileIsNotFound()
+    {
+        var e = await Assert.ThrowsAsync<DashException>(async () => await (await Client()).DownloadAsync(new DashSession("a_0009.xrk", 10, "", "", 0), (_, _) => { }));
+        Assert.Equal(DashErrorKind.FileNotFound, e.Kind);
     }
 
     [Fact]
