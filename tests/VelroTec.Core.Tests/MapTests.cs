@@ -1,3 +1,4 @@
+using VelroTec.Core.Database;
 using VelroTec.Core.Telemetria;
 
 namespace VelroTec.Core.Tests;
@@ -36,8 +37,9 @@ public class MapTests
             pts.Select(p => p.X).ToArray(), pts.Select(p => p.Y).ToArray());
     }
 
-    static TrackMap Made() => TrackMap.Make("Pista", "Curvas", "", Loop(), new AnalysisData(new XrkSession { Gps = [Origin] }),
-        (c, _) => c.Number == 2 ? "Bico de pato" : null);
+    static TrackMap Made(Func<TrackCorner, GeoPoint, string?>? names = null) =>
+        TrackMap.Make("Pista", "Curvas", "", Loop(), new AnalysisData(new XrkSession { Gps = [Origin] }),
+            names ?? ((c, _) => c.Number == 2 ? "Bico de pato" : null));
 
     [Fact]
     public void AMapMadeFromALoopIsClosedAndAsLongAsTheLoop()
@@ -101,5 +103,26 @@ public class MapTests
         var m = Made();
         Assert.True(m.Matches(Loop(3, -2), Origin));
         Assert.False(m.Matches(Loop(0, 60), Origin));
+    }
+
+    [Fact]
+    public void AMapSavedWithRotationAndACornerNameIsThereAfterReopening()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "velrotec-map-" + Guid.NewGuid().ToString("N"));
+        var db = new SessionDatabase(root);
+        GeoPoint? apex = null;
+        var m = Made((c, g) => { if (c.Number == 2) apex = g; return null; });
+        db.SaveMap(m);
+        db.SetMapRotation("Pista", -90);
+        db.RenameCorner("Pista", apex!.Lat, apex.Lon, "Bico de pato");
+        LocalDatabase.Close(root);
+        db = new SessionDatabase(root);
+        var back = Assert.Single(db.MapsFor("pista"));
+        Assert.Equal(m.Points, back.Points);
+        Assert.Equal(m.Sectors.Select(s => (s.Name, s.End)), back.Sectors.Select(s => (s.Name, s.End)));
+        Assert.Equal(270, db.MapRotation("Pista"));
+        Assert.Equal("Bico de pato", Made((_, g) => db.CornerName("Pista", g.Lat, g.Lon)).Sectors[1].Name);
+        LocalDatabase.Close(root);
+        Directory.Delete(root, true);
     }
 }

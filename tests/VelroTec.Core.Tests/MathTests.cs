@@ -1,5 +1,6 @@
 using System.Text;
 using VelroTec.Core.Analise;
+using VelroTec.Core.Database;
 using VelroTec.Core.Telemetria;
 
 namespace VelroTec.Core.Tests;
@@ -29,9 +30,17 @@ public class MathTests
             [{"generated_channel_name": "RPM k", "formula": "\"RPM\" / 1000", "unit": "krpm", "frequency": 20},
              {"name": "Fast", "formula": "IF(speed GT 65, 1, 0)", "frequency": 4}]
             """));
-        var path = XrkFile.Write(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xrk"), XrkTests.Session());
-        var s = AnalysisModel.WithMath(XrkReader.Read(path), mine);
-        File.Delete(path);
+        var root = Path.Combine(Path.GetTempPath(), "velrotec-math-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root + "-src");
+        var db = new SessionDatabase(root);
+        Library.ImportFiles(db, [XrkFile.Write(Path.Combine(root + "-src", "a.xrk"), XrkTests.Session())]);
+        Assert.Equal(2, db.ImportMathChannels(mine));
+        LocalDatabase.Close(root);
+        db = new SessionDatabase(root);
+        var s = AnalysisModel.WithMath(XrkReader.Read(db.Entries()[0].FilePath), db.MathChannels);
+        LocalDatabase.Close(root);
+        Directory.Delete(root, true);
+        Directory.Delete(root + "-src", true);
         var (rpm, speed) = (s.Channel("rpm")!, s.Channel("speed")!);
         foreach (var t in new[] { 10.0, 33.3, 140 })
         {
