@@ -77,7 +77,7 @@ fn frame(kind: u8, pin: &str, a: i64, count: i64) -> Res<Vec<u8>> {
 
 /// Confere `n` pedaços de `size` bytes, cada um seguido da sua soma, e devolve só os dados.
 fn checked(reply: &[u8], n: usize, size: usize) -> Res<Vec<u8>> {
-    if reply.len() < n * (size + 1) {
+    if reply.len() < n.saturating_mul(size + 1) {
         return Err(Fault::new(ALFANO, 1, "SHORT_REPLY"));
     }
     let mut out = Vec::with_capacity(n * size);
