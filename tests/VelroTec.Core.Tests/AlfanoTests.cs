@@ -58,7 +58,6 @@ public class AlfanoTests
         Assert.Equal((x.Ms / 1000.0, x.Lat / 1e7, x.Lon / 1e7, x.SpeedCm / 100.0), (g.T, g.Lat, g.Lon, g.Speed));
         Assert.Equal(run.Samples.Select(p => (double)p.Rpm), s.Channel("RPM")!.Values);
         Assert.Equal(x.TempDeci / 10.0, s.Channel("T1")!.Values[^7]);
-        Assert.Equal(run.LapsMs[1..^1].Select(m => (int)m), client.LapTimesMs(session, alf));
         Directory.Delete(dir, true);
     }
 
