@@ -10,7 +10,7 @@
 //! - Entrada (um bloco): u32 início, u32 tabela de voltas, u16 voltas, u32 melhor volta ms (0 = nenhuma).
 //! - Sessão: cabeçalho de 512 B (data "DD/MM/AAAA", hora "HH:MM:SS", pista 32 B, piloto 32 B,
 //!   u32 Next = onde começa a sessão seguinte), depois registros de 20 B: u32 ms, i32 lat e lon
-//!   ×1e7, u16 velocidade cm/s, u16 rpm, i16 temperatura ×10 °C, u8 satélites, u8 livre.
+//!   ×1e7, u16 velocidade ×100 km/h, u16 rpm, i16 temperatura ×10 °C, u8 satélites, u8 livre.
 //! - Tabela de voltas: voltas + 2 registros de 82 u32 (tempo da volta em ms e parciais); o primeiro
 //!   é a volta de saída, o último a de entrada; tempo 0 é volta que não houve.
 //! - `.alf`: "ALF1", depois Data entrada, Data tabela, Data corpo (como vieram do aparelho).
@@ -144,7 +144,8 @@ fn encode(entry: &[u8], sectors: &[u8], body: &[u8]) -> Vec<u8> {
 }
 
 /// Lê o `.alf`: cabeçalho, voltas da tabela e os registros viram sessão, canais e GPS. Os erros
-/// vão no domínio Xrk (1 não é .alf, 2 danificado), que é a tabela que o leitor do C# usa.
+/// vão no domínio Xrk (1 não é .alf, 2 danificado, 3 sem volta, 4 sem GPS), a tabela que o leitor
+/// do C# usa.
 fn parse(file: &[u8]) -> Res<Session> {
     if file.len() < 4 || &file[..4] != MAGIC {
         return Err(Fault::new(XRK, 1, "não é um .alf"));
@@ -173,8 +174,8 @@ fn parse(file: &[u8]) -> Res<Session> {
         s.laps.push(Lap { number: i as i64, start: t, end: t + ms as f64 / 1000.0, kind });
         t += ms as f64 / 1000.0;
     }
-    let mut rpm = Channel { id: "RPM".into(), name: "RPM".into(), unit: "rpm".into(), ..Default::default() };
-    let mut temp = Channel { id: "T1".into(), name: "T1".into(), unit: "C".into(), ..Default::default() };
+    let mut rpm = Channel { id: "rpm".into(), name: "RPM".into(), unit: "rpm".into(), ..Default::default() };
+    let mut temp = Channel { id: "t1".into(), name: "T1".into(), unit: "C".into(), ..Default::default() };
     let g: &mut Gps = &mut s.gps;
     for rec in body[HEADER.min(body.len())..].chunks_exact(SAMPLE) {
         let t = u32_at(rec, 0) as f64 / 1000.0;
@@ -193,6 +194,13 @@ fn parse(file: &[u8]) -> Res<Session> {
         }
     }
     s.channels = vec![rpm, temp];
+    // Como no .xrk: 3 sem volta, 4 sem GPS para a análise.
+    if s.laps.is_empty() {
+        return Err(Fault::new(XRK, 3, "nenhuma volta no arquivo"));
+    }
+    if s.gps.len() < 2 {
+        return Err(Fault::new(XRK, 4, "GPS insuficiente"));
+    }
     Ok(s)
 }
 

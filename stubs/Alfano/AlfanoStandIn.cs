@@ -9,9 +9,9 @@ using VelroTec.Core.Dash;
 
 namespace VelroTec.Stubs.Alfano;
 
-/// <summary>Uma amostra como o Alfano grava: ms desde o início, lat/lon ×1e7, velocidade em cm/s, rpm,
+/// <summary>Uma amostra como o Alfano grava: ms desde o início, lat/lon ×1e7, velocidade ×100 km/h, rpm,
 /// temperatura ×10 °C e satélites.</summary>
-public sealed record AlfanoSample(uint Ms, int Lat, int Lon, ushort SpeedCm, ushort Rpm, short TempDeci, byte Satellites);
+public sealed record AlfanoSample(uint Ms, int Lat, int Lon, ushort SpeedKmh100, ushort Rpm, short TempDeci, byte Satellites);
 
 /// <summary>Uma sessão gravada: data DD/MM/AAAA, hora, pista, piloto, os tempos das voltas em ms (saída,
 /// cronometradas, entrada) e as amostras.</summary>
@@ -52,7 +52,7 @@ public sealed class AlfanoStandIn : IAlfanoLink
             {
                 var (x, p) = (r.Samples[j], Header + j * Sample);
                 W32(s, p, x.Ms); W32(s, p + 4, (uint)x.Lat); W32(s, p + 8, (uint)x.Lon);
-                W16(s, p + 12, x.SpeedCm); W16(s, p + 14, x.Rpm); W16(s, p + 16, (ushort)x.TempDeci);
+                W16(s, p + 12, x.SpeedKmh100); W16(s, p + 14, x.Rpm); W16(s, p + 16, (ushort)x.TempDeci);
                 s[p + 18] = x.Satellites;
             }
             var e = _blocks[FirstEntry + i];
@@ -88,7 +88,7 @@ public sealed class AlfanoStandIn : IAlfanoLink
             {
                 var a = 2 * Math.PI * ms / lap;
                 samples.Add(new AlfanoSample(t0 + ms, (int)((-23.5 + 60 * Math.Sin(a) / 111_320) * 1e7),
-                    (int)((-46.8 + 60 * Math.Cos(a) / 102_000) * 1e7), (ushort)(2 * Math.PI * 60 * 100_000 / lap),
+                    (int)((-46.8 + 60 * Math.Cos(a) / 102_000) * 1e7), (ushort)(2 * Math.PI * 60 * 360_000 / lap),
                     (ushort)(9000 + 3000 * Math.Sin(3 * a)), (short)(550 + (t0 + ms) / 1000), 12));
             }
             t0 += lap;

@@ -55,9 +55,9 @@ public class AlfanoTests
         Assert.Equal([LapKind.Out, LapKind.Timed, LapKind.Timed, LapKind.In], s.Laps.Select(l => l.Kind));
         Assert.Equal(run.Samples.Length, s.Gps.Count);
         var (x, g) = (run.Samples[^7], s.Gps[^7]);
-        Assert.Equal((x.Ms / 1000.0, x.Lat / 1e7, x.Lon / 1e7, x.SpeedCm / 100.0), (g.T, g.Lat, g.Lon, g.Speed));
-        Assert.Equal(run.Samples.Select(p => (double)p.Rpm), s.Channel("RPM")!.Values);
-        Assert.Equal(x.TempDeci / 10.0, s.Channel("T1")!.Values[^7]);
+        Assert.Equal((x.Ms / 1000.0, x.Lat / 1e7, x.Lon / 1e7, x.SpeedKmh100 / 100.0), (g.T, g.Lat, g.Lon, g.Speed));
+        Assert.Equal(run.Samples.Select(p => (double)p.Rpm), s.Channel("rpm")!.Values);
+        Assert.Equal(x.TempDeci / 10.0, s.Channel("t1")!.Values[^7]);
         Directory.Delete(dir, true);
     }
 
