@@ -1,4 +1,5 @@
 using VelroTec.Core.Dash;
+using VelroTec.Core.Database;
 using VelroTec.Core.Nuvem;
 using VelroTec.Core.Telemetria;
 using VelroTec.Stubs.Alfano;
@@ -59,6 +60,24 @@ public class AlfanoTests
         Assert.Equal(run.Samples.Select(p => (double)p.Rpm), s.Channel("rpm")!.Values);
         Assert.Equal(x.TempDeci / 10.0, s.Channel("t1")!.Values[^7]);
         Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task DownloadedSessionsAppearInTheLibrary()
+    {
+        var (unit, client) = Make();
+        var root = Directory.CreateTempSubdirectory().FullName;
+        var store = new DownloadsStore(new SessionDatabase(root), [client]);
+        await store.Refresh();
+        Assert.Equal(unit.Runs.Count, (await store.DownloadNew()).Downloaded.Count);
+
+        var entries = new SessionDatabase(root).Entries().OrderBy(e => e.Session.FileName).ToList();
+        Assert.All(entries, e => Assert.True(e.FileExists && e.FilePath.EndsWith(".alf")));
+        // As sessões do stand-in estão em ordem de data, como os nomes alfano_AAAAMMDD_HHMMSS.alf.
+        Assert.Equal(unit.Runs.Select(r => (r.Driver, r.LapsMs[1..^1].Select(m => (int)m).ToList())),
+            entries.Select(e => (e.Session.Driver, e.Record.LapTimesMs!)));
+        LocalDatabase.Close(root);
+        Directory.Delete(root, true);
     }
 
     [Theory]
