@@ -83,7 +83,7 @@ public sealed class EntryWindow : Window
         if (File.Exists(icon)) AppWindow.SetIcon(icon);
         Content = _root;
         ApplyTheme();
-        Col(_root, Star(0.9), Star(1.1));
+        Ui.Col(_root, Star(0.9), Star(1.1));
 
         // Render runs on Loaded because it reads ActualTheme, which is known only once the tree is
         // live.
@@ -180,7 +180,7 @@ public sealed class EntryWindow : Window
         // one motion, slow and the color of the brand. It runs on a timer instead of
         // a storyboard because a looping storyboard pins a frame loop for the whole
         // session, and the timer stops when the brand is not on screen.
-        Add(_root, BrandPanel().At(0, 0, 1));
+        Ui.Add(_root, BrandPanel().At(0, 0, 1));
 
         // Right, the sign in card, centered.
         Detach(_card);
@@ -196,7 +196,7 @@ public sealed class EntryWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             Margin = new Thickness(0, 40, 0, 40),
         };
-        Add(_root, new ScrollViewer { Content = card, VerticalAlignment = VerticalAlignment.Center }.At(0, 1, 1));
+        Ui.Add(_root, new ScrollViewer { Content = card, VerticalAlignment = VerticalAlignment.Center }.At(0, 1, 1));
 
         RenderCard();
     }
@@ -629,7 +629,7 @@ public sealed class EntryWindow : Window
                 case Step.RecoverCode:
                     // The code proves access to the inbox; the new password is
                     // chosen on the next step.
-                    await _login.Confirm(email, _code.Text, CodeKind.Recover);
+                    await _login.Confirm(email, _code.Text, CodeKind.Recovery);
                     // The recovery password step starts from an empty box rather than whatever was
                     // typed before.
                     _password.Password = "";

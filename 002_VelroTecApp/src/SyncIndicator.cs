@@ -10,6 +10,7 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
 using Windows.Foundation;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace VelroTec.App;
 
@@ -95,7 +96,7 @@ public sealed class SyncIndicator : Grid
         Visibility = bad is SyncBadge.Hidden ? Visibility.Collapsed : Visibility.Visible;
         // Starts only if not already running, so repeated updates while working do not restart the
         // cycle.
-        if (bad is SyncBadge.Working) { if (!_timer.IsRunning) _timer.Start(); }
+        if (bad is SyncBadge.Syncing) { if (!_timer.IsRunning) _timer.Start(); }
         else { _timer.Stop(); _lit = -1; }
         ToolTipService.SetToolTip(_button, _cloud.BadgeTooltip);
         AutomationProperties.SetName(_button, "Sincronização: " + _cloud.BadgeTooltip);
@@ -119,7 +120,7 @@ public sealed class SyncIndicator : Grid
         // The dot's stroke uses the sidebar color, giving it a ring that separates it from the
         // sectors below.
         _dot.Stroke = _p.Sidebar;
-        _dot.Visibility = bad is SyncBadge.Error or SyncBadge.NeedsAttention ? Visibility.Visible : Visibility.Collapsed;
+        _dot.Visibility = bad is SyncBadge.Error or SyncBadge.Pending ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void RenderSummary()
@@ -128,7 +129,7 @@ public sealed class SyncIndicator : Grid
         _summary.Children.Clear();
         var title = cloud.Badge switch
         {
-            SyncBadge.Working => "Sincronizando…",
+            SyncBadge.Syncing => "Sincronizando…",
             SyncBadge.Offline => "Sem conexão",
             SyncBadge.Error => "Erro na sincronização",
             _ => "Em dia",
@@ -154,7 +155,7 @@ public sealed class SyncIndicator : Grid
         _summary.Children.Add(lines);
 
         var go = new Button { Content = cloud.Badge is SyncBadge.Error ? "Tentar de novo" : "Sincronizar agora",
-            IsEnabled = cloud.Badge != SyncBadge.Working };
+            IsEnabled = cloud.Badge != SyncBadge.Syncing };
         go.Click += (_, _) => cloud.Wake();
         _summary.Children.Add(go);
     }

@@ -71,7 +71,7 @@ public sealed class WelcomeOverlay : Grid
         int done = Math.Max(total - _cloud.MissingFiles, 0);
         // With no total known yet, the ring shows a small 5% stub while syncing and a full ring
         // otherwise, so it is never empty during the first fetch.
-        double fraction = total == 0 ? (_cloud.State == CloudState.Syncing ? 0.05 : 1.0) : (double)done / total;
+        double fraction = total == 0 ? (_cloud.State is CloudState.Syncing ? 0.05 : 1.0) : (double)done / total;
         _status.Text = total == 0 ? "Buscando suas sessões na nuvem…" : $"Trazendo suas sessões: {done} de {total}";
         // An arc whose end equals its start draws nothing, so a full ring is capped just below 1;
         // a fraction of 0.9999 still looks closed.

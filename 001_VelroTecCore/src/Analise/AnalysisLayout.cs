@@ -281,6 +281,49 @@ public sealed class AnalysisLayout
         }
     }
 
+    // ---- o seletor de canais: o que a página oferece, o dataset de que cada canal vem e a categoria ----
+    private List<AnalysisModel.Channel> _loaded = [], _others = [];
+    private ChannelGroups _groups = new();
+
+    /// <summary>Põe os canais à escolha: os das sessões carregadas (o dataset deste piloto), os demais que os
+    /// dados podem dar (de outros datasets) e as categorias do usuário (<see cref="ChannelGroups.Raw"/>).</summary>
+    public void Offer(IEnumerable<AnalysisModel.Channel> loaded, IEnumerable<AnalysisModel.Channel> every, string groups)
+    {
+        _loaded = loaded.ToList();
+        var ids = _loaded.Select(c => c.Id).ToHashSet();
+        _others = every.Where(c => !ids.Contains(c.Id)).ToList();
+        _groups = new ChannelGroups(groups);
+    }
+
+    /// <summary>Os canais livres, que o gráfico da barra lateral ainda não mostra: primeiro os de outros
+    /// datasets (os índices abaixo de <see cref="FirstDataset"/>), depois os deste; cada parte na ordem
+    /// das categorias, para os canais de uma categoria virem juntos.</summary>
+    public List<AnalysisModel.Channel> Channels => [.. ByCategory(_others.Where(Free)), .. ByCategory(_loaded.Where(Free))];
+
+    /// <summary>Onde começam, em <see cref="Channels"/>, os canais do dataset deste piloto.</summary>
+    public int FirstDataset => _others.Count(Free);
+
+    /// <summary>Os canais de outros datasets, livres ou não: o que resta mostrar quando nada está livre.</summary>
+    public IEnumerable<AnalysisModel.Channel> Candidates => _others;
+
+    /// <summary>A categoria do usuário em que o canal está hoje.</summary>
+    public ChannelGroup? CategoryOf(AnalysisModel.Channel c)
+    {
+        var id = _groups.GroupOf(c.Id, [.. _loaded, .. _others]);
+        return _groups.List.FirstOrDefault(g => g.Id == id);
+    }
+
+    /// <summary>O nome da categoria como título de barra, em maiúsculas como os das seções da barra lateral.</summary>
+    public string CategoryDisplay(string name) => name.ToUpperInvariant();
+
+    private bool Free(AnalysisModel.Channel c) => ChartForSidebar?.Channels.Contains(c.Id) != true;
+
+    private IEnumerable<AnalysisModel.Channel> ByCategory(IEnumerable<AnalysisModel.Channel> cs)
+    {
+        var order = _groups.List.Select(g => g.Id).ToList();
+        return cs.OrderBy(c => order.IndexOf(CategoryOf(c)?.Id ?? ChannelGroups.None));
+    }
+
     public void ToggleChannel(string channel)
     {
         if (ChartForSidebar?.Id is not { } id) return;

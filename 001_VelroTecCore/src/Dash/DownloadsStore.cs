@@ -571,6 +571,14 @@ public sealed class DownloadsStore
         Notify();
     }
 
+    /// <summary>A caixa do cabeçalho: com todas as linhas já marcadas desmarca-as; senão marca as que faltam.</summary>
+    public void ToggleSelectAll(List<string> rowIds)
+    {
+        if (rowIds.All(SelectedSessionIds.Contains)) SelectedSessionIds.RemoveAll(rowIds.Contains);
+        else SelectedSessionIds.AddRange(rowIds.Where(r => !SelectedSessionIds.Contains(r)));
+        Notify();
+    }
+
     public static List<string> SelectAllTargets(IEnumerable<SessionRow> rows)
     {
         var list = rows.ToList();

@@ -18,6 +18,11 @@ public static class AdminMirror
         return Path.Combine(cacheRoot, account);
     }
 
+    /// <summary>Baixa, só para ler, a cópia da conta e devolve a pasta. Vem com o espelho (ops Espelho*, issue 12):
+    /// até lá responde como o núcleo responde a uma op que ainda não tem.</summary>
+    public static Task<string?> Open(AdminApi api, string cacheRoot, string account, IProgress<string> progress) =>
+        throw new NucleoException(NucleoException.Bridge, 2, "a cópia da conta ainda não existe neste núcleo");
+
     /// <summary>
     /// Releases the account's mirror: closes its database and removes the whole folder from disk,
     /// but only when the folder lies inside the cache root.

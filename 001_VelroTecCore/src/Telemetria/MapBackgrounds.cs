@@ -145,7 +145,7 @@ public sealed class MapFit
     public MapFit WithShift(Database.MapOffset shift) => new(MinX, MaxY, Scale, OffsetX, OffsetY, shift);
 
     /// <summary>Na tela.</summary>
-    public (double, double) Point(double x, double y) => (OffsetX + (x + Shift.East - MinX) * Scale, OffsetY + (MaxY - y - Shift.North) * Scale);
+    public (double X, double Y) Point(double x, double y) => (OffsetX + (x + Shift.East - MinX) * Scale, OffsetY + (MaxY - y - Shift.North) * Scale);
 
     /// <summary>Na tela para metros.</summary>
     public (double, double) Meters(double px, double py) => ((px - OffsetX) / Scale + MinX - Shift.East, MaxY - Shift.North - (py - OffsetY) / Scale);

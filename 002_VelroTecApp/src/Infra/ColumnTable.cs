@@ -59,7 +59,7 @@ internal sealed class ColumnTable
     }
 
     public HashSet<string> Hidden =>
-        _hiddenKey is { } key ? HiddenColumns.Decode(Ajustes.Text(key)) : [];
+        _hiddenKey is { } key ? HiddenColumns.Decode(Ajustes.Text(key, "")) : [];
 
     /// <summary>As larguras em mãos durante um arrasto, gravadas só quando o piloto solta.</summary>
     private ColumnWidths? _dragging;
@@ -68,7 +68,7 @@ internal sealed class ColumnTable
     /// While a drag is in progress, this returns the in-memory copy. Relayout then follows the
     /// pointer without writing the settings on every move.
     /// </summary>
-    private ColumnWidths Saved => _dragging ?? new ColumnWidths(Ajustes.Text(_widthsKey!));
+    private ColumnWidths Saved => _dragging ?? new ColumnWidths(Ajustes.Text(_widthsKey!, ""));
 
     /// <summary>A largura que a planilha dá à coluna — a que o piloto arrastou para ela, ou a da recomendação.</summary>
     public double Width(TableColumn c) => _widths.GetValueOrDefault(c.Id, c.Width);
@@ -154,7 +154,7 @@ internal sealed class ColumnTable
             start = Width(c);
             startX = e.GetCurrentPoint(null).Position.X;
             // Uma cópia das larguras gravadas, ajustada a cada movimento até a soltura
-            _dragging = new ColumnWidths(Ajustes.Text(_widthsKey!));
+            _dragging = new ColumnWidths(Ajustes.Text(_widthsKey!, ""));
             grip.CapturePointer(e.Pointer);
             e.Handled = true; // é aqui que se arrasta, não na ordenação do cabeçalho
         };

@@ -166,6 +166,10 @@ internal sealed class OnboardPlayer : IDisposable
         if (_wanted is not null) Pump(); else Seek(0);
     }
 
+    /// <summary>As extensões dos vídeos que o leitor abre (as do Media Foundation do Windows).</summary>
+    public static readonly string[] VideoTypes = [".mp4", ".mov", ".m4v", ".avi", ".wmv", ".mkv"];
+    public static bool IsVideo(string path) => VideoTypes.Contains(System.IO.Path.GetExtension(path).ToLowerInvariant());
+
     /// <summary>(duration seconds, estimated fps, display aspect) when the
     /// file opens and probes like a playable video, else null. The frame
     /// rate comes from the container property System.Video.FrameRate

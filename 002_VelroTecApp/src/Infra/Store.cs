@@ -125,9 +125,9 @@ public sealed class Store
             Unhook += () => System.Net.NetworkInformation.NetworkChange.NetworkAddressChanged -= handler;
         };
         dl.AutoDownload = new AutoDownloadCoordinator(dl,
-            AutoDownloadMode.Wireless, TimeSpan.FromSeconds(60),
-            scanner: wifi, authorizer: new WindowsLocation(),
-            secrets: new Cofre("VelroTec · Wi-Fi do MyChron"));
+            AutoDownloadMode.AccessPointHopping, TimeSpan.FromSeconds(60),
+            scanner: wifi, location: new WindowsLocation(),
+            passwords: new Cofre("VelroTec · Wi-Fi do MyChron"));
         return dl;
     }
 

@@ -151,6 +151,15 @@ public static class Ui
         return Wide(Plain(row, onClick));
     }
 
+    // A small explanatory note in the secondary tone (the text at 55%), wrapped; italic for an aside.
+    public static TextBlock Note(string text, bool italic = false)
+    {
+        var t = T(text, 12, wrap: true);
+        t.Opacity = 0.55;
+        if (italic) t.FontStyle = Windows.UI.Text.FontStyle.Italic;
+        return t;
+    }
+
     // Section heading (grey, semibold).
     public static TextBlock Heading(Palette p, string text) => T(text, 15, FontWeights.SemiBold, p.Secondary);
 
@@ -175,7 +184,7 @@ public static class Ui
     public static GridLength Star(double v = 1) => new(v, GridUnitType.Star);
     public static GridLength Px(double v) => new(v);
     public static GridLength Auto => GridLength.Auto;
-    public static T At<T>(this T e, int row, int col = 0, int colSpan = 1) where T : FrameworkElement
+    public static T At<T>(this T e, int row = 0, int col = 0, int colSpan = 1) where T : FrameworkElement
     {
         Grid.SetRow(e, row); Grid.SetColumn(e, col);
         // A span of 1 or less is left unset, keeping whatever span the element already had.
@@ -186,7 +195,13 @@ public static class Ui
     /// <summary>
     /// Replaces the whole margin, discarding any margin set earlier.
     /// </summary>
-    public static T Pad<T>(this T e, double l, double t, double r, double b) where T : FrameworkElement { e.Margin = new Thickness(l, t, r, b); return e; }
+    public static T Pad<T>(this T e, double left = 0, double top = 0, double right = 0, double bottom = 0) where T : FrameworkElement { e.Margin = new Thickness(left, top, right, bottom); return e; }
+    public static T Pad<T>(this T e, double all) where T : FrameworkElement { e.Margin = new Thickness(all); return e; }
+    /// <summary>
+    /// Margin in the XAML two-value form: <paramref name="h"/> left and right, <paramref name="v"/>
+    /// top and bottom.
+    /// </summary>
+    public static T M<T>(this T e, double h, double v) where T : FrameworkElement { e.Margin = new Thickness(h, v, h, v); return e; }
 
     // The shared empty/absent state — one shape everywhere: a glyph, a title and an explanation,
     // centred, the explanation in luminance rather than orange. Orange stays for the

@@ -131,7 +131,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         { throw new AlfanoException(AlfanoErrorKind.Timeout); }
         catch (UnauthorizedAccessException)
-        { throw new AlfanoException(AlfanoErrorKind.BluetoothUnauthorized); }
+        { throw new AlfanoException(AlfanoErrorKind.BluetoothDenied); }
         catch (Exception e) when (e is ArgumentException or System.Runtime.InteropServices.COMException)
         {
             Log.Write($"alfano: falha ao conectar: {e.Message}");
@@ -260,14 +260,14 @@ public sealed class WindowsBluetooth : IAlfanoLink
         BluetoothAdapter? adapter;
         try { adapter = await BluetoothAdapter.GetDefaultAsync(); }
         catch (UnauthorizedAccessException)
-        { throw new AlfanoException(AlfanoErrorKind.BluetoothUnauthorized); }
+        { throw new AlfanoException(AlfanoErrorKind.BluetoothDenied); }
         if (adapter is null || !adapter.IsLowEnergySupported)
             throw new AlfanoException(AlfanoErrorKind.NoBluetooth);
         var radio = await adapter.GetRadioAsync();
         // A missing radio object is reported as unauthorized, as it is what denied radio access
         // produces.
-        if (radio is null) throw new AlfanoException(AlfanoErrorKind.BluetoothUnauthorized);
+        if (radio is null) throw new AlfanoException(AlfanoErrorKind.BluetoothDenied);
         if (radio.State != Windows.Devices.Radios.RadioState.On)
-            throw new AlfanoException(AlfanoErrorKind.RadioOff);
+            throw new AlfanoException(AlfanoErrorKind.BluetoothOff);
     }
 }

@@ -22,10 +22,10 @@ public sealed class WindowsWiFi : IWiFiScanner
         // Pede permissão ao SO antes de listar os adapters.
         var status = await WiFiAdapter.RequestAccessAsync();
         if (status != WiFiAccessStatus.Allowed)
-            throw new WiFiException(WiFiFailure.Unavailable, status.ToString());
+            throw new WiFiException(WiFiFailure.AccessRevoked, status.ToString());
         var adapters = await WiFiAdapter.FindAllAdaptersAsync();
         var a = adapters.FirstOrDefault();
-        if (a is null) throw new WiFiException(WiFiFailure.NoAdapter);
+        if (a is null) throw new WiFiException(WiFiFailure.NoInterface);
         return _adapter = a;
     }
 
@@ -87,7 +87,7 @@ public sealed class WindowsWiFi : IWiFiScanner
                 .FirstOrDefault(n => n.Ssid == network.Ssid);
         }
         if (target is null)
-            throw new WiFiException(WiFiFailure.TargetNotFound, network.Ssid);
+            throw new WiFiException(WiFiFailure.NetworkNotFound, network.Ssid);
 
         WiFiConnectionResult r;
         // A null password always takes the no-credential path, even for a protected network; a
@@ -106,19 +106,19 @@ public sealed class WindowsWiFi : IWiFiScanner
         {
             case WiFiConnectionStatus.Success: return;
             case WiFiConnectionStatus.InvalidCredential:
-                throw new WiFiException(WiFiFailure.WrongPassword);
+                throw new WiFiException(WiFiFailure.InvalidCredential);
             case WiFiConnectionStatus.NetworkNotAvailable:
                 // A network that vanished between scan and connect reports the same failure as one
                 // never found.
-                throw new WiFiException(WiFiFailure.TargetNotFound, network.Ssid);
+                throw new WiFiException(WiFiFailure.NetworkNotFound, network.Ssid);
             case WiFiConnectionStatus.AccessRevoked:
-                throw new WiFiException(WiFiFailure.Unavailable);
+                throw new WiFiException(WiFiFailure.AccessRevoked);
             case WiFiConnectionStatus.UnsupportedAuthenticationProtocol:
                 throw new WiFiException(WiFiFailure.Unsupported);
             case WiFiConnectionStatus.Timeout:
                 throw new WiFiException(WiFiFailure.Timeout);
             default:
-                throw new WiFiException(WiFiFailure.Unexpected, r.ConnectionStatus.ToString());
+                throw new WiFiException(WiFiFailure.JoinFailed, r.ConnectionStatus.ToString());
         }
     }
 

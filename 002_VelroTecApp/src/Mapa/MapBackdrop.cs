@@ -34,7 +34,7 @@ public sealed class MapBackdrop
     {
         // Any other background, a window at most one metre wide or an image under 10 px drops the
         // current image and stops any pending fetch.
-        if (bg != MapBackground.Map || fetch.Width <= 1 || px < 10) { Clear(); return; }
+        if (bg != MapBackground.Osm || fetch.Width <= 1 || px < 10) { Clear(); return; }
 
         // Rounding centre to 6 decimals and size to 0.1 m means tiny shifts give the same key and
         // keep the image already drawn.

@@ -105,5 +105,5 @@ public static class MapSetting
     public static void Set(MapBackground b) => Ajustes.Set("analiseFundoMapa", MapBackgrounds.Raw(b));
 
     /// <summary>Mapa e satélite ainda não está disponível.</summary>
-    public static bool Available(MapBackground b) => b != MapBackground.MapAndSatellite;
+    public static bool Available(MapBackground b) => b != MapBackground.Satellite;
 }

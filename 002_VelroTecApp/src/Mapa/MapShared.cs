@@ -104,7 +104,7 @@ internal static class BackgroundMenu
         // The button itself does nothing when clicked; its flyout opens the menu.
         Button b = Ui.Plain(Ui.H(6, Ui.I("\uE707", 12, p.Text), Ui.T("Fundo: " + MapBackgrounds.Title(bg), 12)), () => { }, "Fundo do mapa: sem fundo, OpenStreetMap ou satélite");
         MenuFlyout menu = new();
-        foreach (MapBackground choice in new[] { MapBackground.None, MapBackground.Map, MapBackground.MapAndSatellite })
+        foreach (MapBackground choice in new[] { MapBackground.None, MapBackground.Osm, MapBackground.Satellite })
         {
             RadioMenuFlyoutItem it = new()
             {

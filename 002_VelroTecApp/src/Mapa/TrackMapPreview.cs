@@ -30,7 +30,7 @@ public static class TrackMapPreview
             // being laid out; both just leave it clear.
             if (trace.X.Length < 2 || w < 10) return;
             var fit = MapFit.Plain(trace, w, h);
-            using var path = MapDraw.Path(d, fit, trace, 0, -1, width: 2);
+            using var path = MapDraw.Path(d, fit, trace, 0, -1, step: 2);
             d.DrawGeometry(path, Infra.Palette.OrangeColor, 2.5f, MapDraw.Round);
             var bounds = map.Bounds;
             // Bound 0 gets the larger tick in the text colour, so the first boundary stands out

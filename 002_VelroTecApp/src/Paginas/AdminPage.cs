@@ -404,7 +404,7 @@ public sealed class AdminPage : IPage
         // Suporte: o acervo da conta, baixado ao lado, para o admin ver o que o usuário vê.
         actions.Children.Add(Ui.HeaderButton(_p, "\uE9D2", "Abrir na Análise",
             () => Ui.Forget(OpenInAnalysis(u)),
-            main: true, help: "Baixa uma cópia, só para ler, das sessões desta conta. Nada vai para o seu banco."));
+            main: true, tip: "Baixa uma cópia, só para ler, das sessões desta conta. Nada vai para o seu banco."));
         _body.Children.Add(actions);
     }
 

@@ -1,4 +1,4 @@
-using System; using System.Linq; using VelroTec.App.Infra; using VelroTec.App.Mapa; using VelroTec.Core.Analise; using VelroTec.Core.Database; using VelroTec.Core.Telemetria; using Microsoft.UI; using Microsoft.UI.Text; using Microsoft.UI.Xaml; using Microsoft.UI.Xaml.Automation; using Microsoft.UI.Xaml.Controls; using Microsoft.UI.Xaml.Controls.Primitives; using Microsoft.UI.Xaml.Media;
+using System; using System.Linq; using VelroTec.App.Infra; using VelroTec.App.Mapa; using VelroTec.Core.Analise; using VelroTec.Core.Database; using VelroTec.Core.Telemetria; using Microsoft.UI; using Microsoft.UI.Text; using Microsoft.UI.Xaml; using Microsoft.UI.Xaml.Automation; using Microsoft.UI.Xaml.Controls; using Microsoft.UI.Xaml.Controls.Primitives; using Microsoft.UI.Xaml.Media; using VelroTec.App.Dialogos;
 
 namespace VelroTec.App.Paginas;
 
@@ -104,17 +104,17 @@ public sealed partial class AnalysisPage : IPage
         // On an unselected lap the colour bar first selects the lap; the colour flyout is only
         // attached once the lap is selected and the row is redrawn.
         var dot = Ui.Plain(new Border { Width = 26, Height = 26, Background = Palette.Clear, Child = new Border { Width = 10, Height = 3, CornerRadius = new(1), Background = on ? color : Palette.Clear } }, () => { if (!on) M.Toggle(k); }, on ? "Mudar a cor da volta" : null);
-        AutomationProperties.SetName(dot, $"Cor da volta {lap.Number}");
+        AutomationProperties(dot, $"Cor da volta {lap.Number}");
         if (on) dot.Flyout = ColorPicker(k, lap.Number);
         Ui.Add(row, Ui.At(dot, 0, 1));
 
         var mid = Ui.H(8, Ui.T($"Volta {lap.Number}", 13, on ? FontWeights.SemiBold : FontWeights.Normal)); mid.VerticalAlignment = VerticalAlignment.Center;
         if (k == M.Reference) mid.Children.Add(Badge("REF", Palette.Orange));
-        // Delta warnings only show for selected laps, red when the worst level is WrongLap and
+        // Delta warnings only show for selected laps, red when the worst level is Bad and
         // orange for any other level that is not Ok.
-        if (on) { var ck = M.Check(k); if (ck != null && ck.Worst != DeltaCheck.Level.Ok) { var w = Ui.I("\uE7BA", 11, ck.Worst == DeltaCheck.Level.WrongLap ? _p.Red : Palette.Orange); Ui.Tip(w, "O delta desta volta pode não estar certo.\n" + ck.Summary); mid.Children.Add(w); } }
-        if (lap.Kind == LapKind.OutLap) mid.Children.Add(Badge("SAÍDA", _p.GrayBrush));
-        if (lap.Kind == LapKind.InLap) mid.Children.Add(Badge("ENTRADA", _p.GrayBrush));
+        if (on) { var ck = M.Check(k); if (ck != null && ck.Worst != DeltaCheck.Level.Ok) { var w = Ui.I("\uE7BA", 11, ck.Worst == DeltaCheck.Level.Bad ? _p.Red : Palette.Orange); Ui.Tip(w, "O delta desta volta pode não estar certo.\n" + ck.Summary); mid.Children.Add(w); } }
+        if (lap.Kind == LapKind.Out) mid.Children.Add(Badge("SAÍDA", _p.GrayBrush));
+        if (lap.Kind == LapKind.In) mid.Children.Add(Badge("ENTRADA", _p.GrayBrush));
         var pick = Ui.Plain(mid, () => M.Toggle(k), "Botão direito: usar como referência"); pick.HorizontalContentAlignment = HorizontalAlignment.Left;
         Ui.Add(row, Ui.At(Ui.Wide(pick), 0, 2));
 
@@ -141,11 +141,19 @@ public sealed partial class AnalysisPage : IPage
         var auto = new Button { Content = "Automática", FontSize = 12, IsEnabled = M.CustomColor(k) != null };
         Ui.Tip(auto, "Voltar à cor escolhida pelo app");
         auto.Click += (_, _) => { M.SetColor(k, null); f.Hide(); };
-        // The session id is read when the flyout is built and passed along with the chosen colour.
-        var session = M.SessionId(k);
-        // Falls back to the colour for this lap number when M.ColorHex gives null.
-        choose.Click += (_, _) => Dialogs.PickColor(S.Window, M.ColorHex(k) ?? Viz.ColorHex(number), $"Cor da volta {number}", hex => M.SetColor(k, hex, session));
+        choose.Click += (_, _) => { f.Hide(); Dialogs.PickColor(_w, M.ColorHex(k), $"Cor da volta {number}", hex => M.SetColor(k, hex)); };
         var foot = new Grid(); Ui.Col(foot, Ui.Star(), Ui.Auto); Ui.Add(foot, Ui.At(choose, 0, 0), Ui.At(auto, 0, 1));
+        // The swatches fill columns of four, top to bottom; each one sets the lap's colour.
+        var swatches = new Grid();
+        Ui.Row(swatches, Ui.Auto, Ui.Auto, Ui.Auto, Ui.Auto);
+        for (var i = 0; i < Dialogs.Swatches.Count; i++)
+        {
+            var hex = Dialogs.Swatches[i];
+            if (i % 4 == 0) Ui.Col(swatches, Ui.Px(67));
+            var sw = Ui.Plain(new Border { Height = 22, Margin = new(5, 3, 5, 3), CornerRadius = new(3), Background = Brush(hex) }, () => { M.SetColor(k, hex); f.Hide(); });
+            Ui.Add(swatches, Ui.At(sw, i % 4, i / 4));
+        }
+        f.Content = Ui.V(10, swatches, foot);
         // Width is set to 67 px per column of swatches, with four swatches per column; for example
         // 10 swatches gives Ceiling(2.5) = 3 columns, so 201 px.
         f.Opening += (_, _) => foot.Width = 67.0 * Math.Ceiling(Dialogs.Swatches.Count / 4.0);

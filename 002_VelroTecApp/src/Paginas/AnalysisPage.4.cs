@@ -48,7 +48,7 @@ public sealed partial class AnalysisPage : IPage
         if (_backdrop == null)        // o fundo é um só; redesenha quando a imagem chega
         {
             _backdrop = new();
-            _backdrop.Loaded += () => { if (M.MapBackground != 0) Redraw(); };
+            _backdrop.Loaded += () => { if (MapSetting.Current != 0) Redraw(); };
         }
         MapInput(map);             // roda dá zoom, arrastar passeia, clique no número renomeia o setor
 
@@ -140,7 +140,7 @@ public sealed partial class AnalysisPage : IPage
         m.Items.Add(Ui.Item("Gerenciar mapas…", () => _w.OpenTrackMaps()));
         m.Items.Add(new MenuFlyoutSeparator());
         m.Items.Add(new MenuFlyoutItem { Text = "Fundo do mapa", IsEnabled = false, FontWeight = FontWeights.SemiBold });
-        foreach (var val in new[] { MapBackground.Traces, MapBackground.Satellite, MapBackground.Map })
+        foreach (var val in new[] { MapBackground.None, MapBackground.Satellite, MapBackground.Osm })
         {
             var v = val;
             var r = new RadioMenuFlyoutItem { Text = MapBackgrounds.Title(val),
@@ -273,10 +273,10 @@ public sealed partial class AnalysisPage : IPage
         var box = new TextBox { Text = seg.Name, PlaceholderText = $"Setor {index + 1}", Width = 200 };
         var f = new Flyout();
         // Enter saves just like the Save button.
-        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { M.RenameSegment(index, box.Text); f.Hide(); } };
+        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { M.RenameSector(index, box.Text); f.Hide(); } };
         var cancel = new Button { Content = "Cancelar" }; cancel.Click += (_, _) => f.Hide();
         var save = new Button { Content = "Salvar", Style = (Microsoft.UI.Xaml.Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"] };
-        save.Click += (_, _) => { M.RenameSegment(index, box.Text); f.Hide(); };
+        save.Click += (_, _) => { M.RenameSector(index, box.Text); f.Hide(); };
         var row = Ui.H(8, cancel, save); row.HorizontalAlignment = HorizontalAlignment.Right;
         f.Content = Ui.V(10, Ui.T($"Nome do setor {index + 1}", 12, FontWeights.SemiBold, _p.Secondary), box, row);
         // Focus and selection run on Opened, because the box cannot take focus before the flyout
@@ -317,7 +317,7 @@ public sealed partial class AnalysisPage : IPage
         // this method still affects the drawing.
         ds.Transform = CardTransform(w, h) * saved;
         // O fundo cobre o quadrado da diagonal, para não deixar cantos vazios com o mapa girado.
-        if (bg != MapBackground.Traces && _backdrop is { } backdrop)
+        if (bg != MapBackground.None && _backdrop is { } backdrop)
         {
             // The backdrop request is built with no rotation, zoom 1 and no pan. The requested
             // area therefore does not change while the user zooms or pans, and only the drawn
@@ -330,14 +330,14 @@ public sealed partial class AnalysisPage : IPage
             _backdrop?.Clear();
         // The reference line is drawn first and wide (9) at 12% alpha, so the laps on top stay
         // readable.
-        using (var pista = MapDraw.Path(ds, fit, trace, width: 2))     // o traçado de referência, largo e sutil
+        using (var pista = MapDraw.Path(ds, fit, trace, step: 2))     // o traçado de referência, largo e sutil
             ds.DrawGeometry(pista, Palette.WithAlpha(_p.TextColor, 0.12), 9, MapDraw.Round);
         // Voltas mostradas, de trás para frente: a primeira fica por cima.
         foreach (var (key, t) in Enumerable.Reverse(M.ShownLaps))
         {
             // A lap with fewer than 2 points cannot form a path.
             if (t.X.Length < 2) continue;
-            using var path = MapDraw.Path(ds, fit, t, width: 2);
+            using var path = MapDraw.Path(ds, fit, t, step: 2);
             ds.DrawGeometry(path, ColorOf(M.ColorHex(key)), key == M.Reference ? 2 : 1.5f, MapDraw.Round);
         }
         if (M.Focus is { } focus && focus.Index < M.Segments.Count)     // o setor em foco realçado

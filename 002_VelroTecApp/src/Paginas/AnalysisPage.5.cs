@@ -63,7 +63,7 @@ public sealed partial class AnalysisPage : IPage
         int? hovered = null;
         c.Draw += (cv, e) =>
         {
-            if (M.Sectors is not { } s || s.Count == 0) return;
+            if (M.Segments is not { } s || s.Count == 0) return;
             var ds = e.DrawingSession;
             var (start, right) = MapRange();
             var span = right - start;
@@ -71,11 +71,11 @@ public sealed partial class AnalysisPage : IPage
             for (var i = 0; i < s.Count; i++)
             {
                 // A sector's pixel X is its offset from the visible range start over the range
-                // span, times the width. With start 100, span 400, Begin 300 and width 800, x0 =
+                // span, times the width. With start 100, span 400, From 300 and width 800, x0 =
                 // 400.
-                float x0 = (float)((s[i].Begin - start) / span * cv.ActualWidth);
+                float x0 = (float)((s[i].From - start) / span * cv.ActualWidth);
                 // The last sector has no successor, so it runs to the right edge of the ruler.
-                float x1 = i + 1 < s.Count ? (float)((s[i + 1].Begin - start) / span * cv.ActualWidth) : (float)cv.ActualWidth;
+                float x1 = i + 1 < s.Count ? (float)((s[i + 1].From - start) / span * cv.ActualWidth) : (float)cv.ActualWidth;
                 // Sectors that fall entirely outside or before the visible range collapse to zero
                 // width and are skipped.
                 if (x1 <= x0) continue;
@@ -92,20 +92,20 @@ public sealed partial class AnalysisPage : IPage
         };
         c.PointerMoved += (_, e) =>
         {
-            if (M.Sectors is not { } s) return;
+            if (M.Segments is not { } s) return;
             var (start, right) = MapRange();
             // The pointer X is mapped back into range units, the inverse of the mapping used while
             // drawing.
             var t = start + e.GetCurrentPoint(c).Position.X / c.ActualWidth * (right - start);
             int? newHover = null;
-            // The last sector whose Begin is at or before t wins. This assumes Begin rises with
-            // the index; before the first Begin nothing is hovered.
-            for (var i = 0; i < s.Count; i++) if (t >= s[i].Begin) newHover = i;
+            // The last sector whose From is at or before t wins. This assumes From rises with
+            // the index; before the first From nothing is hovered.
+            for (var i = 0; i < s.Count; i++) if (t >= s[i].From) newHover = i;
             if (newHover != hovered)
                 _w.DispatcherQueue?.TryEnqueue(() =>
                 {
                     hovered = newHover;
-                    tip!.Content = newHover is { } n ? $"Setor {n + 1}\n{s[n].Referencia}" : null;
+                    tip!.Content = newHover is { } n ? $"Setor {n + 1}\n{s[n].Name}" : null;
                     // Every ruler is invalidated, not just this one, so rulers on different cards
                     // stay in sync, although hovered is local to each.
                     foreach (var r in _rulers) r.Invalidate();
@@ -124,17 +124,7 @@ public sealed partial class AnalysisPage : IPage
     }
     void AddChartCard()
     {
-        _layout.AddCard(CardKind.Grafico);
-        LayoutChanged();
-    }
-    void AddPlaceCard()
-    {
-        _layout.AddCard(CardKind.Lugar);
-        LayoutChanged();
-    }
-    void AddTimelineCard() // Linha do tempo
-    {
-        _layout.AddCard(CardKind.Timeline);
+        _layout.AddCard(CardKind.Chart);
         LayoutChanged();
     }
     void ToggleZoom()
@@ -333,8 +323,8 @@ public sealed partial class AnalysisPage : IPage
             // drop. The marker is a 12 px strip along that edge.
             if (p.X is < 0 and > -22) { _dragSide = DropSide.Left; _dragEdge = true; b = new(0, 0, 12, _canvas.Height); }
             else if (p.X > _w && p.X < _w + 22) { _dragSide = DropSide.Right; _dragEdge = true; b = new(_w - 12, 0, 12, _canvas.Height); }
-            else if (p.Y is < 0 and > -22) { _dragSide = DropSide.Top; _dragEdge = true; b = new(0, 0, _w, 12); }
-            else if (p.Y > _canvas.Height && p.Y < _canvas.Height + 22) { _dragSide = DropSide.Bottom; _dragEdge = true; b = new(0, _canvas.Height - 12, _w, 12); }
+            else if (p.Y is < 0 and > -22) { _dragSide = DropSide.Above; _dragEdge = true; b = new(0, 0, _w, 12); }
+            else if (p.Y > _canvas.Height && p.Y < _canvas.Height + 22) { _dragSide = DropSide.Below; _dragEdge = true; b = new(0, _canvas.Height - 12, _w, 12); }
             else foreach (var (c, box) in _placed.Cards)
                     if (c.Id != card && p.X >= box.X && p.X <= box.Right && p.Y >= box.Y && p.Y <= box.Bottom)
                     {
@@ -344,8 +334,8 @@ public sealed partial class AnalysisPage : IPage
                         {
                             DropSide.Left => box with { W = box.W / 2 },
                             DropSide.Right => box with { X = box.X + box.W / 2, W = box.W / 2 },
-                            DropSide.Top => box with { H = box.H / 2 },
-                            DropSide.Bottom => box with { Y = box.Y + box.H / 2, H = box.H / 2 },
+                            DropSide.Above => box with { H = box.H / 2 },
+                            DropSide.Below => box with { Y = box.Y + box.H / 2, H = box.H / 2 },
                             _ => box,
                         };
                         break;
@@ -456,11 +446,5 @@ public sealed partial class AnalysisPage : IPage
         public Guid Card { get; }
         public string Id => _ch.Id;
     }
-
-    /// <summary>
-    /// Linear mapping of x into [0, w]. The 1e-9 floor keeps a zero-width axis from dividing by
-    /// zero. With lo 0, hi 10, w 500 and x 4, the result is 200.
-    /// </summary>
-    static double ToPixels(double x, ref CpuMath axis) => (x - axis.lo) / Math.Max(1e-9, axis.hi - axis.lo) * axis.w;
 
 }

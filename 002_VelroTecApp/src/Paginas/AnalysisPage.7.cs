@@ -1,7 +1,6 @@
 using VelroTec.App.Infra;
 using VelroTec.App.Paginas;
 using VelroTec.Core.Analise;
-using VelroTec.Core.Analise.Sinais;
 using VelroTec.Core.Database;
 using Microsoft.Graphics.Canvas;
 using Microsoft.Graphics.Canvas.Geometry;
@@ -45,7 +44,7 @@ public sealed partial class AnalysisPage
             var c = _page.Brush(M.ColorHex(k));
             const double r = 6;
             var grab = Ui.H(r,
-                Ui.Num(Ui.T($"{M.Label(k)} · {Fmt.Lap(M.LapTime(k, note))}", 11, foreground: P.Secondary)));
+                Ui.Num(Ui.T($"{M.Label(k)} · {Fmt.Lap(M.LapTime(k, note))}", 11, color: P.Secondary)));
             grab.Children.Insert(0, new Border { Width = 7, Height = 7, CornerRadius = new(4), Background = c, VerticalAlignment = VerticalAlignment.Center });
             var g = new Grid { ColumnSpacing = 6 };
             Ui.Col(g, Ui.Star(1), Ui.Auto, Ui.Auto);
@@ -150,7 +149,7 @@ public sealed partial class AnalysisPage
                 {
                     if (isPhases) DrawPhases(ds, series, lo, hi, h);
                     // um Figure aberto ao longo de toda a volta estoura o limite de vértices de uma PathGeometry; cada polilinha vai seu próprio
-                    foreach (var (k, xs, vs) in isPhases ? new List<(LapKey k, double[] xs, double?[] vs)>() : series.OrderBy(s => s.Item1.Number).ToList())
+                    foreach (var (k, xs, vs) in isPhases ? new List<(LapKey k, double[] xs, double?[] vs)>() : series.OrderBy(s => s.Item1.N).ToList())
                     {
                         var n = Math.Min(xs.Length, vs.Length);
                         var i0 = Math.Max(0, LowerBound(xs, lo) - 1);
@@ -349,7 +348,7 @@ public sealed partial class AnalysisPage
             Canvas.ReleasePointerCapture(e.Pointer);
             // A drag shorter than 1% of the visible span counts as a click. The drag rectangle is
             // cleared and no zoom is applied.
-            if (Math.Abs(to - from) > (Range.Hi - Range.Lo) * 0.01)
+            if (Math.Abs(to - from) > (Range.Max - Range.Min) * 0.01)
                 _page.Zoomed(from, to);
             else
                 Canvas.Invalidate();

@@ -94,7 +94,7 @@ public sealed partial class AnalysisPage : IPage {
             _surface.SetMediaPlayer(_player.Player);
             // The mute state is shared across cards and persisted. The toggle below writes it and
             // applies it to every onboard view.
-            _player.Player.IsMuted = Ajustes.Flag(MutedKey);
+            _player.Player.IsMuted = Ajustes.Flag(MutedKey, false);
             var outside = Ui.T("Este trecho não está no vídeo", 12, FontWeights.Medium, Palette.White);
             _outsideNote = new() {
                 Child = outside, Padding = new(10, 6, 10, 6), CornerRadius = new(14),

@@ -52,8 +52,8 @@ public sealed partial class AnalysisPage
             float s = (float)Math.Min(1.9, Math.Max(0.72, W / 300));
 
             // bottom vignette + top shade
-            if (shown.Overlaps(new[] { OnboardStat.Velocidade, OnboardStat.Rpm,
-                OnboardStat.Freio, OnboardStat.Gas, OnboardStat.Forca }))
+            if (shown.Overlaps(new[] { OnboardStat.Speed, OnboardStat.Rpm,
+                OnboardStat.Brake, OnboardStat.Throttle, OnboardStat.G }))
             {
                 // The bottom gradient only starts at 74 % of the height, so it darkens just the
                 // strip behind the bottom row.
@@ -64,7 +64,7 @@ public sealed partial class AnalysisPage
                 }) { StartPoint = new System.Numerics.Vector2(0, 0), EndPoint = new System.Numerics.Vector2(0, H) };
                 ds.FillRectangle(0, 0, W, H, vg);
             }
-            if (shown.Contains(OnboardStat.TempoVolta) || shown.Contains(OnboardStat.Delta))
+            if (shown.Contains(OnboardStat.Lap) || shown.Contains(OnboardStat.Delta))
             {
                 // The top shade fades out by 22 % of the height, behind the lap time and delta
                 // only.
@@ -82,23 +82,23 @@ public sealed partial class AnalysisPage
 
             // top row: lap time · delta · mini-map
             float tx = pad;
-            if (shown.Contains(OnboardStat.TempoVolta))
+            if (shown.Contains(OnboardStat.Lap))
                 tx = Number(ds, Fmt.Lap(v.LapTime), "", 11 * s, tx, topY, true, Colors.White) + 7 * s;
             if (shown.Contains(OnboardStat.Delta) && v.Delta is { } dl)
                 Number(ds, (dl >= 0 ? "+" : "") + dl.ToString("0.00", CultureInfo.GetCultureInfo("pt-BR")), "", 11 * s, tx, topY, true, dl > 0 ? DeltaUp : Green);
-            if (shown.Contains(OnboardStat.MapaPiloto))
+            if (shown.Contains(OnboardStat.Map))
                 MiniMap(ds, lap, v.Index, right - 40 * s, topY, 40 * s, s);
 
             // bottom row (left → right): speed · rpm · brake/gas · force
             tx = pad;
-            if (shown.Contains(OnboardStat.Velocidade))
+            if (shown.Contains(OnboardStat.Speed))
                 tx = Number(ds, v.Speed is { } sp ? ((int)Math.Round(sp)).ToString() : "—", "km/h", 17 * s, tx, botY, false, Colors.White) + 9 * s;
             if (shown.Contains(OnboardStat.Rpm) && v.Rpm is { } r)
                 tx = Number(ds, ((int)Math.Round(r)).ToString(), "rpm", 11 * s, tx, botY, false, Colors.White) + 9 * s;
-            if (shown.Contains(OnboardStat.Freio) || shown.Contains(OnboardStat.Gas))
+            if (shown.Contains(OnboardStat.Brake) || shown.Contains(OnboardStat.Throttle))
             {
                 float bw = 16 * s, bh = 2.5f * s, by = botY - bh;
-                if (shown.Contains(OnboardStat.Freio))
+                if (shown.Contains(OnboardStat.Brake))
                 {
                     // No longitudinal value counts as zero brake; the fill width is bw times
                     // brake, which assumes a 0–1 fraction.
@@ -107,13 +107,13 @@ public sealed partial class AnalysisPage
                     if (brake > 0) ds.FillRoundedRectangle(tx, by, (float)(bw * brake), bh, bh / 2, bh / 2, Red);
                     tx += bw + 3 * s;
                 }
-                if (shown.Contains(OnboardStat.Gas))
+                if (shown.Contains(OnboardStat.Throttle))
                 {
                     bool gas = v.Lon is { } lo1 && OnboardValues.Throttle(lo1);
                     ds.FillRoundedRectangle(tx, by, bw, bh, bh / 2, bh / 2, gas ? Green : Windows.UI.Color.FromArgb(77, 255, 255, 255));
                 }
             }
-            if (shown.Contains(OnboardStat.Forca))
+            if (shown.Contains(OnboardStat.G))
                 Force(ds, v, right, botY, s);
 
             // rev-limiter bar (2 px along the very bottom edge)

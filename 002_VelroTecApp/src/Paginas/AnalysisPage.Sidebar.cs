@@ -4,13 +4,11 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using static VelroTec.App.Infra.Idioma;
 using AM = VelroTec.Core.Analise.AnalysisModel;
 using VelroTec.App.Infra;
 using VelroTec.Core.Analise;
 using VelroTec.Core.Analise.Input;
 using VelroTec.Core.Database;
-using VelroTec.Core.Produto;
 using VelroTec.Core.Telemetria;
 using Microsoft.Graphics.Canvas.UI.Xaml;
 using static VelroTec.App.Infra.Ui;
@@ -141,6 +139,8 @@ public sealed partial class AnalysisPage : IPage
         Ui.Col(top, Ui.Star(), Ui.Auto);
         var search = new TextBox { PlaceholderText = "Buscar canal", Text = _pickerSearch ?? "" };
         Ui.Add(top, Ui.At(search, 0));
+        var body = Ui.V(2);
+        body.Padding = new Thickness(12, 0, 12, 12);
         // Creates an empty category (renamed right after) and shows it here, where it can be filled by dragging.
         var create = Ui.Plain(Ui.H(4,
             Ui.I("\uE710", 11, Palette.Orange),
@@ -150,15 +150,21 @@ public sealed partial class AnalysisPage : IPage
         create.VerticalAlignment = VerticalAlignment.Center;
         Ui.Add(top, Ui.At(create, 0, 1));
 
-        var body = Ui.V(2);
-        body.Padding = new Thickness(12, 0, 12, 12);
         var scroll = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         search.TextChanged += (_, _) => Render();
+
+        // A categoria nova aparece no alto, com a sua barra, onde se soltam os canais arrastados.
+        void Pick(ChannelGroup g)
+        {
+            Render();
+            body.Children.Insert(0, GroupsUi.GroupBar(_layout.CategoryDisplay(g.Name), Render));
+        }
 
         void Render()
         {
             _pickerSearch = search.Text;
             body.Children.Clear();
+            _layout.Offer(M.Channels, M.EveryChannel, Ajustes.Text(ChannelGroups.Key, ""));
             var changed = Ajustes.Text("analiseCanaisMudados", "");
             var free = _layout.Channels;
             // With no free channels, the list falls back to the candidates from other datasets,
@@ -179,7 +185,7 @@ public sealed partial class AnalysisPage : IPage
             for (var i = 0; i < free.Count; i++)
             {
                 var c = free[i];
-                var filtered = !CatalogChannels.Matches(c, s);
+                var filtered = !c.Matches(s);
                 var cg = _layout.CategoryOf(c)?.Name is { } name ? _layout.CategoryDisplay(name) : null;
                 // A bar is added only when the category changes from the previous row, so rows of
                 // one category must arrive adjacent in the free list to share a single bar.

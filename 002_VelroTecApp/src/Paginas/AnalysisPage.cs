@@ -101,7 +101,7 @@ public sealed partial class AnalysisPage : IPage
     {
         // Only the last Onboard card matters; its session goes through OnboardSession, so a stale
         // index falls back to the reference.
-        var shown = _layout.View.Cards.LastOrDefault(c => c.Kind == CardKind.Onboard)
+        var shown = _layout.View.Cards.LastOrDefault(c => c.Kind == CardKind.Video)
                     is { } last ? OnboardSession(last.Session) : null;
         // The first session index that differs from the shown one; with no sessions, or only the
         // shown one, this is null. When nothing is shown, session 0 is picked.
@@ -139,27 +139,27 @@ public sealed partial class AnalysisPage : IPage
         var grid = new Grid { Height = 34, Padding = new Thickness(10, 0, 10, 0), ColumnSpacing = 8 };
         // Columns: grip, title, a stretching middle, trailing, then the controls, so the controls
         // always sit at the far right.
-        Col(grid, Auto, Auto, Star(1), Auto, Auto);
-        Add(grid, At(new Grip(this, card) { VerticalAlignment = VerticalAlignment.Center }, 0, 0));
+        Ui.Col(grid, Auto, Auto, Star(1), Auto, Auto);
+        Ui.Add(grid, Ui.At(new Grip(this, card) { VerticalAlignment = VerticalAlignment.Center }, 0, 0));
         if (title != null)
         {
             title.VerticalAlignment = VerticalAlignment.Center;
-            Add(grid, At(title, 0, 1));
+            Ui.Add(grid, Ui.At(title, 0, 1));
         }
         if (middle != null)
         {
             middle.VerticalAlignment = VerticalAlignment.Center;
             middle.HorizontalAlignment = HorizontalAlignment.Right;
-            Add(grid, At(middle, 0, 2));
+            Ui.Add(grid, Ui.At(middle, 0, 2));
         }
         if (trailing != null)
         {
             trailing.VerticalAlignment = VerticalAlignment.Center;
-            Add(grid, At(trailing, 0, 3));
+            Ui.Add(grid, Ui.At(trailing, 0, 3));
         }
         var controls = CardControls(card);
         controls.VerticalAlignment = VerticalAlignment.Center;
-        Add(grid, At(controls, 0, 4));
+        Ui.Add(grid, Ui.At(controls, 0, 4));
         return grid;
     }
 
@@ -173,14 +173,14 @@ public sealed partial class AnalysisPage : IPage
 
         var grid = new Grid();
         // Row 0 holds the 34 px header, matching CardHeader's height; the body takes the rest.
-        Row(grid, Px(34), Star(1));
+        Ui.Row(grid, Px(34), Star(1));
 
         switch (card.Kind)
         {
             case CardKind.Chart:     ChartCard(card, grid, body); break;
-            case CardKind.Mapa:      var (mapMid, recRow) = MapCard(); Add(grid, At(CardHeader(card, T("Mapa da pista", 13, FontWeights.SemiBold), trailing: mapMid), 0), At(recRow, 1)); break;
-            case CardKind.Splits:    var (splitsHead, tableRow) = SplitsCard(); Add(grid, At(CardHeader(card, T("Parciais", 13, FontWeights.SemiBold), trailing: splitsHead), 0), At(tableRow, 1)); break;
-            default:                 var ob = Onboard(card, body); Add(grid, At(CardHeader(card, ob.Title(), trailing: ob.Trailing()), 0), At(ob.Root, 1)); break;
+            case CardKind.Map:      var (mapMid, recRow) = MapCard(); Ui.Add(grid, Ui.At(CardHeader(card, T("Mapa da pista", 13, FontWeights.SemiBold), trailing: mapMid), 0), Ui.At(recRow, 1)); break;
+            case CardKind.Splits:    var (splitsHead, tableRow) = SplitsCard(); Ui.Add(grid, Ui.At(CardHeader(card, T("Parciais", 13, FontWeights.SemiBold), trailing: splitsHead), 0), Ui.At(tableRow, 1)); break;
+            default:                 var ob = Onboard(card, body); Ui.Add(grid, Ui.At(CardHeader(card, ob.Title(), trailing: ob.Trailing()), 0), Ui.At(ob.Root, 1)); break;
         }
         body.Child = grid;
         return body;
@@ -234,7 +234,7 @@ public sealed partial class AnalysisPage : IPage
         var chosen = _layout.ChartForSidebar?.Channels ?? new List<string>();
         var panel = V(2);
         if (_layout.ChartForSidebar == null)
-            panel.Children.Add(Pad(T("Adicione um cartão Gráfico para ver os canais.", 12, null, _p.Secondary, true), 0, 0, 0, 6));
+            panel.Children.Add(Ui.Pad(T("Adicione um cartão Gráfico para ver os canais.", 12, null, _p.Secondary, true), 0, 0, 0, 6));
         var changed = Ajustes.Text("analiseCanaisMudados", "");
 
         // Na lista: os canais ligados e os que o gráfico já mostra.
@@ -255,19 +255,19 @@ public sealed partial class AnalysisPage : IPage
     private FrameworkElement LapTitles(List<(LapKey Key, TmLap Lap)> laps)
     {
         var row = new Grid();
-        Col(row, Star(1));
+        Ui.Col(row, Star(1));
         // One fixed column per lap after the star column; lap i lands in column i + 1, matching
         // the rows built by SideRow.
-        foreach (var _ in laps) Col(row, Px(LiveWidth));
+        foreach (var _ in laps) Ui.Col(row, Px(LiveWidth));
         for (int i = 0; i < laps.Count; i++)
         {
             // A lap with no samples shows a time of 0 instead of throwing on the empty array;
             // otherwise the last sample is the lap time.
             double time = laps[i].Lap.Time.Length == 0 ? 0 : laps[i].Lap.Time[^1];
-            var num = Num(T(Fmt.Lap(time), 11, FontWeights.SemiBold, Brush(M.ColorHex(laps[i].Key))));
+            var num = Ui.Num(T(Fmt.Lap(time), 11, FontWeights.SemiBold, Brush(M.ColorHex(laps[i].Key))));
             num.TextAlignment = TextAlignment.Right;
             // DownOnly shrinks long times to fit the 42 px cell but never enlarges short ones.
-            Add(row, At(new Viewbox { Child = num,
+            Ui.Add(row, Ui.At(new Viewbox { Child = num,
                         MaxWidth = 42, StretchDirection = StretchDirection.DownOnly, HorizontalAlignment = HorizontalAlignment.Right }, 0, i + 1));
         }
         return row;

@@ -55,7 +55,7 @@ public sealed partial class AnalysisPage : IPage
                 Ot(Short(name), M.Focus?.Index == i ? Palette.Orange : _p.Secondary),
                 () =>
                 {
-                    M.Focus = M.Focus?.Index == i ? null : new AnalysisModel.SectorFocus(i);
+                    M.ToggleFocus(i);
                     Redraw();
                 },
                 $"{name}: clique para ver no mapa");
@@ -73,6 +73,12 @@ public sealed partial class AnalysisPage : IPage
             }
             row++;
         }
+        // Uma linha de resumo: o título (com a explicação na dica), a soma e os parciais.
+        void AddRow(string title, double[] splits, string tip) => Header(new[]
+        {
+            (0, Tipped(Ui.Pad(Ui.T(title, 12, FontWeights.SemiBold, _p.Secondary), 8, 4, 0, 0), tip)),
+            (1, Ot(Fmt.Lap(splits.Sum()), related: true)),
+        }.Concat(splits.Take(names.Count).Select((x, sc) => (sc + 2, Ot(Fmt.Decimal(x, 3))))).ToArray());
         Header(new[]
         {
             (0, (FrameworkElement)Ui.Pad(Ui.T("Volta", 12, FontWeights.SemiBold, _p.Secondary), 8, 4, 0, 0)),
@@ -99,7 +105,7 @@ public sealed partial class AnalysisPage : IPage
                     Width = 26, Height = 22,
                     Child = Ui.I(lap.Counts ? "\uE73A" : "\uE739", 12,
                         lap.Counts ? Palette.Orange : _p.GrayBrush),
-                }, () => { M.Count(key); Redraw(); },
+                }, () => { M.ToggleIgnored(key); Redraw(); },
                     lap.Splits is null ? "Esta volta não segue o traçado da pista (corte, rodada ou falha do GPS)"
                     : lap.Counts ? "Conta na teórica, na rolling e no desvio padrão" : "Fora das contas");
                 include.IsEnabled = able;
@@ -114,7 +120,7 @@ public sealed partial class AnalysisPage : IPage
                         VerticalAlignment = VerticalAlignment.Center,
                     });
                 }
-                var voltaBtn = Ui.Plain(label, () => { M.Pick(key); Redraw(); },
+                var voltaBtn = Ui.Plain(label, () => { M.Toggle(key); Redraw(); },
                     chosen ? "Tirar esta volta dos gráficos" : "Mostrar esta volta nos gráficos");
                 voltaBtn.HorizontalContentAlignment = HorizontalAlignment.Left;
                 voltaBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
@@ -176,12 +182,12 @@ public sealed partial class AnalysisPage : IPage
                 {
                     (0, Tipped(Ui.Pad(Ui.T("Desvio padrão", 12, FontWeights.SemiBold, _p.Secondary), 8, 4, 0, 0),
                         "Quanto os tempos variam entre as voltas marcadas: baixo = constante")),
-                    (1, Ot(dev.HasValue ? Fmt.Decimal(dev.Value.Time, 3) : "—", _p.Secondary)),
+                    (1, Ot(dev.HasValue ? Fmt.Decimal(dev.Value.Score, 3) : "—", _p.Secondary)),
                 };
                 for (var sc = 0; sc < names.Count; sc++)
                 {
-                    devCells.Add((sc + 2, Ot(dev.HasValue && sc < dev.Value.Sectors.Length
-                        ? Fmt.Decimal(dev.Value.Sectors[sc], 3) : "—", _p.Secondary)));
+                    devCells.Add((sc + 2, Ot(dev.HasValue && sc < dev.Value.Inside.Length
+                        ? Fmt.Decimal(dev.Value.Inside[sc], 3) : "—", _p.Secondary)));
                 }
                 Header(devCells.ToArray());
             }
@@ -306,7 +312,7 @@ public sealed partial class AnalysisPage : IPage
             || focus.Index >= M.Segments.Count || w <= 0) return;
         var seg = M.Segments[focus.Index];
         var pts = Enumerable.Range(0, r.X.Length)
-            .Where(i => seg.Pieces.Any(p => r.Distance[i] >= p.Start && r.Distance[i] <= p.End))
+            .Where(i => seg.Pieces.Any(p => r.Distance[i] >= p.From && r.Distance[i] <= p.To))
             .ToList();
         if (pts.Count == 0) return;
         var minX = pts.Min(i => r.X[i]);

@@ -136,10 +136,10 @@ public sealed class ConfigPage : IPage
             case ConfigSection.Files:
                 Add(Row("Pasta das sessões", S.Root, new Button { Content = "Abrir no Explorador" }.Clicked(S.OpenFolder)));
                 var st = new DatabaseStats(S.Entries);
-                Add(Row("Sessões na Database", "Arquivos guardados neste computador.", Ui.Num(Ui.T($"{st.Sessions} · {Fmt.Bytes(st.Bytes)}", 13, p: _p.Secondary))));
+                Add(Row("Sessões na Database", "Arquivos guardados neste computador.", Ui.Num(Ui.T($"{st.Sessions} · {Fmt.Bytes(st.Bytes)}", 13, color: _p.Secondary))));
                 break;
             default:
-                Add(Row("VelroTec", "Baixa e analisa sessões do MyChron e do Alfano.", Ui.Num(Ui.T(Version, 13, p: _p.Secondary))));
+                Add(Row("VelroTec", "Baixa e analisa sessões do MyChron e do Alfano.", Ui.Num(Ui.T(Version, 13, color: _p.Secondary))));
                 // Bloco das versões: só aparece com o atualizador ativo.
                 if (Atualizador.Ativo)
                 {
@@ -190,11 +190,11 @@ public sealed class ConfigPage : IPage
     }
 
     // Título à esquerda, descrição embaixo, o controle à direita.
-    internal static Grid Row(string title, string detail, FrameworkElement control, Brush secondary = null)
+    internal static Grid Row(string title, string detail, FrameworkElement control = null, Brush secondary = null)
     {
         var grid = new Grid { Padding = new Thickness(16), ColumnSpacing = 16 };
         Ui.Col(grid, Ui.Star(1), Ui.Auto);
-        var texts = Ui.V(3, Ui.T(title, 14, FontWeights.SemiBold), Ui.T(detail, 12, p: secondary, wrap: true));
+        var texts = Ui.V(3, Ui.T(title, 14, FontWeights.SemiBold), Ui.T(detail, 12, color: secondary, wrap: true));
         ((TextBlock)texts.Children[1]).Opacity = 0.65;
         ((TextBlock)texts.Children[1]).MaxLines = 3;
         Ui.Add(grid, Ui.At(texts, 0, 0, 1));

@@ -10,13 +10,9 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using VelroTec.App.Controles;
 using VelroTec.App.Infra;
 using VelroTec.App.Paginas;
 using VelroTec.Core.Database;
-using VelroTec.Core.Downloads;
-using VelroTec.Core.Geografia;
-using VelroTec.Core.Modelo;
 using VelroTec.Core.Telemetria;
 
 namespace VelroTec.App.Paginas
@@ -347,7 +343,7 @@ namespace VelroTec.App.Paginas
         private (List<string> Champ, List<string> Others) Suggestions(DatabaseField f)
         {
             List<string> others = S.Database.SuggestionsFor(_all, f);
-            if (f != DatabaseField.Category)
+            if (f != DatabaseField.Kart)
             {
                 return (new List<string>(), others);
             }
@@ -514,7 +510,7 @@ namespace VelroTec.App.Paginas
                     time.TextDecorations = Windows.UI.Text.TextDecorations.Strikethrough;
                 }
                 Ui.Add(row, Ui.At(box), Ui.At(number, 0, 1), Ui.At(time, 0, 2));
-                if (lap.Kind != LapKind.Flying)
+                if (lap.Kind != LapKind.Timed)
                 {
                     Ui.Add(row, Ui.At(Ui.T(lap.Kind == LapKind.Out ? "saída" : "entrada", 12, null, _p.Secondary), 0, 3));
                 }

@@ -1,5 +1,4 @@
 using VelroTec.App.Infra;
-using VelroTec.Core.Analysis;
 using VelroTec.Core.Database;
 using Microsoft.UI;
 using Microsoft.UI.Text;
@@ -23,7 +22,7 @@ public sealed class DatabasePages : IPage
     private readonly Palette _p;
     private DbSection _section = DbSection.Sessions;
     private string _search = "";
-    private DatabaseGrouping _grouping = DatabaseGrouping.ByDriver;
+    private DatabaseGrouping _grouping = DatabaseGrouping.Driver;
     private string? _groupKey;
     private DatabaseSort _sort;
     private readonly HashSet<string> _selection = new();
@@ -249,8 +248,8 @@ public sealed class DatabasePages : IPage
                 _detail.Children.Add(_math.View);
                 return;
         }
-        DatabaseField field = _section == DbSection.Drivers ? DatabaseField.DriverName
-            : _section == DbSection.Tracks ? DatabaseField.TrackName : DatabaseField.ChampionshipName;
+        DatabaseField field = _section == DbSection.Drivers ? DatabaseField.Driver
+            : _section == DbSection.Tracks ? DatabaseField.Track : DatabaseField.Championship;
         // The registry is rebuilt only when the field changes; switching between sections of the
         // same kind reuses it and keeps its state.
         if (_registry?.Field != field)
@@ -264,8 +263,8 @@ public sealed class DatabasePages : IPage
     private void ShowSessionsOf(DatabaseField f, string name)
     {
         _section = DbSection.Sessions;
-        _grouping = f == DatabaseField.DriverName ? DatabaseGrouping.ByDriver
-            : f == DatabaseField.TrackName ? DatabaseGrouping.ByTrack : DatabaseGrouping.ByChampionship;
+        _grouping = f == DatabaseField.Driver ? DatabaseGrouping.Driver
+            : f == DatabaseField.Track ? DatabaseGrouping.Track : DatabaseGrouping.Championship;
         // The registry name may differ in case from the group key. The stored key wins when one
         // matches case-insensitively, because the table filters groups with an exact comparison.
         // Otherwise the name is kept as given and the table may show an empty group.
@@ -308,7 +307,7 @@ public sealed class DatabasePages : IPage
 
         MenuFlyout sortMenu = new();
         _sortText = Ui.T(DatabaseGroupingText.Title(_sort), 13);
-        foreach (DatabaseSort s in new[] { DatabaseSort.RecentFirst, DatabaseSort.OldestFirst })
+        foreach (DatabaseSort s in new[] { DatabaseSort.Newest, DatabaseSort.OldestFirst })
         {
             DatabaseSort sort = s;
             sortMenu.Items.Add(Ui.Item(DatabaseGroupingText.Title(s), () =>
@@ -421,8 +420,8 @@ public sealed class DatabasePages : IPage
     {
         // Only an open championship group is split by category; other groupings and the empty-key
         // group return null.
-        if (_grouping != DatabaseGrouping.ByChampionship || string.IsNullOrEmpty(_groupKey)) return null;
-        List<DatabaseGroup> groups = SessionDatabase.Groups(shown, DatabaseGrouping.ByCategory, _sort);
+        if (_grouping != DatabaseGrouping.Championship || string.IsNullOrEmpty(_groupKey)) return null;
+        List<DatabaseGroup> groups = SessionDatabase.Groups(shown, DatabaseGrouping.Kart, _sort);
         // When no session has a category, there is nothing to split.
         if (!groups.Any(g => g.Key.Length > 0)) return null;
 
@@ -450,7 +449,7 @@ public sealed class DatabasePages : IPage
         DatabaseEntry? best = s.Best;
         string bestValue = best?.Session.BestLapMs is { } ms ? Fmt.Lap(ms / 1000.0) : "—";
         string bestDetail = best == null ? "" : string.Join(" · ",
-            new[] { best.Value(DatabaseField.DriverName), best.Value(DatabaseField.TrackName) }
+            new[] { best.Value(DatabaseField.Driver), best.Value(DatabaseField.Track) }
                 .Where(x => x.Length > 0));
         // When neither driver nor track is set, the session date fills the detail line so the tile
         // is not blank.
@@ -483,10 +482,10 @@ public sealed class DatabasePages : IPage
     {
         "date" => $"{e.Session.Date}  {e.Session.StartHHMM}",
         "file" => e.Session.FileName,
-        "driver" => Or(e.Value(DatabaseField.DriverName)),
-        "championship" => Or(e.Value(DatabaseField.ChampionshipName)),
-        "track" => Or(e.Value(DatabaseField.TrackName)),
-        "kart" => Or(e.Value(DatabaseField.KartCategory)),
+        "driver" => Or(e.Value(DatabaseField.Driver)),
+        "championship" => Or(e.Value(DatabaseField.Championship)),
+        "track" => Or(e.Value(DatabaseField.Track)),
+        "kart" => Or(e.Value(DatabaseField.Kart)),
         "best" => e.Session.BestLapSeconds is > 0 and var s ? Fmt.Lap(s) : "—",
         "laps" => e.Session.Laps > 0 ? $"{e.Session.Laps}" : "—",
         _ => e.DeviceName,

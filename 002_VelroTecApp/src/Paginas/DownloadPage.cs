@@ -85,7 +85,7 @@ public sealed class DownloadPage : IPage
         _picked = DeviceEntry.NewlyConnected(_seen, D.Devices) ?? _picked;
         // The snapshot must be taken after NewlyConnected reads the old set, otherwise a device
         // that just connected would already be in it and never be selected automatically.
-        _seen = D.Devices.Where(d => d.Status is ConnectionStatus.Ready or ConnectionStatus.Connected)
+        _seen = D.Devices.Where(d => d.Status is ConnectionStatus.Connected)
             .Select(d => d.Id).ToHashSet();
         // A device that was forgotten or dropped from the list clears the pick, and SelectedId
         // then falls back to the first device.
@@ -142,7 +142,7 @@ public sealed class DownloadPage : IPage
             var ring = new ProgressRing { IsActive = true, Width = 14, Height = 14 };
             // The activity text is used only while locating, with "Procurando..." when no text is
             // available.
-            var note = D.AutoActivity == AutoDownloadActivity.Locating
+            var note = D.AutoActivity == AutoDownloadActivity.Scanning
                 ? AutoDownloadActivityText.Text(D.AutoActivity) ?? "Procurando..." : "Procurando...";
             c.Add(Ui.H(8, ring, Ui.T(note, 12, color: _p.Secondary)));
         }
@@ -246,7 +246,7 @@ public sealed class DownloadPage : IPage
         var title = D.Title(entry);
         FrameworkElement icon = state switch
         {
-            DeviceState.Checking => new ProgressRing { IsActive = true, Width = 16, Height = 16 },
+            DeviceState.Searching => new ProgressRing { IsActive = true, Width = 16, Height = 16 },
             DeviceState.WrongNetwork => Ui.I("\uE896", 16, Palette.Orange),
             DeviceState.Connected => Ui.I("\uE73E", 16, _p.Green),
             DeviceState.Connecting => Ui.I("\uE895", 16, _p.Green),
@@ -286,7 +286,7 @@ public sealed class DownloadPage : IPage
     private FrameworkElement DashCard(AvailableDash dash)
     {
         var status = DeviceCards.CardStatus(D, dash);
-        FrameworkElement icon = status.Button == CardButton.Busy
+        FrameworkElement icon = status.Button is CardButton.Connecting or CardButton.Disconnecting
             ? new ProgressRing { IsActive = true, Width = 16, Height = 16 }
             : Ui.I("\uE701", 16, _p.Green);
         Action? onButton = status.Button == CardButton.Connect
@@ -816,8 +816,8 @@ public sealed class DownloadPage : IPage
                 "As sessões voltam a \"Nova\" para baixar de novo e saem da Database.",
                 "Esquecer e manter os arquivos", "Esquecer e mover os arquivos para a Lixeira", "Cancelar");
             // Closing or cancelling the dialog leaves the downloads as they are.
-            if (answer == ContentDialogResult.Primary) D.ForgetDownloads(deviceId, toBin: false);
-            else if (answer == ContentDialogResult.Secondary) D.ForgetDownloads(deviceId, toBin: true);
+            if (answer == ContentDialogResult.Primary) D.ForgetDownloads(deviceId, deleteFiles: false);
+            else if (answer == ContentDialogResult.Secondary) D.ForgetDownloads(deviceId, deleteFiles: true);
         }
         finally { _dialog = false; }
         Dialogs();
@@ -828,14 +828,14 @@ public sealed class DownloadPage : IPage
     /// Colunas da tabela; só as marcadas como ocultáveis podem sair.
     private static readonly TableColumn[] Cols =
     [
-        new("date", "Data", 94, 44),
-        new("time", "Horário", 58, 44, hideable: true),
-        new("file", "Arquivo", 98, 44, hideable: true),
-        new("driver", "Piloto", 74, 44, hideable: true),
-        new("track", "Pista", 104, 44, hideable: true),
-        new("best", "Melhor volta", 92, 44, hideable: true),
-        new("laps", "Quantidade de voltas", 112, 44, hideable: true),
-        new("status", "Status", 200, 160, mandatory: true),
+        new("date", "Data", 94, 44, Hideable: false),
+        new("time", "Horário", 58, 44, Hideable: true),
+        new("file", "Arquivo", 98, 44, Hideable: true),
+        new("driver", "Piloto", 74, 44, Hideable: true),
+        new("track", "Pista", 104, 44, Hideable: true),
+        new("best", "Melhor volta", 92, 44, Hideable: true),
+        new("laps", "Quantidade de voltas", 112, 44, Hideable: true),
+        new("status", "Status", 200, 160, Hideable: false),
     ];
 
     #region Colunas

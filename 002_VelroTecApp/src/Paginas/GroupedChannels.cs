@@ -149,6 +149,42 @@ internal sealed class GroupedChannels
         return header;
     }
 
+    // Cria uma categoria vazia no topo, já em renomeação, e a devolve.
+    public ChannelGroup NewGroup()
+    {
+        var groups = new ChannelGroups(Ajustes.Text("analiseCategorias", ""));
+        Renaming = groups.Add();
+        Ajustes.Set("analiseCategorias", groups.Raw);
+        return groups.List[0];
+    }
+
+    // A barra de uma categoria no seletor de canais: o título, e solto ali um canal arrastado destas
+    // listas passa para a categoria desse nome (no fim dela).
+    public FrameworkElement GroupBar(string categoryTitle, Action rerender)
+    {
+        // The category being renamed (a new one) shows the rename box of the sidebar's header.
+        var groups = new ChannelGroups(Ajustes.Text("analiseCategorias", ""));
+        if (groups.List.FirstOrDefault(g => g.Id == Renaming) is { } named
+            && string.Equals(named.Name, categoryTitle, StringComparison.CurrentCultureIgnoreCase))
+            return GroupHeader(named, groups, [], false, rerender);
+        var bar = new Grid { Background = Palette.Clear, Margin = new Thickness(0, 8, 0, 0), MinHeight = 18, CornerRadius = new CornerRadius(4) };
+        var title = Ui.T(categoryTitle, 11, FontWeights.SemiBold, _p.Secondary);
+        title.CharacterSpacing = 60;
+        bar.Children.Add(title);
+        DropTarget(bar, item =>
+        {
+            if (!item.StartsWith("canal:")) return false;
+            Edit(x =>
+            {
+                if (x.List.FirstOrDefault(g => string.Equals(g.Name, categoryTitle, StringComparison.CurrentCultureIgnoreCase)) is not { } to) return;
+                foreach (var g in x.List) g.Channels.Remove(item[6..]);
+                to.Channels.Add(item[6..]);
+            }, rerender);
+            return true;
+        });
+        return bar;
+    }
+
     /// <summary>
     /// Each edit rereads the setting instead of reusing the groups from the build, so it starts
     /// from the last saved state, then saves it and rebuilds.

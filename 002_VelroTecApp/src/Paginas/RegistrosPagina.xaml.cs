@@ -18,7 +18,7 @@ public sealed record RegistrySpec(string Title, string Singular, string NewTitle
     /// </summary>
     public static RegistrySpec For(DatabaseField f) => f switch
     {
-        DatabaseField.Drivers => new RegistrySpec("Pilotos", "piloto", "Novo piloto", "\uE716", "colunasPilotos",
+        DatabaseField.Driver => new RegistrySpec("Pilotos", "piloto", "Novo piloto", "\uE716", "colunasPilotos",
             "Cadastre os pilotos para organizar as sessões por piloto.\n" +
             "O nome cadastrado aparece como sugestão nas etiquetas das sessões.",
             new List<RegistryField>
@@ -31,7 +31,7 @@ public sealed record RegistrySpec(string Title, string Singular, string NewTitle
                 new("notes", "Notas", r => ((DriverRecord)r).Notes, (r, v) => ((DriverRecord)r).Notes = v, "", null, true),
             },
             () => new DriverRecord()),
-        DatabaseField.Championships => new RegistrySpec("Campeonatos", "campeonato", "Novo campeonato", "\uE734",
+        DatabaseField.Championship => new RegistrySpec("Campeonatos", "campeonato", "Novo campeonato", "\uE734",
             "colunasCampeonatos",
             "Cadastre os campeonatos para organizar as sessões por campeonato.\n" +
             "O nome cadastrado aparece como sugestão na etiqueta Campeonato das sessões.",

@@ -57,7 +57,7 @@ public sealed class RegistryPage
             Padding = new Microsoft.UI.Xaml.Thickness(8, 5, 8, 0),
         };
         search.TextChanged += (_, _) => { _search = search.Text; Refresh(); };
-        var add = Ui.HeaderButton(p, Theme.Add, _spec.NewTitle, New);
+        var add = Ui.HeaderButton(p, Icon.Add, _spec.NewTitle, New);
         add.KeyboardAccelerators.Add(new KeyboardAccelerator
             { Key = VirtualKey.N, Modifiers = VirtualKeyModifiers.Control });
         // The search box narrows to 140 when the header is under 700 wide.
@@ -152,7 +152,7 @@ public sealed class RegistryPage
         {
             _content?.Children.Clear();
             _content = null;
-            var add = Ui.HeaderButton(_p, Theme.Add, _spec.NewTitle, New);
+            var add = Ui.HeaderButton(_p, Icon.Add, _spec.NewTitle, New);
             add.Margin = new Microsoft.UI.Xaml.Thickness(0, 4, 0, 0);
             _body.Children.Add(Ui.Message(_p, _spec.Glyph,
                 $"Nenhum {_spec.Singular} cadastrado", _spec.EmptyText, add));
@@ -174,7 +174,7 @@ public sealed class RegistryPage
         int n = shown.Count;
         var title = Ui.H(8, Ui.T(_spec.Title, 18, FontWeights.Bold),
             Ui.T($"{n} {(n == 1 ? _spec.Singular : _spec.Title.ToLowerInvariant())}", 13,
-                foreground: _p.Secondary));
+                color: _p.Secondary));
         ((TextBlock)title.Children[1]).VerticalAlignment = VerticalAlignment.Bottom;
         ((TextBlock)title.Children[1]).Margin = new Microsoft.UI.Xaml.Thickness(0, 0, 0, 2);
         Ui.Add(left, Ui.At(title, 0, 0),
@@ -203,7 +203,7 @@ public sealed class RegistryPage
     {
         new TableColumn("name", "Nome", 160, 80, true, true),
     }
-    .Concat(_spec.Fields.Where(f => f.List).Select(
+    .Concat(_spec.Fields.Where(f => f.ListWidth != null).Select(
         f => new TableColumn(f.Id, f.Title, f.ListWidth!.Value, 44, false, true)))
     .Concat(new[]
     {
@@ -344,17 +344,17 @@ public sealed class RegistryPage
         FrameworkElement preview;
         if (maps.Count > 0)
         {
-            preview = TrackMapPreview.Make(_p, maps[0], interactive: false);
+            preview = TrackMapPreview.Make(_p, maps[0], framed: false);
         }
         else
         {
             var hint = Ui.V(6,
-                Ui.I(Theme.Map, 26, _p.GrayBrush),
+                Ui.I(Icon.Map, 26, _p.GrayBrush),
                 Ui.T("Sem mapa", 12, FontWeights.SemiBold, _p.Secondary),
                 Ui.T(r is not ChampionshipRecord ? "Abra a pista para criar a partir de uma sessão"
                     : track.Length == 0 ? "Defina a pista do campeonato"
                     : $"Crie o mapa em Pistas → {track}",
-                    10, foreground: _p.Secondary));
+                    10, color: _p.Secondary));
             foreach (var e in hint.Children.OfType<FrameworkElement>())
             { e.HorizontalAlignment = HorizontalAlignment.Center; }
             ((TextBlock)hint.Children[2]).TextTrimming = TextTrimming.CharacterEllipsis;
@@ -380,7 +380,7 @@ public sealed class RegistryPage
 
         var nameText = Ui.T(r.Name, 14, FontWeights.SemiBold);
         nameText.TextTrimming = TextTrimming.CharacterEllipsis;
-        var subText = Ui.T(sub.Length == 0 ? "—" : sub, 11, foreground: _p.Secondary);
+        var subText = Ui.T(sub.Length == 0 ? "—" : sub, 11, color: _p.Secondary);
         subText.TextTrimming = TextTrimming.CharacterEllipsis;
         var info = Ui.V(2, nameText, subText);
         if (r is ChampionshipRecord c2)
@@ -401,7 +401,7 @@ public sealed class RegistryPage
         bottom.Add($"{stats.Sessions} {(stats.Sessions == 1 ? "sessão" : "sessões")}");
         var bottomGrid = new Grid();
         Ui.Col(bottomGrid, Ui.Star(), Ui.Auto);
-        var left = Ui.T(string.Join(" · ", bottom), 12, foreground: _p.Secondary);
+        var left = Ui.T(string.Join(" · ", bottom), 12, color: _p.Secondary);
         left.VerticalAlignment = VerticalAlignment.Center;
         var bestText = Ui.Num(Ui.T(stats.BestLapMs is { } ms ? Fmt.Lap(ms / 1000.0) : "—", 13,
             FontWeights.SemiBold, stats.BestLapMs is null ? _p.Secondary : _p.PillOrange));
@@ -469,7 +469,7 @@ public sealed class RegistryPage
         var heading = Ui.T(brandNew ? _spec.NewTitle : draft.Name, 16, FontWeights.Bold);
         heading.TextTrimming = TextTrimming.CharacterEllipsis;
         Ui.Add(head, Ui.At(heading, 0),
-                     Ui.At(Ui.Plain(Ui.I(Theme.Cancel, 12, _p.Secondary), Close, "Fechar"), 0, 1));
+                     Ui.At(Ui.Plain(Ui.I(Icon.Close, 12, _p.Secondary), Close, "Fechar"), 0, 1));
         panel.Children.Add(head);
 
         if (current is not null)
@@ -478,10 +478,10 @@ public sealed class RegistryPage
             Ui.Col(used, Ui.Auto, Ui.Auto, Ui.Star());
             Ui.Add(used,
                 Ui.At(Ui.V(2,
-                    Ui.T("Sessões", 11, foreground: _p.Secondary),
+                    Ui.T("Sessões", 11, color: _p.Secondary),
                     Ui.Num(Ui.T(stats.Sessions.ToString(), 18, FontWeights.Bold))), 0),
                 Ui.At(Ui.V(2,
-                    Ui.T("Melhor volta", 11, foreground: _p.Secondary),
+                    Ui.T("Melhor volta", 11, color: _p.Secondary),
                     Ui.Num(Ui.T(stats.BestLapMs is { } ms ? Fmt.Lap(ms / 1000.0) : "—", 18,
                         FontWeights.Bold,
                         stats.BestLapMs is null ? _p.Text : Palette.Orange))), 0, 1));
@@ -499,7 +499,7 @@ public sealed class RegistryPage
 
         foreach (var field in _spec.Fields)
         {
-            var label = Ui.T(field.Title + (field.Id == "name" ? " *" : ""), 12, foreground: _p.Secondary);
+            var label = Ui.T(field.Title + (field.Id == "name" ? " *" : ""), 12, color: _p.Secondary);
             FrameworkElement input;
             if (draft is ChampionshipRecord && field.Id == "category")
             {
@@ -539,7 +539,7 @@ public sealed class RegistryPage
                     }
                     var pick = new Microsoft.UI.Xaml.Controls.Button
                     {
-                        Content = Ui.I(Theme.ChevronDown, 10, _p.Secondary),
+                        Content = Ui.I(Icon.ChevronDown, 10, _p.Secondary),
                         Flyout = menu, IsEnabled = tracks.Count > 0,
                         Width = 28, MinWidth = 28, Padding = new Microsoft.UI.Xaml.Thickness(0),
                         VerticalAlignment = VerticalAlignment.Stretch,
@@ -556,7 +556,7 @@ public sealed class RegistryPage
         if (current is not null)
         {
             panel.Children.Add(Ui.T("Renomear atualiza as sessões com o nome antigo.",
-                11, foreground: _p.Secondary, wrap: true));
+                11, color: _p.Secondary, wrap: true));
         }
 
         if (current is TrackRecord track)
@@ -568,7 +568,7 @@ public sealed class RegistryPage
         if (_error is not null)
         {
             panel.Children.Add(Ui.H(6,
-                Ui.I(Theme.Error, 12, _p.Red),
+                Ui.I(Icon.Warning, 12, _p.Red),
                 Ui.T(_error, 12, FontWeights.Medium, _p.Red, wrap: true)));
         }
 
@@ -645,7 +645,7 @@ public sealed class RegistryPage
                 else
                 {
                     var label = Ui.T(global ? "Sem categoria" : r.Name.Length == 0 ? "Nova categoria" : r.Name,
-                        13, foreground: global || r.Name.Length == 0 ? _p.Secondary : _p.Text);
+                        13, color: global || r.Name.Length == 0 ? _p.Secondary : _p.Text);
                     if (global) { label.FontStyle = Windows.UI.Text.FontStyle.Italic; }
                     label.TextTrimming = TextTrimming.CharacterEllipsis;
                     label.VerticalAlignment = VerticalAlignment.Center;
@@ -672,15 +672,15 @@ public sealed class RegistryPage
                 {
                     // The index is captured per row. It stays valid because every move or delete
                     // redraws the whole list from _categories.
-                    tools.Add(Tool(Theme.Up, "Mover para cima", idx > 0,
+                    tools.Add(Tool(Icon.ArrowUp, "Mover para cima", idx > 0,
                         () => { (_categories[idx - 1], _categories[idx]) = (_categories[idx], _categories[idx - 1]); changed(); Render(); }));
                     // Moving down is blocked when the next row is the "Sem categoria" row, so that
                     // row stays below every named category.
-                    tools.Add(Tool(Theme.Down, "Mover para baixo",
+                    tools.Add(Tool(Icon.ArrowDown, "Mover para baixo",
                         idx + 1 < _categories.Count && _categories[idx + 1].Old != "",
                         () => { (_categories[idx + 1], _categories[idx]) = (_categories[idx], _categories[idx + 1]); changed(); Render(); }));
                     // o que já tem sessão não se exclui
-                    tools.Add(Tool(Theme.Remove, sessions > 0 ? "Há sessões nesta categoria" : "Excluir categoria",
+                    tools.Add(Tool(Icon.Trash, sessions > 0 ? "Há sessões nesta categoria" : "Excluir categoria",
                         sessions == 0, () => { _categories.RemoveAt(idx); changed(); Render(); }));
                     for (int t = 0; t < tools.Count; t++) { Ui.Add(name, Ui.At(tools[t], 0, t + 1)); }
                 }
@@ -693,7 +693,7 @@ public sealed class RegistryPage
                     Ui.Col(stats, Ui.Star(), Ui.Auto);
                     Ui.Add(stats, Ui.At(Ui.Num(Ui.T(
                         $"{sessions} {(sessions == 1 ? "sessão" : "sessões")} · {s.Drivers} {(s.Drivers == 1 ? "piloto" : "pilotos")}",
-                        11, foreground: _p.Secondary)), 0));
+                        11, color: _p.Secondary)), 0));
                     if (s.BestLapMs is { } ms)
                     { Ui.Add(stats, Ui.At(Ui.Num(Ui.T(Fmt.Lap(ms / 1000.0), 11, FontWeights.SemiBold,
                         _p.PillOrange)), 0, 1)); }
@@ -731,7 +731,7 @@ public sealed class RegistryPage
             Render();
         }
 
-        var add = Ui.Plain(Ui.H(4, Ui.I(Theme.Add, 11, Palette.Orange),
+        var add = Ui.Plain(Ui.H(4, Ui.I(Icon.Add, 11, Palette.Orange),
             Ui.T("Categoria", 12, FontWeights.SemiBold, Palette.Orange)), Add);
         add.HorizontalAlignment = HorizontalAlignment.Left;
 
