@@ -13,6 +13,7 @@
 //! Falhas: domínio 7, código = `CloudError` (1 Offline, 2 Expired, 3 BadLogin, 4 BadCode,
 //! 5 NotConfirmed, 6 Exists, 7 Wait, 8 Refused, 9 Server, 10 BadResponse); a mensagem vai à tela.
 
+mod ciclo;
 mod json;
 
 use crate::wire::{Fault, Reader, Res, Writer, CONTA};
@@ -349,6 +350,7 @@ pub fn call(op: u32, r: &mut Reader, w: &mut Writer) -> Res<()> {
                 None => Err(fail(BAD_RESPONSE, "sessão ilegível")),
             }
         }
+        143..=145 => ciclo::call(op, r, w),
         146 => {
             let (base, stored) = (r.str()?, r.opt_str()?);
             entry(&base, stored.as_deref(), w)
