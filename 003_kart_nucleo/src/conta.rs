@@ -14,6 +14,7 @@
 //! 5 NotConfirmed, 6 Exists, 7 Wait, 8 Refused, 9 Server, 10 BadResponse); a mensagem vai à tela.
 
 mod ciclo;
+mod espelho;
 mod json;
 
 use crate::wire::{Fault, Reader, Res, Writer, CONTA};
@@ -351,6 +352,7 @@ pub fn call(op: u32, r: &mut Reader, w: &mut Writer) -> Res<()> {
             }
         }
         143..=145 => ciclo::call(op, r, w),
+        148..=151 => espelho::call(op, r, w),
         146 => {
             let (base, stored) = (r.str()?, r.opt_str()?);
             entry(&base, stored.as_deref(), w)

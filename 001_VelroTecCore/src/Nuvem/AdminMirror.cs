@@ -19,6 +19,34 @@ public static class AdminMirror
     }
 
     /// <summary>
+    /// Baixa uma cópia, só para ler, do que a conta guarda na nuvem: os registros no banco da pasta
+    /// do espelho e os arquivos das sessões por links assinados. Devolve a pasta, pronta para
+    /// <c>Store.StartViewing</c>.
+    /// </summary>
+    public static async Task<string> Open(AdminApi api, string cacheRoot, string account, IProgress<string>? progress = null)
+    {
+        var folder = Folder(cacheRoot, account);
+        // Sempre uma cópia nova: o que ficou de uma vista anterior sai antes.
+        Close(cacheRoot, account);
+        Directory.CreateDirectory(folder);
+        progress?.Report("Lendo os registros da conta…");
+        var (rpc, body) = Nucleo.Nucleo.Value(Op.EspelhoPedido, w => w.Str(account), r => (r.Str(), r.Str()));
+        var json = await api.Cloud.Rpc(rpc, body);
+        var bank = LocalDatabase.Open(folder);
+        Nucleo.Nucleo.Call(Op.EspelhoAplicar, w => { w.Str(bank.Folder); w.Str(json); }, r => r.Count());
+        var files = Nucleo.Nucleo.Call(Op.EspelhoFaltando, w => { w.Str(folder); w.Str(json); },
+            r => r.List(x => (Name: x.Str(), Url: x.Str(), Sha: x.Str())));
+        for (var i = 0; i < files.Count; i++)
+        {
+            progress?.Report($"Baixando arquivo {i + 1} de {files.Count}…");
+            var data = await api.Cloud.DownloadSigned(files[i].Url)
+                ?? throw new NucleoException(7u, 1u, $"{files[i].Name}: a nuvem não entregou o arquivo");
+            Nucleo.Nucleo.Call(Op.EspelhoGravar, w => { w.Str(folder); w.Str(files[i].Name); w.Data(data); w.Str(files[i].Sha); }, _ => 0);
+        }
+        return folder;
+    }
+
+    /// <summary>
     /// Releases the account's mirror: closes its database and removes the whole folder from disk,
     /// but only when the folder lies inside the cache root.
     /// </summary>
