@@ -231,20 +231,17 @@ pub fn http_error(action: &str, status: u32, body: &[u8]) -> Fault {
         _ => REFUSED,
     };
     let own = j.str("msg").or(j.str("message")).or(j.str("error_description"));
-    let msg = own.map(str::to_string).unwrap_or_else(|| {
-        match kind {
-            EXPIRED => "Sua sessão terminou. Entre de novo.",
-            BAD_LOGIN => "E-mail ou senha incorretos.",
-            NOT_CONFIRMED => "Confirme o e-mail antes de entrar.",
-            EXISTS => "Já existe uma conta com este e-mail.",
-            BAD_CODE => "Código incorreto ou vencido.",
-            WAIT => "Muitas tentativas. Espere um pouco e tente de novo.",
-            SERVER => "A nuvem está com problemas. Tente mais tarde.",
-            _ => "A nuvem recusou o pedido.",
-        }
-        .to_string()
+    let msg = own.unwrap_or(match kind {
+        EXPIRED => "Sua sessão terminou. Entre de novo.",
+        BAD_LOGIN => "E-mail ou senha incorretos.",
+        NOT_CONFIRMED => "Confirme o e-mail antes de entrar.",
+        EXISTS => "Já existe uma conta com este e-mail.",
+        BAD_CODE => "Código incorreto ou vencido.",
+        WAIT => "Muitas tentativas. Espere um pouco e tente de novo.",
+        SERVER => "A nuvem está com problemas. Tente mais tarde.",
+        _ => "A nuvem recusou o pedido.",
     });
-    fail(kind, format!("{} ({})", msg, status))
+    fail(kind, msg)
 }
 
 /// ContaResposta: o que a resposta quer dizer para a ação.
