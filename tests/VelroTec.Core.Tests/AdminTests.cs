@@ -1,7 +1,9 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
+using VelroTec.Core.Database;
 using VelroTec.Core.Nucleo;
 using VelroTec.Core.Nuvem;
+using VelroTec.Core.Telemetria;
 
 namespace VelroTec.Core.Tests;
 
@@ -91,5 +93,29 @@ public class AdminTests
         await user.LoadProfile();
         await user.SyncNow();
         Assert.Equal(new CloudState.Failed(AppConfig.UpdateMessage), user.State);
+    }
+
+    [Fact]
+    public async Task MirrorOfAUserWithTwoSyncedSessionsOpensAsAStore()
+    {
+        await using var cloud = await Cloud.Start(admins: Chefe);
+        var (db, user) = cloud.Folder(await cloud.Account("gil@example.com"));
+        var ids = cloud.Import(db);
+        await user.SyncNow();
+        var (_, api) = await Admin(cloud);
+        var steps = new List<string>();
+        var gil = (await api.Users()).Single(u => u.Email == "gil@example.com");
+        var root = await AdminMirror.Open(api, Path.Combine(cloud.Dir, "admin"), gil.Id, new SyncProgress(steps));
+        var mirror = new SessionDatabase(root);
+        var entries = mirror.Entries();
+        Assert.Equal(ids, entries.OrderBy(e => e.Session.Driver).Select(e => e.Id));
+        Assert.Equal("Baixando arquivo 2 de 2…", steps[^1]);
+        Assert.Equal(3, XrkReader.Read(entries[0].FilePath).Laps.Count);
+    }
+
+    /// <summary>Progress that records each message as it is reported.</summary>
+    sealed class SyncProgress(List<string> into) : IProgress<string>
+    {
+        public void Report(string value) => into.Add(value);
     }
 }
