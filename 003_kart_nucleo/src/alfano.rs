@@ -16,7 +16,7 @@
 //! - `.alf`: "ALF1", depois Data entrada, Data tabela, Data corpo (como vieram do aparelho).
 
 use crate::codec::{write_session, Channel, Gps, Lap, LapKind, Session};
-use crate::wire::{Fault, Reader, Res, Writer, ALFANO, XRK};
+use crate::wire::{i32_at, u16_at, u32_at, Fault, Reader, Res, Writer, ALFANO, XRK};
 
 const FRAME: usize = 258;
 const BLOCK: usize = 128;
@@ -28,18 +28,6 @@ const MAGIC: &[u8; 4] = b"ALF1";
 
 fn sum(b: &[u8]) -> u8 {
     b.iter().fold(0u8, |s, x| s.wrapping_add(*x))
-}
-
-fn u16_at(b: &[u8], p: usize) -> u16 {
-    u16::from_le_bytes([b[p], b[p + 1]])
-}
-
-fn u32_at(b: &[u8], p: usize) -> u32 {
-    u32::from_le_bytes(b[p..p + 4].try_into().unwrap())
-}
-
-fn i32_at(b: &[u8], p: usize) -> i32 {
-    u32_at(b, p) as i32
 }
 
 /// O texto de um campo de tamanho fixo, até o primeiro NUL.

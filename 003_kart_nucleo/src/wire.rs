@@ -42,6 +42,19 @@ impl fmt::Display for Fault {
 
 pub type Res<T> = Result<T, Fault>;
 
+/// Inteiros little-endian na posição `p` de um bloco já conferido.
+pub fn u16_at(b: &[u8], p: usize) -> u16 {
+    u16::from_le_bytes([b[p], b[p + 1]])
+}
+
+pub fn u32_at(b: &[u8], p: usize) -> u32 {
+    u32::from_le_bytes(b[p..p + 4].try_into().unwrap())
+}
+
+pub fn i32_at(b: &[u8], p: usize) -> i32 {
+    u32_at(b, p) as i32
+}
+
 pub struct Reader<'a> {
     b: &'a [u8],
     p: usize,

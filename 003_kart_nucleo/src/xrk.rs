@@ -3,7 +3,7 @@
 //! amostras `(S`/`(G`/`(M`/`(c`; tudo little-endian, tempos do logger em ms.
 
 use crate::codec::{self, Channel, Gps, Lap, LapKind, Session};
-use crate::wire::{Fault, Reader, Res, Writer, XRK};
+use crate::wire::{i32_at, u16_at, u32_at, Fault, Reader, Res, Writer, XRK};
 use std::collections::HashMap;
 
 pub fn call(op: u32, r: &mut Reader, w: &mut Writer) -> Res<()> {
@@ -55,15 +55,6 @@ pub fn unit(q: u8) -> &'static str {
     }
 }
 
-fn u16at(b: &[u8], p: usize) -> u16 {
-    u16::from_le_bytes([b[p], b[p + 1]])
-}
-fn u32at(b: &[u8], p: usize) -> u32 {
-    u32::from_le_bytes(b[p..p + 4].try_into().unwrap())
-}
-fn i32at(b: &[u8], p: usize) -> i32 {
-    u32at(b, p) as i32
-}
 
 /// Texto ASCII terminado (ou completado) por NUL.
 fn text(b: &[u8]) -> String {
@@ -104,17 +95,17 @@ impl Def {
             return None;
         }
         let v = match self.decoder {
-            1 => u16at(d, 0) as f64,
-            20 => half(u16at(d, 0)),
-            4 | 11 => u16at(d, 0) as i16 as f64,
-            6 => f32::from_bits(u32at(d, 0)) as f64,
+            1 => u16_at(d, 0) as f64,
+            20 => half(u16_at(d, 0)),
+            4 | 11 => u16_at(d, 0) as i16 as f64,
+            6 => f32::from_bits(u32_at(d, 0)) as f64,
             13 => d[0] as f64,
             15 => match d[0] {
                 b'N' => 0.0,
                 c @ b'1'..=b'6' => (c - b'0') as f64,
-                _ => u16at(d, 0) as f64,
+                _ => u16_at(d, 0) as f64,
             },
-            _ => i32at(d, 0) as f64,
+            _ => i32_at(d, 0) as f64,
         };
         Some(if self.unit == 0x95 { v / 1000.0 } else { v })
     }
@@ -160,7 +151,7 @@ impl Log {
             return Err(cut());
         }
         let tok: [u8; 4] = b[p + 2..p + 6].try_into().unwrap();
-        let n = i32at(b, p + 6);
+        let n = i32_at(b, p + 6);
         if n < 0 || b[p + 11] != b'>' {
             return Err(fail(2, "cabeçalho de mensagem inválido"));
         }
@@ -170,7 +161,7 @@ impl Log {
         }
         let pl = &b[q..q + n];
         let sum = pl.iter().fold(0u16, |s, &c| s.wrapping_add(c as u16));
-        if b[q + n] != b'<' || b[q + n + 1..q + n + 5] != tok || u16at(b, q + n + 5) != sum || b[q + n + 7] != b'>' {
+        if b[q + n] != b'<' || b[q + n + 1..q + n + 5] != tok || u16_at(b, q + n + 5) != sum || b[q + n + 7] != b'>' {
             return Err(fail(2, "mensagem com fecho ou soma errada"));
         }
         match &tok {
@@ -180,16 +171,16 @@ impl Log {
                     s if s.is_empty() => text(&pl[24..32]),
                     s => s,
                 };
-                let period = (u32at(pl, 64) / 1000) as i32;
-                self.defs.insert(u16at(pl, 0), Def { name, unit: pl[12], decoder: pl[20], size: pl[72] as usize, period });
+                let period = (u32_at(pl, 64) / 1000) as i32;
+                self.defs.insert(u16_at(pl, 0), Def { name, unit: pl[12], decoder: pl[20], size: pl[72] as usize, period });
             }
             b"GRP " if n >= 4 => {
-                let k = (u16at(pl, 2) as usize).min((n - 4) / 2);
-                self.groups.insert(u16at(pl, 0), (0..k).map(|i| u16at(pl, 4 + 2 * i)).collect());
+                let k = (u16_at(pl, 2) as usize).min((n - 4) / 2);
+                self.groups.insert(u16_at(pl, 0), (0..k).map(|i| u16_at(pl, 4 + 2 * i)).collect());
             }
             b"LAP " if n >= 20 => {
-                let end = if n >= 32 { i32at(pl, 28) } else { i32at(pl, 16) };
-                self.laps.push((pl[1], u16at(pl, 2), i32at(pl, 4), end));
+                let end = if n >= 32 { i32_at(pl, 28) } else { i32_at(pl, 16) };
+                self.laps.push((pl[1], u16_at(pl, 2), i32_at(pl, 4), end));
             }
             b"GPS " | b"GPS1" => self.gps.extend_from_slice(pl),
             b"TRK " => {
@@ -209,16 +200,16 @@ impl Log {
         let avail = b.len() - p;
         let (total, chans): (usize, Vec<u16>) = match b[p + 1] {
             b'S' | b'M' | b'G' if avail < 8 => return Err(cut()),
-            b'S' => match size(u16at(b, p + 6)) {
-                Some(s) => (9 + s, vec![u16at(b, p + 6)]),
+            b'S' => match size(u16_at(b, p + 6)) {
+                Some(s) => (9 + s, vec![u16_at(b, p + 6)]),
                 None => return Ok(None),
             },
-            b'M' => match (size(u16at(b, p + 6)), avail >= 10) {
-                (Some(s), true) => (11 + s * u16at(b, p + 8) as usize, vec![u16at(b, p + 6)]),
+            b'M' => match (size(u16_at(b, p + 6)), avail >= 10) {
+                (Some(s), true) => (11 + s * u16_at(b, p + 8) as usize, vec![u16_at(b, p + 6)]),
                 (Some(_), false) => return Err(cut()),
                 _ => return Ok(None),
             },
-            b'G' => match self.groups.get(&u16at(b, p + 6)) {
+            b'G' => match self.groups.get(&u16_at(b, p + 6)) {
                 Some(m) if m.iter().all(|&c| size(c).is_some()) => {
                     (9 + m.iter().map(|&c| size(c).unwrap()).sum::<usize>(), m.clone())
                 }
@@ -227,8 +218,8 @@ impl Log {
             // Expansões: V1 traz um canal (campo >> 3); V2/V3 só se pulam.
             b'c' if avail < 7 => return Err(cut()),
             b'c' => match (b[p + 2], b[p + 6]) {
-                (0, 0x06) => match size(u16at(b, p + 3) >> 3) {
-                    Some(s) => (12 + s, vec![u16at(b, p + 3) >> 3]),
+                (0, 0x06) => match size(u16_at(b, p + 3) >> 3) {
+                    Some(s) => (12 + s, vec![u16_at(b, p + 3) >> 3]),
                     None => return Ok(None),
                 },
                 (0, 0x08) => (16, vec![]),
@@ -244,17 +235,17 @@ impl Log {
             return Ok(None);
         }
         match b[p + 1] {
-            b'S' => self.push(chans[0], i32at(b, p + 2), &b[p + 8..p + total - 1]),
-            b'c' if !chans.is_empty() => self.push(chans[0], i32at(b, p + 7), &b[p + 11..p + total - 1]),
+            b'S' => self.push(chans[0], i32_at(b, p + 2), &b[p + 8..p + total - 1]),
+            b'c' if !chans.is_empty() => self.push(chans[0], i32_at(b, p + 7), &b[p + 11..p + total - 1]),
             b'M' => {
-                let (c, tc) = (chans[0], i32at(b, p + 2));
+                let (c, tc) = (chans[0], i32_at(b, p + 2));
                 let (s, step) = (self.defs[&c].size, self.defs[&c].period);
                 for (i, d) in b[p + 10..p + total - 1].chunks_exact(s.max(1)).enumerate() {
                     self.push(c, tc.wrapping_add((i as i32).wrapping_mul(step)), d);
                 }
             }
             b'G' => {
-                let (g, tc) = (u16at(b, p + 6), i32at(b, p + 2));
+                let (g, tc) = (u16_at(b, p + 6), i32_at(b, p + 2));
                 if self.group_last.get(&g).map_or(true, |&l| tc > l) {
                     self.group_last.insert(g, tc);
                     let mut o = p + 8;
@@ -292,7 +283,7 @@ fn gps_fixes(raw: &[u8]) -> Res<Vec<(i32, [f64; 7], Option<f64>)>> {
     let mut out = Vec::new();
     let mut prev: Option<(i32, u32)> = None;
     for r in raw.chunks_exact(56).filter(|r| r[14] >= 2) {
-        let (mut tc, itow) = (i32at(r, 0), u32at(r, 4));
+        let (mut tc, itow) = (i32_at(r, 0), u32_at(r, 4));
         if let Some((ptc, pitow)) = prev {
             let dt = itow.wrapping_sub(pitow) as i32;
             if (tc as i64 - ptc as i64 - dt as i64).abs() > 1000 {
@@ -303,7 +294,7 @@ fn gps_fixes(raw: &[u8]) -> Res<Vec<(i32, [f64; 7], Option<f64>)>> {
             }
         }
         prev = Some((tc, itow));
-        let g = |o: usize| i32at(r, o) as f64 / 100.0;
+        let g = |o: usize| i32_at(r, o) as f64 / 100.0;
         let (x, y, z) = (g(16), g(20), g(24));
         let lon = y.atan2(x);
         let p = x.hypot(y);
@@ -318,7 +309,7 @@ fn gps_fixes(raw: &[u8]) -> Res<Vec<(i32, [f64; 7], Option<f64>)>> {
         let vn = -lat.sin() * lon.cos() * vx - lat.sin() * lon.sin() * vy + lat.cos() * vz;
         let v = ve.hypot(vn);
         let course = (v > 0.0).then(|| ve.atan2(vn).to_degrees().rem_euclid(360.0));
-        let cols = [lat.to_degrees(), lon.to_degrees(), v * 3.6, h, r[51] as f64, u32at(r, 28) as f64 / 100.0, u32at(r, 44) as f64 * 3.6 / 100.0];
+        let cols = [lat.to_degrees(), lon.to_degrees(), v * 3.6, h, r[51] as f64, u32_at(r, 28) as f64 / 100.0, u32_at(r, 44) as f64 * 3.6 / 100.0];
         out.push((tc, cols, course));
     }
     Ok(out)
