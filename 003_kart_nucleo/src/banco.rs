@@ -193,7 +193,6 @@ pub fn collections(folder: &str) -> Res<Vec<String>> {
 
 /// Aplica registros vindos de fora: cada um entra se o id não existe ou se é mais novo que o daqui.
 /// Devolve quantos entraram.
-#[allow(dead_code)] // para conta.rs (nuvem)
 pub fn apply(folder: &str, c: &str, recs: Vec<Rec>) -> Res<usize> {
     change(folder, c, |col| {
         let mut n = 0;
@@ -208,7 +207,6 @@ pub fn apply(folder: &str, c: &str, recs: Vec<Rec>) -> Res<usize> {
 }
 
 /// Marca como enviados os registros (id, tempo) que não mudaram desde o envio.
-#[allow(dead_code)] // para conta.rs (nuvem)
 pub fn confirm(folder: &str, c: &str, sent: &[(String, i64)]) -> Res<usize> {
     change(folder, c, |col| {
         let mut n = 0;
