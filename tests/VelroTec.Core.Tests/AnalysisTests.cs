@@ -1,4 +1,5 @@
 using VelroTec.Core.Analise;
+using VelroTec.Core.Database;
 using VelroTec.Core.Telemetria;
 
 namespace VelroTec.Core.Tests;
@@ -19,12 +20,20 @@ public class AnalysisTests
         return (-R * Math.Sin(s / R), R * Math.Cos(s / R));
     }
 
-    /// <summary>One lap of the loop per time, each at an even pace, GPS at 10 Hz moved (dx, dy) metres.</summary>
-    static XrkSession Session(double[] times, LapKind kind = LapKind.Timed, double dx = 0, double dy = 0)
+    /// <summary>
+    /// One lap of the loop per time, each at an even pace, GPS at 10 Hz moved (dx, dy) metres; the first
+    /// lap is Out, the last In, as a logger writes them.
+    /// </summary>
+    static XrkSession Session(double[] times, double dx = 0, double dy = 0)
     {
         var s = new XrkSession { Driver = "Teste", Track = "Oval", Date = "07/25/25", Time = "10:00:00" };
         double end = 0;
-        foreach (var t in times) { s.Laps.Add(new XrkLap(s.Laps.Count + 1, end, end + t, kind)); end += t; }
+        foreach (var t in times)
+        {
+            var kind = s.Laps.Count == 0 ? LapKind.Out : s.Laps.Count == times.Length - 1 ? LapKind.In : LapKind.Timed;
+            s.Laps.Add(new XrkLap(s.Laps.Count + 1, end, end + t, kind));
+            end += t;
+        }
         for (var k = 0; k * 0.1 <= end + 1e-9; k++)
         {
             var lap = s.Laps.FindLast(l => l.Start <= k * 0.1)!;
@@ -35,60 +44,117 @@ public class AnalysisTests
         return s;
     }
 
-    static readonly double[] Times = [30, 27, 28.5];
+    /// <summary>The session as the Analysis page opens it: written as a .xrk and read through the model.</summary>
+    static (DatabaseEntry E, AnalysisData D) Entry(XrkSession s, GpsSample? origin = null)
+    {
+        var path = XrkFile.Write(Path.Combine(Path.GetTempPath(), $"analise-{Guid.NewGuid():N}.xrk"), s);
+        var ds = new DashSession(Path.GetFileName(path), 0, s.Date, s.Time, s.Laps.Count);
+        var e = new DatabaseEntry { DeviceId = "d", DeviceName = "d", Session = ds, Record = new(ds, null, path, DateTime.Now),
+            Tags = new(), FileExists = true, FilePath = path };
+        try { return (e, AnalysisModel.Read(e, origin, [])); }
+        finally { File.Delete(path); }
+    }
+
+    static AnalysisData Open(XrkSession s, GpsSample? origin = null) => Entry(s, origin).D;
+
+    static readonly double[] Times = [35, 30, 27, 28.5, 35];
 
     [Fact]
-    public void BestLapIsTheFastestAndTheDeltaEndsAtTheLapTimeDifference()
+    public void OpenedLoopHasTheFastestLapAsBestAndItsDelta()
     {
-        var d = new AnalysisData(Session(Times));
-        Assert.Equal(2, d.BestLap!.Number);
-        Assert.Equal(3, d.Traces.Count);
-        Assert.InRange(d.Traces[1].Length, Loop - 2, Loop + 1);
-        var a = LapAligner.For(d)!;
-        var best = d.Traces[2];
-        Assert.All(a.Delta(best, best), x => Assert.Equal(0, x, 9));
-        Assert.Equal(3.0, a.Delta(d.Traces[1], best)[^1], 1);
-        Assert.Equal(1.5, a.Delta(d.Traces[3], best)[^1], 1);
-        // Halfway round, lap 1 (30 s) is 1.5 s behind lap 2 (27 s).
-        var along = a.ReferenceDistances(d.Traces[1], best);
-        Assert.Equal(1.5, a.Delta(d.Traces[1], best)[LapTrace.Index(along, Loop / 2)], 1);
+        var d = Open(Session(Times));
+        Assert.Equal(3, d.BestLap!.Number);
+        var m = new AnalysisModel();
+        m.Show(d);
+        Assert.Equal(new LapKey(0, 3), m.Reference);
+        Assert.All(m.Values("delta", new(0, 3)), x => Assert.Equal(0, x!.Value, 9));
+        Assert.Equal(3.0, m.Values("delta", new(0, 2))[^1]!.Value, 1);
+        Assert.Null(m.Check(new(0, 2)));
+        Assert.Equal(1.5, m.Values("delta", new(0, 4))[^1]!.Value, 1);
+        // Sector times of a lap add up to its time.
+        Assert.NotEmpty(m.Segments);
+        Assert.Equal(30, m.SectorTimes(new(0, 2))!.Sum(), 1);
     }
 
     [Fact]
-    public void SectorTimesAddUpToTheLap()
+    public void OutAndInLapsOnlyOpenWithNoBestLap()
     {
-        var d = new AnalysisData(Session(Times));
-        var a = LapAligner.For(d)!;
-        var sectors = new List<TrackSector> { new("A", 100), new("B", 250), new("C", a.Line.Length) };
-        var times = a.SectorTimes(d.Traces[1], sectors)!;
-        Assert.Equal(3, times.Length);
-        Assert.Equal(30, times.Sum(), 1);
-        Assert.Equal(30 * 100 / Loop, times[0], 0);
-    }
-
-    [Fact]
-    public void ShortOrUntimedLapsAreNeverBest()
-    {
-        var s = Session([30, 27, 28.5]);
-        // Lap 2 now stops halfway round: short, so not the best.
-        s.Laps[1] = s.Laps[1] with { End = s.Laps[1].Start + 13.5 };
-        Assert.Equal(3, new AnalysisData(s).BestLap!.Number);
-        Assert.Null(new AnalysisData(Session(Times, LapKind.Out)).BestLap);
+        var d = Open(Session([35, 35]));
+        Assert.Null(d.BestLap);
+        var m = new AnalysisModel();
+        m.Show(d);
+        Assert.Equal(new LapKey(0, 1), m.Reference);
     }
 
     [Fact]
     public void SecondSessionIsShiftedOntoTheFirst()
     {
-        var first = new AnalysisData(Session(Times));
-        var second = new AnalysisData(Session([29, 31], dx: 4, dy: -3), first.Origin);
-        var a = LapAligner.For(first)!;
-        var shift = a.ShiftFor(second);
-        Assert.Equal(-4, shift.Dx, 0);
-        Assert.Equal(3, shift.Dy, 0);
-        var laps = a.AlignedLaps(second, shift);
-        Assert.Equal([1, 2], laps.Keys.Order());
-        Assert.True(a.Follows(laps[1]));
-        Assert.Equal(2.0, a.Delta(laps[1], first.Traces[2])[^1], 1);
+        var m = new AnalysisModel();
+        m.Show(Open(Session(Times)));
+        m.Compare(Open(Session([35, 29, 31, 35], dx: 4, dy: -3), m.Data!.Origin));
+        var (lap, best) = (m.TraceOf(new(1, 2))!, m.RefTrace!);
+        Assert.Equal(best.X[100], lap.X[100], 0);
+        Assert.Equal(best.Y[100], lap.Y[100], 0);
+        Assert.Equal(2.0, m.Values("delta", new(1, 2))[^1]!.Value, 1);
+    }
+
+    [Fact]
+    public void ShortLapIsNeverBest()
+    {
+        var s = Session(Times);
+        // Lap 3 now stops halfway round: short, so not the best.
+        s.Laps[2] = s.Laps[2] with { End = s.Laps[2].Start + 13.5 };
+        Assert.Equal(4, new AnalysisData(s).BestLap!.Number);
+    }
+
+    [Fact]
+    public void ExcludedLapsColoursAndVideoStayWithTheSession()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "velrotec-analise-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var db = new SessionDatabase(root);
+            Library.ImportFiles(db, [XrkFile.Write(Path.Combine(Directory.CreateDirectory(root + "-src").FullName, "oval.xrk"), Session(Times))]);
+            var id = db.Entries()[0].Id;
+            db.SetExcludedLaps(id, new HashSet<int> { 3 }, XrkReader.Read(db.Entries()[0].FilePath));
+            var m = new AnalysisModel { Database = db };
+            m.Show(AnalysisModel.Read(db.Entries()[0], null, []), db.Entries()[0]);
+            m.SetColor(new(0, 2), "#123456");
+            m.SetVideo(0, new SessionVideo("onboard.mp4", 12.5));
+            LocalDatabase.Close(root);
+
+            var again = new AnalysisModel { Database = new SessionDatabase(root) };
+            var e = again.Database.Entries()[0];
+            again.Show(AnalysisModel.Read(e, null, []), e);
+            Assert.Equal(new LapKey(0, 4), again.Reference);
+            Assert.Equal("#123456", again.ColorHex(new(0, 2)));
+            Assert.Equal(new SessionVideo("onboard.mp4", 12.5), again.Video(0));
+        }
+        finally
+        {
+            LocalDatabase.Close(root);
+            foreach (var d in new[] { root, root + "-src" }) if (Directory.Exists(d)) Directory.Delete(d, true);
+        }
+    }
+
+    [Fact]
+    public void SavedAnalysisReopensTheSameView()
+    {
+        var (e, d) = Entry(Session(Times));
+        var m = new AnalysisModel();
+        m.Show(d, e);
+        m.Toggle(new(0, 4));
+        m.ToggleIgnored(new(0, 2));
+        m.SetReference(new(0, 2));
+        m.SetRange(10, 100, false);
+        var saved = SavedAnalysis.From(m.Saved.Json())!;
+        var back = new AnalysisModel();
+        back.Restore(saved, AnalysisModel.Reopenable(saved, [e]).Select(p => (p.Session, p.E, d)).ToList());
+        Assert.Equal(m.Selected, back.Selected);
+        Assert.Equal(new LapKey(0, 2), back.Reference);
+        Assert.Equal(m.Ignored, back.Ignored);
+        Assert.Equal((10.0, 100.0), back.Range);
+        Assert.Equal(m.Selected.Select(m.ColorHex), back.Selected.Select(back.ColorHex));
     }
 
     [Fact]
