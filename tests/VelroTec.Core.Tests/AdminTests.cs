@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
+using VelroTec.Core.Analise;
 using VelroTec.Core.Database;
 using VelroTec.Core.Nucleo;
 using VelroTec.Core.Nuvem;
@@ -110,7 +111,9 @@ public class AdminTests
         var entries = mirror.Entries();
         Assert.Equal(ids, entries.OrderBy(e => e.Session.Driver).Select(e => e.Id));
         Assert.Equal("Baixando arquivo 2 de 2…", steps[^1]);
-        Assert.Equal(3, XrkReader.Read(entries[0].FilePath).Laps.Count);
+        var model = new AnalysisModel { Database = mirror };
+        model.Show(AnalysisModel.Read(entries[0], null, mirror.MathChannels), entries[0]);
+        Assert.Equal(3, model.Data!.Laps.Count);
     }
 
     /// <summary>Progress that records each message as it is reported.</summary>
