@@ -4,7 +4,7 @@
 
 mod align;
 mod splits;
-mod trace;
+pub(crate) mod trace;
 
 use crate::codec::{self, Trace};
 use crate::wire::{Fault, Reader, Res, Writer};

@@ -2,29 +2,18 @@
 //! dele, os setores (cada um guardado pela distância em que acaba) e o casamento com uma volta.
 
 use crate::codec::{read_trace, write_trace, Lap, LapKind, Trace};
+use crate::analysis::trace::{self, Corner};
 use crate::geo;
 use crate::wire::{Fault, Reader, Res, Writer};
 
 /// `TrackMap.Step`: metros entre pontos do mapa.
 const STEP: f64 = 2.0;
-/// `TrackMap.MinSector` e `MinStraight`: o menor setor (e curva) e a menor reta entre duas curvas.
+/// `TrackMap.MinSector`: o menor setor. As curvas vêm de `trace::corners`.
 const MIN_SECTOR: f64 = 5.0;
-const MIN_STRAIGHT: f64 = 12.0;
-/// Curvatura (1/m) a partir da qual o traçado está numa curva: raio abaixo de 70 m.
-const CORNER_CURVATURE: f64 = 1.0 / 70.0;
-/// Pontos de cada lado na média da curvatura (±10 m).
-const SMOOTH: usize = 5;
 /// Distância (m) até a qual uma volta ainda passa "em cima" do mapa.
 const MATCH_DISTANCE: f64 = 25.0;
 /// Fração da volta que tem de estar em cima do mapa.
 const MATCH_SHARE: f64 = 0.9;
-
-struct Corner {
-    start: f64,
-    apex: f64,
-    end: f64,
-    left: bool,
-}
 
 pub fn call(op: u32, r: &mut Reader, w: &mut Writer) -> Res<()> {
     match op {
@@ -173,41 +162,14 @@ fn resample(xs: &[f64], ys: &[f64], step: f64) -> Vec<(f64, f64)> {
 
 /// As curvas do traçado (pontos a cada `STEP`), em metros ao longo dele.
 fn corners(p: &[(f64, f64)]) -> Vec<Corner> {
-    let n = p.len();
-    if n < 3 {
-        return Vec::new();
-    }
-    // Quanto o rumo vira em cada ponto, positivo para a esquerda.
-    let head: Vec<f64> = p.windows(2).map(|s| (s[1].1 - s[0].1).atan2(s[1].0 - s[0].0)).collect();
-    let mut turn = vec![0.0; n];
-    for i in 1..n - 1 {
-        turn[i] = (head[i] - head[i - 1] + 3.0 * std::f64::consts::PI).rem_euclid(2.0 * std::f64::consts::PI) - std::f64::consts::PI;
-    }
-    let curv: Vec<f64> = (0..n)
-        .map(|i| {
-            let w = &turn[i.saturating_sub(SMOOTH)..(i + SMOOTH + 1).min(n)];
-            w.iter().sum::<f64>() / (w.len() as f64 * STEP)
-        })
-        .collect();
-    // Trechos seguidos acima do limiar, do mesmo lado: (início, fim, esquerda), em índices.
-    let mut runs: Vec<(usize, usize, bool)> = Vec::new();
-    for i in 0..n {
-        if curv[i].abs() < CORNER_CURVATURE {
-            continue;
-        }
-        let left = curv[i] > 0.0;
-        match runs.last_mut() {
-            Some(r) if r.2 == left && (i - r.1) as f64 * STEP < MIN_STRAIGHT => r.1 = i,
-            _ => runs.push((i, i, left)),
-        }
-    }
-    runs.into_iter()
-        .filter(|r| (r.1 - r.0) as f64 * STEP >= MIN_SECTOR)
-        .map(|(a, b, left)| {
-            let apex = (a..=b).max_by(|&i, &j| curv[i].abs().total_cmp(&curv[j].abs())).unwrap_or(a);
-            Corner { start: a as f64 * STEP, apex: apex as f64 * STEP, end: b as f64 * STEP, left }
-        })
-        .collect()
+    let line = Trace {
+        lap: Lap { number: 0, start: 0.0, end: 0.0, kind: LapKind::Timed },
+        distance: (0..p.len()).map(|i| i as f64 * STEP).collect(),
+        time: vec![0.0; p.len()],
+        x: p.iter().map(|q| q.0).collect(),
+        y: p.iter().map(|q| q.1).collect(),
+    };
+    trace::corners(&line)
 }
 
 /// Um setor por curva, cada um acabando no meio da reta depois dela; o último vai até o fim.
