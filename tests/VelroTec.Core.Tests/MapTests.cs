@@ -38,13 +38,25 @@ public class MapTests
     }
 
     static TrackMap Made(Func<TrackCorner, GeoPoint, string?>? names = null) =>
-        TrackMap.Make("Pista", "Curvas", "", Loop(), new AnalysisData(new XrkSession { Gps = [Origin] }),
-            names ?? ((c, _) => c.Number == 2 ? "Bico de pato" : null));
+        TrackMap.Make("Pista", "Curvas", "", Loop(), new AnalysisData(new XrkSession { Gps = [Origin] }), names);
+
+    /// <summary>Três voltas do <see cref="Loop"/> a 20 m/s, GPS a 10 Hz.</summary>
+    static XrkSession ThreeLaps()
+    {
+        var (l, n) = (Loop(), Loop().X.Length - 1);
+        var lapTime = n / 20.0;
+        return new XrkSession
+        {
+            Laps = Enumerable.Range(0, 3).Select(k => new XrkLap(k + 1, k * lapTime, (k + 1) * lapTime, LapKind.Timed)).ToList(),
+            Gps = Enumerable.Range(0, 3 * n / 2 + 1).Select(j => (t: j / 10.0, i: 2 * j % n)).Select(p => new GpsSample(p.t,
+                Origin.Lat + l.Y[p.i] / 111320, Origin.Lon + l.X[p.i] / (111320 * Math.Cos(Origin.Lat * Math.PI / 180)), 72)).ToList(),
+        };
+    }
 
     [Fact]
-    public void AMapMadeFromALoopIsClosedAndAsLongAsTheLoop()
+    public void AMapMadeFromASessionOnALoopIsClosedAndAsLongAsTheLoop()
     {
-        var m = Made();
+        var m = TrackMap.FromSession("Pista", 0, "teste", new AnalysisData(ThreeLaps()), 2, (c, _) => c.Number == 2 ? "Bico de pato" : null);
         var loop = 2 * 100 + 2 * 40 + 2 * Math.PI * 15;
         Assert.InRange(m.Length, loop - 4, loop + 1);
         Assert.True(Telemetry.Distance(new GpsSample(0, m.Points[0].Lat, m.Points[0].Lon, 0),

@@ -37,7 +37,12 @@ public class MathTests
         Assert.Equal(2, db.ImportMathChannels(mine));
         LocalDatabase.Close(root);
         db = new SessionDatabase(root);
-        var s = AnalysisModel.WithMath(XrkReader.Read(db.Entries()[0].FilePath), db.MathChannels);
+        var m = new AnalysisModel { Database = db };
+        m.Show(AnalysisModel.Read(db.Entries()[0], null, db.MathChannels), db.Entries()[0]);
+        var s = m.Data!.Session;
+        var lap = m.Reference!.Value;
+        Assert.Contains(m.EveryChannel, c => c.Id == "math:Fast");
+        Assert.Equal(m.Values("rpm", lap).Select(v => v / 1000), m.Values("math:RPM k", lap), (a, b) => Math.Abs(a!.Value - b!.Value) < 1e-6);
         LocalDatabase.Close(root);
         Directory.Delete(root, true);
         Directory.Delete(root + "-src", true);
