@@ -1,6 +1,6 @@
 //! Canais matemáticos e o catálogo de canais derivados (ops 50–60).
 //!
-//! A linguagem é a das fórmulas do Race Studio 3 que o app importa (.ajmc): números, canais pelo
+//! A linguagem é a das fórmulas dos .ajmc que o app importa (ajuda da página de canais): números, canais pelo
 //! nome (solto, `rpm`, ou entre aspas, `"GPS Speed"`, com a unidade opcional entre colchetes,
 //! `"GPS Speed"[m/s]`), `+ - * / ^`, parênteses, comparações (`< > <= >= == !=` ou LT GT LE GE
 //! EQ NE), AND/OR/NOT e as funções de `FUNCS`. `"{água}"` e `"{escape}"` são as temperaturas do
