@@ -96,7 +96,7 @@ public sealed partial class CloudServer
         {
             ["usuario"] = c.Id, ["email"] = c.Email, ["nome"] = c.Nome, ["papel"] = c.Papel, ["plano"] = Plan(c),
             ["plano_ate"] = c.PlanoAte, ["criado"] = c.Criado, ["ultimo_login"] = c.UltimoLogin, ["desativado"] = c.Desativada,
-            ["segunda_etapa"] = c.Fatores.Any(f => f.Status == "verified"), ["sessoes"] = _db.Tokens.Count(t => t.Conta == c.Id && t.Vence > Now),
+            ["segunda_etapa"] = c.Fatores.Any(f => f.Status == "verified"), ["sessoes"] = _db.Tokens.Count(t => t.Conta == c.Id && t.Vence > Now && t.Usado == 0),
             ["registros"] = p["registros"]!.DeepClone(), ["ultimo_sync"] = c.UltimoSync, ["arquivos"] = files.Count,
             ["bytes"] = files.Sum(a => a.Tamanho), ["limite_bytes"] = p["limite_bytes"]!.DeepClone(),
         };

@@ -53,6 +53,8 @@ public sealed partial class CloudServer : IAsyncDisposable
     public async ValueTask DisposeAsync() => await _app.DisposeAsync();
 
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+    /// <summary>How long a used refresh token is still taken, in ms.</summary>
+    const long ReuseWindow = 10_000;
     static string Stamp => DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
 
     /// <summary>An answer: status and a JSON body (null = none), or raw bytes.</summary>
@@ -98,7 +100,7 @@ public sealed partial class CloudServer : IAsyncDisposable
             return Signed(path["storage/v1/object/sign/sessoes/".Length..], q.Query["token"].ToString());
         if (q.Headers["apikey"].ToString() != _key) return AuthError(401, "no_api_key", "Chave da nuvem inválida.");
         var bearer = q.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ") ? h[7..] : "";
-        var tok = _db.Tokens.FirstOrDefault(t => t.Access == bearer && t.Vence > Now);
+        var tok = _db.Tokens.FirstOrDefault(t => t.Access == bearer && t.Vence > Now && t.Usado == 0);
         var who = tok is null ? null : _db.Contas.FirstOrDefault(c => c.Id == tok.Conta && !c.Desativada);
         var json = raw.Length > 0 && q.ContentType?.StartsWith("application/json") == true
             ? JsonNode.Parse(raw) as JsonObject ?? [] : [];
@@ -126,11 +128,14 @@ public sealed partial class CloudServer : IAsyncDisposable
                 if (!acc.Confirmada) return AuthError(400, "email_not_confirmed", "Confirme o e-mail antes de entrar.");
                 return SessionFor(acc, false);
             case ("POST", "token") when grant == "refresh_token":
+                // A used refresh token is still taken for a few seconds, as two renewals of one
+                // session may cross; after that it is refused.
+                _db.Tokens.RemoveAll(t => t.Usado > 0 && Now - t.Usado > ReuseWindow);
                 var old = _db.Tokens.FirstOrDefault(t => t.Refresh == j["refresh_token"]?.GetValue<string>() && t.Refresh != "");
                 var owner = old is null ? null : _db.Contas.FirstOrDefault(c => c.Id == old.Conta);
                 if (old is null || owner is null) return AuthError(400, "refresh_token_not_found", "Sua sessão terminou. Entre de novo.");
-                _db.Tokens.Remove(old);
-                return SessionFor(owner, old.Aal2);
+                if (old.Usado == 0) old.Usado = Now;
+                return SessionFor(owner, old.Aal2, old.Sessao);
             case ("POST", "signup"):
                 if (acc is { Confirmada: true }) return AuthError(422, "user_already_exists", "Já existe uma conta com este e-mail.");
                 if ((acc ?? NewAccount(email, j["password"]?.GetValue<string>() ?? "")) is not { } made)
@@ -161,9 +166,10 @@ public sealed partial class CloudServer : IAsyncDisposable
             case ("GET", "user", 1): return Ok(UserJson(who));
             case ("PUT", "user", 1):
                 if (j["password"]?.GetValue<string>() is { } pwd) who.Senha = Hash(pwd);
+                _db.Tokens.RemoveAll(t => t.Conta == who.Id && t.Usado > 0);
                 return Ok(UserJson(who));
             case ("POST", "logout", 1):
-                _db.Tokens.Remove(tok);
+                _db.Tokens.RemoveAll(t => t.Sessao == tok.Sessao);
                 return new(204, null);
             case ("POST", "factors", 1):
                 var f = new Fator(Guid.NewGuid().ToString(), j["friendly_name"]?.GetValue<string>() ?? "", Base32(RandomNumberGenerator.GetBytes(20)));
@@ -216,10 +222,10 @@ public sealed partial class CloudServer : IAsyncDisposable
         _print($"código para {email} ({type}): {code}");
     }
 
-    Reply SessionFor(Conta c, bool aal2)
+    Reply SessionFor(Conta c, bool aal2, string? sessao = null)
     {
         if (c.Desativada) return AuthError(400, "user_banned", "Esta conta está desativada.");
-        var t = new Token(Hex(32), Hex(32), c.Id, Now + _life, aal2);
+        var t = new Token(Hex(32), Hex(32), c.Id, Now + _life, aal2) { Sessao = sessao ?? Hex(16) };
         _db.Tokens.Add(t);
         c.UltimoLogin = Stamp;
         return Ok(new JsonObject

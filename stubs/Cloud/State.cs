@@ -40,7 +40,13 @@ public sealed record Fator(string Id, string Nome, string Segredo)
     public string Status { get; set; } = "unverified";
 }
 
-public sealed record Token(string Access, string Refresh, string Conta, long Vence, bool Aal2);
+public sealed record Token(string Access, string Refresh, string Conta, long Vence, bool Aal2)
+{
+    /// <summary>The sign-in this token comes from, carried through its renewals; sign-out ends them all.</summary>
+    public string Sessao { get; init; } = "";
+    /// <summary>When its refresh token was used (0 = not yet); it is still taken for a short while after.</summary>
+    public long Usado { get; set; }
+}
 public sealed record Codigo(string Email, string Tipo, string Valor, long Vence);
 public sealed record Desafio(string Id, string Fator, long Vence);
 /// <summary>One synced row; a null Json is a deletion. Seq orders the changes for download.</summary>

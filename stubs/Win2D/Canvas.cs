@@ -55,9 +55,10 @@ public sealed class CanvasActiveLayer : IDisposable { public void Dispose() { } 
 /// A sessão de desenho. Guarda o estado que quem desenha lê de volta (<see cref="Transform"/>); as
 /// chamadas de desenho não têm onde pintar aqui.
 /// </summary>
-public sealed class CanvasDrawingSession(ICanvasResourceCreator target) : ICanvasResourceCreator, IDisposable
+public sealed class CanvasDrawingSession : ICanvasResourceCreator, IDisposable
 {
-    public CanvasDevice Device { get; } = target.Device;
+    internal CanvasDrawingSession(ICanvasResourceCreator target) => Device = target.Device;
+    public CanvasDevice Device { get; }
     public Matrix3x2 Transform { get; set; } = Matrix3x2.Identity;
 
     public void Clear(Color color) { }

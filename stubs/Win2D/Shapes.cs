@@ -65,7 +65,7 @@ namespace Microsoft.Graphics.Canvas.Geometry
     public sealed class CanvasGeometry : IDisposable
     {
         private CanvasGeometry(CanvasPathBuilder b) => Figures = b.Figures;
-        public IReadOnlyList<(List<Vector2> Points, CanvasFigureLoop Loop)> Figures { get; }
+        internal IReadOnlyList<(List<Vector2> Points, CanvasFigureLoop Loop)> Figures { get; }
         public static CanvasGeometry CreatePath(CanvasPathBuilder pathBuilder) => new(pathBuilder);
         public void Dispose() { }
     }

@@ -109,7 +109,7 @@ public class AdminTests
         var root = await AdminMirror.Open(api, Path.Combine(cloud.Dir, "admin"), gil.Id, new SyncProgress(steps));
         var mirror = new SessionDatabase(root);
         var entries = mirror.Entries();
-        Assert.Equal(ids, entries.OrderBy(e => e.Session.Driver).Select(e => e.Id));
+        Assert.Equal(ids, entries.OrderBy(e => e.Value(DatabaseField.Driver)).Select(e => e.Id));
         Assert.Equal("Baixando arquivo 2 de 2…", steps[^1]);
         var model = new AnalysisModel { Database = mirror };
         model.Show(AnalysisModel.Read(entries[0], null, mirror.MathChannels), entries[0]);

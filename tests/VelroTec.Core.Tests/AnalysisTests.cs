@@ -119,7 +119,9 @@ public class AnalysisTests
             db.SetExcludedLaps(id, new HashSet<int> { 3 }, XrkReader.Read(db.Entries()[0].FilePath));
             var m = new AnalysisModel { Database = db };
             m.Show(AnalysisModel.Read(db.Entries()[0], null, []), db.Entries()[0]);
-            m.SetColor(new(0, 2), "#123456");
+            m.SetColor(new(0, 2), "#123456", id);
+            // A colour chosen for a session that is no longer at that index is dropped.
+            m.SetColor(new(0, 2), "#654321", "outra");
             m.SetVideo(0, new SessionVideo("onboard.mp4", 12.5));
             LocalDatabase.Close(root);
 

@@ -58,7 +58,9 @@ public sealed class Cloud : IAsyncDisposable
             return XrkFile.Write(Path.Combine(src, d + ".xrk"), s);
         }).ToList());
         Directory.Delete(src, true);
-        return db.Entries().OrderBy(e => e.Session.Driver).Select(e => e.Id).ToArray();
+        // The import leaves the driver empty; it is tagged as the tags panel does.
+        foreach (var e in db.Entries()) db.Update([e.Id], t => t.Driver = Path.GetFileNameWithoutExtension(e.Session.FileName));
+        return db.Entries().OrderBy(e => e.Value(DatabaseField.Driver)).Select(e => e.Id).ToArray();
     }
 
     public async ValueTask DisposeAsync()
@@ -156,7 +158,7 @@ public class CloudTests
         b.Reload();
         Assert.Equal(0, syncB.MissingFiles);
         var there = b.Entries();
-        Assert.Equal(ids, there.OrderBy(e => e.Session.Driver).Select(e => e.Id));
+        Assert.Equal(ids, there.OrderBy(e => e.Value(DatabaseField.Driver)).Select(e => e.Id));
         Assert.All(there, e => Assert.True(e.FileExists));
         Assert.Equal("Copa SP", b.Tags[ids[0]].Championship);
 

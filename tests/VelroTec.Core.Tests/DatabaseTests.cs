@@ -24,8 +24,11 @@ public class DatabaseTests : IDisposable
         Gps = Enumerable.Range(0, 70).Select(i => new GpsSample(i * 4.0, -23.7 + i * 1e-4, -46.69, 20)).ToList(),
     };
 
-    /// <summary>Duas sessões de pilotos diferentes e um arquivo que não é sessão, importados numa pasta vazia.</summary>
-    private (SessionDatabase Db, ImportSummary Summary) Import()
+    /// <summary>
+    /// Duas sessões de pilotos diferentes e um arquivo que não é sessão, importados numa pasta vazia;
+    /// com <paramref name="tag"/>, piloto e pista etiquetados depois, como o painel de etiquetas faz.
+    /// </summary>
+    private (SessionDatabase Db, ImportSummary Summary) Import(bool tag = true)
     {
         Directory.CreateDirectory(Src);
         var files = new[]
@@ -36,7 +39,14 @@ public class DatabaseTests : IDisposable
         };
         File.WriteAllText(files[2], "não é sessão");
         var db = new SessionDatabase(_root);
-        return (db, Library.ImportFiles(db, files));
+        var summary = Library.ImportFiles(db, files);
+        if (tag)
+            foreach (var e in db.Entries())
+            {
+                var xrk = XrkReader.Read(e.FilePath);
+                db.Update([e.Id], t => { t.Driver = xrk.Driver; t.Track = xrk.Track; });
+            }
+        return (db, summary);
     }
 
     private SessionDatabase Reopen()
@@ -77,12 +87,13 @@ public class DatabaseTests : IDisposable
     [Fact]
     public void ImportCopiesSessionsAndReportsOthersAndDuplicates()
     {
-        var (_, summary) = Import();
+        var (_, summary) = Import(tag: false);
         Assert.Equal(["ana.xrk", "beto.xrk"], summary.Imported);
         Assert.Equal(["notas.txt"], summary.Failed.Keys);
         var db = Reopen();
         var e = db.Entries();
-        Assert.Equal([("Ana", "Interlagos", "25/07/2025"), ("Beto", "Aldeia", "02/03/2024")],
+        // Piloto e pista do cabeçalho não entram: ficam vazios até serem etiquetados.
+        Assert.Equal([("", "", "25/07/2025"), ("", "", "02/03/2024")],
             e.Select(x => (x.Value(DatabaseField.Driver), x.Value(DatabaseField.Track), x.Session.Date)));
         Assert.Equal((4, 61200L), (e[0].Session.Laps, e[0].Session.BestLapMs));
         Assert.All(e, x => Assert.True(x.FileExists && x.FilePath.StartsWith(_root + Path.DirectorySeparatorChar)));
@@ -127,7 +138,7 @@ public class DatabaseTests : IDisposable
     [Fact]
     public void ExportFlagsConflictsAndRemoveLeavesOneEntry()
     {
-        var db = Import().Db;
+        var db = Import(tag: false).Db;
         var e = db.Entries();
         var ids = e.Select(x => x.Id).ToHashSet();
         var dest = Directory.CreateDirectory(_root + "-out").FullName;

@@ -294,6 +294,15 @@ namespace VelroTec.Core.Analise;
 	    Notify();
     }
 
+    /// <summary>
+    /// Records the lap's colour only while the lap still belongs to the session the choice was made
+    /// for; a colour chosen before the analysis changed its sessions is dropped.
+    /// </summary>
+    public void SetColor(LapKey k, string? hex, string? session)
+    {
+	    if (SessionId(k) == session) SetColor(k, hex!);
+    }
+
     /// <summary>Fixed colour of the lap, recorded the first time it is used and kept afterwards.</summary>
     void AssignColor(LapKey k)
     {

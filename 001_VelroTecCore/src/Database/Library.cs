@@ -186,7 +186,7 @@ public static class Library
     }
 
     /// <summary>
-    /// Preenche voltas, data/hora real, melhor volta, piloto e pista a partir do <c>.xrk</c>.
+    /// Preenche voltas, data/hora real e melhor volta a partir do <c>.xrk</c>.
     /// Não lê o .xrk → devolve a sessão como está.
     /// </summary>
     public static DashSession Fill(DashSession s, string path)
@@ -215,8 +215,6 @@ public static class Library
             Laps = info.Laps.Count,
             BestLapNumber = best?.Number,
             BestLapMs = best is null ? null : (long)Math.Round(best.Duration * 1000.0, MidpointRounding.AwayFromZero),
-            Driver = info.Driver,
-            Track = info.Track,
         };
         return filled;
     }

@@ -6,8 +6,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Windows.Storage.Pickers;
-using WinRT.Interop;
 
 namespace VelroTec.App.Paginas;
 
@@ -129,27 +127,4 @@ public sealed partial class AnalysisPage
         Background = !counts ? Palette.Clear : best ? _p.OrangeSoft
             : new SolidColorBrush(Palette.WithAlpha(_p.RedColor, 0.3 * Math.Clamp(delta / scale, 0, 1))),
     };
-
-    // --- o vídeo do cartão Onboard ----------------------------------------------------------
-    internal sealed partial class OnboardView
-    {
-        // Liga o vídeo à sessão; sem sincronia ainda, ele corre solto até ser sincronizado.
-        private void Attach(string videoPath, int session)
-        {
-            M.SetVideo(session, new SessionVideo(videoPath));
-            _syncing = false;
-            _page.Redraw();
-        }
-
-        // Escolhe um arquivo de vídeo para a sessão do cartão.
-        private async Task Choose()
-        {
-            if (Lap is not { } lap) return;
-            var picker = new FileOpenPicker { SuggestedStartLocation = PickerLocationId.VideosLibrary };
-            InitializeWithWindow.Initialize(picker, _page._w.Hwnd);
-            foreach (var ext in OnboardPlayer.VideoTypes) picker.FileTypeFilter.Add(ext);
-            var file = await picker.PickSingleFileAsync();
-            if (file != null && OnboardPlayer.IsVideo(file.Path)) Attach(file.Path, lap.S);
-        }
-    }
 }

@@ -141,7 +141,9 @@ public sealed partial class AnalysisPage : IPage
         var auto = new Button { Content = "Automática", FontSize = 12, IsEnabled = M.CustomColor(k) != null };
         Ui.Tip(auto, "Voltar à cor escolhida pelo app");
         auto.Click += (_, _) => { M.SetColor(k, null); f.Hide(); };
-        choose.Click += (_, _) => { f.Hide(); Dialogs.PickColor(_w, M.ColorHex(k), $"Cor da volta {number}", hex => M.SetColor(k, hex)); };
+        // The session id is read when the flyout is built and passed along with the chosen colour.
+        var session = M.SessionId(k);
+        choose.Click += (_, _) => { f.Hide(); Dialogs.PickColor(_w, M.ColorHex(k), $"Cor da volta {number}", hex => M.SetColor(k, hex, session)); };
         var foot = new Grid(); Ui.Col(foot, Ui.Star(), Ui.Auto); Ui.Add(foot, Ui.At(choose, 0, 0), Ui.At(auto, 0, 1));
         // The swatches fill columns of four, top to bottom; each one sets the lap's colour.
         var swatches = new Grid();

@@ -143,7 +143,7 @@ public sealed partial class AnalysisPage : IPage {
                 // IsVideo. Otherwise the drop is ignored.
                 if (items.OfType<global::Windows.Storage.StorageFile>().FirstOrDefault()?.Path is { } path
                     && Lap is { } lap && OnboardPlayer.IsVideo(path))
-                    Attach(path, lap.S);
+                    await Add(path);
             };
             // The card under the pointer becomes the model's space-key target.
             _root.PointerEntered += (_, _) => M.SpaceCard = _id;
@@ -308,7 +308,7 @@ public sealed partial class AnalysisPage : IPage {
                 menu.Items.Add(new MenuFlyoutSeparator());
             }
             if (Video is not { } playing) {
-                menu.Items.Add(Ui.Item("Adicionar vídeo…", () => Ui.Forget(Choose())));
+                menu.Items.Add(Ui.Item("Adicionar vídeo…", () => Ui.Forget(PickVideo())));
                 return menu;
             }
             menu.Items.Add(Ui.Item("Sincronizar…", () => {
@@ -317,7 +317,7 @@ public sealed partial class AnalysisPage : IPage {
                 Update();
             }));
             menu.Items.Add(Ui.Item("Mostrar no Explorador de Arquivos", () => ShowInExplorer(playing.Path)));
-            menu.Items.Add(Ui.Item("Trocar vídeo…", () => Ui.Forget(Choose())));
+            menu.Items.Add(Ui.Item("Trocar vídeo…", () => Ui.Forget(PickVideo())));
             menu.Items.Add(Ui.Item("Tirar o vídeo desta sessão", () => {
                 // Without a lap there is no session to clear, so nothing happens.
                 if (Lap is not { } k) return;

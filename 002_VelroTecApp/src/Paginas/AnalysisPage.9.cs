@@ -100,7 +100,7 @@ public sealed partial class AnalysisPage : IPage
             Message.TextAlignment = TextAlignment.Center;
             Message.HorizontalAlignment = HorizontalAlignment.Center;
             Button Go = new() { Content = button, HorizontalAlignment = HorizontalAlignment.Center };
-            Go.Click += (_, _) => Ui.Forget(Choose());
+            Go.Click += (_, _) => Ui.Forget(PickVideo());
             FontIcon Icon = Ui.I(glyph, 30, P.GrayBrush);
             Icon.HorizontalAlignment = HorizontalAlignment.Center;
             StackPanel Panel = Ui.V(10, Icon, Message, Go);
