@@ -99,6 +99,21 @@ public class AnalysisTests
     }
 
     [Fact]
+    public void ClosingTheFirstSessionRebuildsTheSectorsOnTheSecond()
+    {
+        var second = Open(Session([35, 29, 31, 35], dx: 4, dy: -3));
+        var m = new AnalysisModel();
+        m.Show(Open(Session(Times)));
+        m.Compare(second);
+        m.SetReference(new(1, 2));
+        m.Remove(0);
+        var alone = new AnalysisModel();
+        alone.Show(second);
+        Assert.Equal(alone.Reference, m.Reference);
+        Assert.Equal(alone.Segments, m.Segments);
+    }
+
+    [Fact]
     public void ShortLapIsNeverBest()
     {
         var s = Session(Times);

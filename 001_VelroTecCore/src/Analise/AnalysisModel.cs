@@ -165,7 +165,7 @@ namespace VelroTec.Core.Analise;
     ResetCaches();
     // The reference follows its session's new index. If its session was the one closed, the best
     // lap of the new first session takes over.
-    if (Reference is { } r && Shift(r) is { } shifted) Reference = shifted;
+    if (Reference is { } r && Shift(r) is { } shifted) { Reference = shifted; RefreshMaps(false); }
     else if (BestKey(0) is { } first) SetReference(first);
     Notify();
 }
