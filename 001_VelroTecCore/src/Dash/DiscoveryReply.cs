@@ -56,7 +56,7 @@ public sealed record DiscoveryReply(
         PutC(b, WifiConfigName, 148, 47);
         if (AimIdentifier is not null)
         {
-            PutC(b, AimIdentifier, 196, 51);
+            PutC(b, AimIdentifier, 196, 40);
         }
 
         return b;
