@@ -45,7 +45,7 @@ public sealed class UpdaterTests : IAsyncLifetime
     }
 
     /// <summary>The feed announcing <paramref name="version"/>, with the installer's size, digest and signature.</summary>
-    void Publish(string version, byte[] signedBytes, long size)
+    void Publish(string version, byte[] signedBytes, object size)
     {
         _served["/instalador.exe"] = _installer;
         var arch = new Dictionary<string, object>
@@ -67,6 +67,15 @@ public sealed class UpdaterTests : IAsyncLifetime
         Publish(published, _installer, _installer.Length);
         var o = await Atualizacao.Procurar(_http, "2.0.0", Base + "/versoes.json");
         Assert.Equal(offered, o?.Versao == published);
+    }
+
+    [Fact]
+    public async Task AFeedThatIsNotAnObjectOrGivesTheSizeAsTextOffersNothing()
+    {
+        Publish("2.1.0", _installer, _installer.Length.ToString());
+        Assert.Null(await Atualizacao.Procurar(_http, "2.0.0", Base + "/versoes.json"));
+        _served["/versoes.json"] = "[]"u8.ToArray();
+        Assert.Null(await Atualizacao.Procurar(_http, "2.0.0", Base + "/versoes.json"));
     }
 
     [Theory]

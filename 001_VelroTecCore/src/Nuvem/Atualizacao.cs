@@ -42,14 +42,14 @@ public static class Atualizacao
             using JsonDocument doc = JsonDocument.Parse(json);
             // The version is compared before the architecture record is read, so an old version
             // returns null without checking the rest.
-            if (!doc.RootElement.TryGetProperty("windows", out JsonElement w) || w.ValueKind != JsonValueKind.Object) return null;
+            if (doc.RootElement.ValueKind != JsonValueKind.Object || !doc.RootElement.TryGetProperty("windows", out JsonElement w) || w.ValueKind != JsonValueKind.Object) return null;
             string? versao = Str(w, "versao");
             if (versao is null || !AppConfig.OlderThan(versaoAtual, versao)) return null;
 
             if (!w.TryGetProperty(arquitetura, out JsonElement b) || b.ValueKind != JsonValueKind.Object) return null;
             string? url = Str(b, "url"), sha = Str(b, "sha256")?.ToLowerInvariant(), assinatura = Str(b, "assinatura");
             // A missing or non-integer size becomes 0, which the next check turns into no offer.
-            long tamanho = b.TryGetProperty("tamanho", out JsonElement t) && t.TryGetInt64(out long n) ? n : 0;
+            long tamanho = b.TryGetProperty("tamanho", out JsonElement t) && t.ValueKind == JsonValueKind.Number && t.TryGetInt64(out long n) ? n : 0;
             if (url is null || sha is null || assinatura is null || tamanho <= 0) return null;
             // Only absolute https addresses are offered; http, file and relative addresses are
             // refused.
