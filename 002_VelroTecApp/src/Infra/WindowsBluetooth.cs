@@ -80,6 +80,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
 
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(12));
+        BluetoothLEDevice? opened = null;
         try
         {
             // The id is the 48-bit address written as 12 hex digits (scan formats it with X12); a
@@ -88,6 +89,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
             var device = await BluetoothLEDevice.FromBluetoothAddressAsync(
                 ulong.Parse(id, System.Globalization.NumberStyles.HexNumber)).AsTask(timeout.Token)
                 ?? throw new AlfanoException(AlfanoErrorKind.NotConnected);
+            opened = device;
 
             var services = await device.GetGattServicesForUuidAsync(
                 AlfanoProtocol.Service, BluetoothCacheMode.Uncached).AsTask(timeout.Token);
@@ -126,6 +128,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
                 Fail(new AlfanoException(AlfanoErrorKind.NotConnected));
             };
             lock (_lock) _links[id] = link;
+            opened = null;
             Log.Write($"alfano: conectado {device.Name}");
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
@@ -136,6 +139,10 @@ public sealed class WindowsBluetooth : IAlfanoLink
         {
             Log.Write($"alfano: falha ao conectar: {e.Message}");
             throw new AlfanoException(AlfanoErrorKind.NotConnected);
+        }
+        finally
+        {
+            try { opened?.Dispose(); } catch { }
         }
     }
 
