@@ -1,3 +1,7 @@
+using VelroTec.Core.Database;
+using VelroTec.Core.Nucleo;
+using VelroTec.Core.Telemetria;
+
 namespace VelroTec.Core.Telemetria;
 
 public sealed record XrkLap(
