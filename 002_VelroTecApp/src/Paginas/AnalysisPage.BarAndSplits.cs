@@ -90,23 +90,23 @@ public sealed partial class AnalysisPage
     // --- a tabela de parciais ---------------------------------------------------------------
     // Um lado do seletor do cartão de parciais: on = a diferença para o melhor de cada setor, senão
     // os tempos. Sem texto, o rótulo do próprio lado.
-    private Button F(string text, bool on) => Segment(
+    private Button SplitsModeSegment(string text, bool on) => Segment(
         Ui.T(text.Length > 0 ? text : on ? "Δ" : "Tempos", 12, FontWeights.Medium),
         Ajustes.Flag("parciaisDelta", false) == on,
         () => { Ajustes.Set("parciaisDelta", on); Redraw(); },
         on ? "Cada parcial como a diferença para o melhor do setor" : "Os tempos de cada parcial");
 
-    // Texto de uma célula, centrado; related destaca o melhor (em laranja e negrito).
-    private FrameworkElement Ot(string text, Brush? color = null, bool related = false)
+    // Texto de uma célula, centrado; best destaca o melhor (em laranja e negrito).
+    private FrameworkElement SplitCell(string text, Brush? color = null, bool best = false)
     {
-        var t = Cell(text, related ? Palette.Orange : color, related);
+        var t = Cell(text, best ? Palette.Orange : color, best);
         t.Margin = new Thickness(4, 3, 4, 3);
         return t;
     }
 
     // O parcial de um setor como aparece: o tempo, ou com "parciaisDelta" a diferença para o
     // melhor do setor entre todas as voltas abertas.
-    private string Tiny(double split, int sector)
+    private string SplitText(double split, int sector)
     {
         if (!Ajustes.Flag("parciaisDelta", false)) return Fmt.Decimal(split, 3);
         var best = SplitReport.Make(M.Splits.SelectMany(x => x).ToList())?.Best;

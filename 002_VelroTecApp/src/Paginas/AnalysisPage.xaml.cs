@@ -24,11 +24,11 @@ namespace VelroTec.App.Paginas;
 /// </summary>
 public sealed partial class AnalysisPage : IPage
 {
-    private (FrameworkElement chart, FrameworkElement splits) SplitsCard()
+    private (FrameworkElement toggle, FrameworkElement splits) SplitsCard()
     {
         var delta = Ajustes.Flag("parciaisDelta", false);
-        var chart = Box(F("", false), F("", true));
-        chart.Padding = new Thickness(2);
+        var toggle = Box(SplitsModeSegment("", false), SplitsModeSegment("", true));
+        toggle.Padding = new Thickness(2);
 
         var panel = new Grid { Padding = new Thickness(12, 0, 12, 12) };
         var names = M.Segments.Select(s => s.Name).ToList();
@@ -36,7 +36,7 @@ public sealed partial class AnalysisPage : IPage
         {
             panel.Children.Add(Ui.T("Sem setores para esta pista: escolha no mapa um traçado com setores.",
                 12, null, _p.Secondary, true));
-            return (chart, panel);
+            return (toggle, panel);
         }
 
         var splits = M.Splits;
@@ -52,7 +52,7 @@ public sealed partial class AnalysisPage : IPage
         Button HSector(string name, int i)
         {
             var button = Ui.Plain(
-                Ot(Short(name), M.Focus?.Index == i ? Palette.Orange : _p.Secondary),
+                SplitCell(Short(name), M.Focus?.Index == i ? Palette.Orange : _p.Secondary),
                 () =>
                 {
                     M.ToggleFocus(i);
@@ -77,14 +77,14 @@ public sealed partial class AnalysisPage : IPage
         void AddRow(string title, double[] splits, string tip) => Header(new[]
         {
             (0, Tipped(Ui.Pad(Ui.T(title, 12, FontWeights.SemiBold, _p.Secondary), 8, 4, 0, 0), tip)),
-            (1, Ot(Fmt.Lap(splits.Sum()), related: true)),
-        }.Concat(splits.Take(names.Count).Select((x, sc) => (sc + 2, Ot(Fmt.Decimal(x, 3))))).ToArray());
+            (1, SplitCell(Fmt.Lap(splits.Sum()), best: true)),
+        }.Concat(splits.Take(names.Count).Select((x, sc) => (sc + 2, SplitCell(Fmt.Decimal(x, 3))))).ToArray());
         Header(new[]
         {
             (0, (FrameworkElement)Ui.Pad(Ui.T("Volta", 12, FontWeights.SemiBold, _p.Secondary), 8, 4, 0, 0)),
-            (1, Ot("Tempo", _p.Secondary)),
+            (1, SplitCell("Tempo", _p.Secondary)),
         }.Concat(names.Select((n, i) => (i + 2, (FrameworkElement)HSector(n, i)))
-              .Concat(new[] { (names.Count + 2, (FrameworkElement)Ot("Δ", _p.Secondary)) })).ToArray());
+              .Concat(new[] { (names.Count + 2, (FrameworkElement)SplitCell("Δ", _p.Secondary)) })).ToArray());
 
         for (var s = 0; s < splits.Count; s++)
         {
@@ -136,26 +136,26 @@ public sealed partial class AnalysisPage : IPage
                     () => { M.SetReference(key); Redraw(); }, M.Reference != key));
 
                 var cells = new List<(int, FrameworkElement)> { (0, tagWrap) };
-                cells.Add((1, Cell(Ot(Fmt.Lap(lap.Time), related: best), all == null ? 0 : lap.Time - all.BestLap.Time, 0.6, best, lap.Counts)));
+                cells.Add((1, Cell(SplitCell(Fmt.Lap(lap.Time), best: best), all == null ? 0 : lap.Time - all.BestLap.Time, 0.6, best, lap.Counts)));
                 for (var sc = 0; sc < names.Count; sc++)
                 {
                     if (lap.Splits is not null && sc < lap.Splits.Length)
                     {
-                        var duvidoso = lap.Counts && all is not null
+                        var bestSplit = lap.Counts && all is not null
                             && Math.Abs(lap.Splits[sc] - all.Best[sc]) < 1e-9;
                         var sector = sc;
-                        var setor = Ui.Plain(Ot(Tiny(lap.Splits[sc], sc), related: duvidoso),
+                        var setor = Ui.Plain(SplitCell(SplitText(lap.Splits[sc], sc), best: bestSplit),
                             () => SelectSector(sector), "Aproximar os gráficos e o mapa neste setor");
                         setor.HorizontalAlignment = HorizontalAlignment.Stretch;
                         setor.VerticalAlignment = VerticalAlignment.Stretch;
-                        cells.Add((sc + 2, Cell(setor, all == null ? 0 : lap.Splits[sc] - all.Best[sc], 0.3, duvidoso, lap.Counts)));
+                        cells.Add((sc + 2, Cell(setor, all == null ? 0 : lap.Splits[sc] - all.Best[sc], 0.3, bestSplit, lap.Counts)));
                     }
                     else
                     {
-                        cells.Add((sc + 2, Ot("—", _p.Secondary)));
+                        cells.Add((sc + 2, SplitCell("—", _p.Secondary)));
                     }
                 }
-                cells.Add((names.Count + 2, Ot(best || !lap.Counts || all is null ? "" : "+" + Fmt.Decimal(lap.Time - all.BestLap.Time, 3), _p.Secondary)));
+                cells.Add((names.Count + 2, SplitCell(best || !lap.Counts || all is null ? "" : "+" + Fmt.Decimal(lap.Time - all.BestLap.Time, 3), _p.Secondary)));
                 var startRow = row;
                 Header(cells.ToArray());
                 if (!lap.Counts)
@@ -182,11 +182,11 @@ public sealed partial class AnalysisPage : IPage
                 {
                     (0, Tipped(Ui.Pad(Ui.T("Desvio padrão", 12, FontWeights.SemiBold, _p.Secondary), 8, 4, 0, 0),
                         "Quanto os tempos variam entre as voltas marcadas: baixo = constante")),
-                    (1, Ot(dev.HasValue ? Fmt.Decimal(dev.Value.Score, 3) : "—", _p.Secondary)),
+                    (1, SplitCell(dev.HasValue ? Fmt.Decimal(dev.Value.Score, 3) : "—", _p.Secondary)),
                 };
                 for (var sc = 0; sc < names.Count; sc++)
                 {
-                    devCells.Add((sc + 2, Ot(dev.HasValue && sc < dev.Value.Inside.Length
+                    devCells.Add((sc + 2, SplitCell(dev.HasValue && sc < dev.Value.Inside.Length
                         ? Fmt.Decimal(dev.Value.Inside[sc], 3) : "—", _p.Secondary)));
                 }
                 Header(devCells.ToArray());
@@ -198,16 +198,16 @@ public sealed partial class AnalysisPage : IPage
             {
                 (0, Tipped(Ui.Pad(Ui.T($"Melhor teórica das {splits.Count}", 12, FontWeights.SemiBold,
                     _p.Secondary), 8, 4, 0, 0), "Melhor parcial de cada setor entre todas as sessões abertas")),
-                (1, Ot(Fmt.Lap(all.Ideal), related: true)),
+                (1, SplitCell(Fmt.Lap(all.Ideal), best: true)),
             }.Concat(Enumerable.Range(0, Math.Min(names.Count, all.Best.Length))
-                .Select(sc => (sc + 2, (FrameworkElement)Ot(Fmt.Decimal(all.Best[sc], 3)))))
+                .Select(sc => (sc + 2, (FrameworkElement)SplitCell(Fmt.Decimal(all.Best[sc], 3)))))
             .ToArray());
         }
         panel.Children.Add(new ScrollViewer { Content = grid,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollMode = ScrollMode.Auto,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        return (chart, panel);
+        return (toggle, panel);
     }
 
     private static FrameworkElement Tipped(FrameworkElement e, string tip)
