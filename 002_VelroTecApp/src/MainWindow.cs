@@ -451,11 +451,11 @@ public sealed class MainWindow : Window
             Background = on ? P.OrangeSoft : Palette.Clear,
             Child = Ui.I(glyph, 18, on ? Palette.Orange : P.Secondary),
         }, onClick, tip);
-        AutomationProperties(b, tip);
+        SetAutomationName(b, tip);
         return b;
     }
 
-    static void AutomationProperties(UIElement e, string name) => Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(e, name);
+    static void SetAutomationName(UIElement e, string name) => Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(e, name);
 
     /// NSOpenPanel xrk/xrz multipla.
     public async Task ImportFiles()

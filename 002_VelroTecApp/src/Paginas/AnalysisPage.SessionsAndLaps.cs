@@ -104,7 +104,7 @@ public sealed partial class AnalysisPage : IPage
         // On an unselected lap the colour bar first selects the lap; the colour flyout is only
         // attached once the lap is selected and the row is redrawn.
         var dot = Ui.Plain(new Border { Width = 26, Height = 26, Background = Palette.Clear, Child = new Border { Width = 10, Height = 3, CornerRadius = new(1), Background = on ? color : Palette.Clear } }, () => { if (!on) M.Toggle(k); }, on ? "Mudar a cor da volta" : null);
-        AutomationProperties(dot, $"Cor da volta {lap.Number}");
+        AutomationProperties.SetName(dot, $"Cor da volta {lap.Number}");
         if (on) dot.Flyout = ColorPicker(k, lap.Number);
         Ui.Add(row, Ui.At(dot, 0, 1));
 

@@ -102,7 +102,7 @@ public sealed partial class AnalysisPage : IPage
     {
         var btn = Ui.Plain(new Border { Width = 24, Height = 20, Child = Ui.I("\uE710", 12, Palette.Orange) },
             () => { }, "Escolher os canais que aparecem nesta lista");
-        AutomationProperties(btn, "Adicionar canal");
+        SetAutomationName(btn, "Adicionar canal");
 
         var flyout = new Flyout { Placement = FlyoutPlacementMode.RightEdgeAlignedTop };
         // The picker is wider and taller than the default presenter allows.
@@ -116,7 +116,7 @@ public sealed partial class AnalysisPage : IPage
         return btn;
     }
 
-    private static void AutomationProperties(UIElement e, string name) => Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(e, name);
+    private static void SetAutomationName(UIElement e, string name) => Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(e, name);
 
     private static Style WidePresenter() => new(typeof(FlyoutPresenter))
     {
