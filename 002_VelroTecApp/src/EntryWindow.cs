@@ -467,9 +467,9 @@ public sealed class EntryWindow : Window
     /// <summary>Lists the password rules, each marked as met or not.</summary>
     public static void FillChecks(StackPanel s, string password, Palette _p)
     {
-        var (len, mix, number) = CloudLogin.PasswordChecks(password);
+        var (len, letter, number) = CloudLogin.PasswordChecks(password);
         s.Children.Clear();
-        foreach (var (label, ok) in new[] { ("8 ou mais", len), ("letras", mix), ("números", number) })
+        foreach (var (label, ok) in new[] { ("8 ou mais", len), ("letras", letter), ("números", number) })
             s.Children.Add(H(4, I(ok ? "\uE73E" : "\uEA3A", 11, ok ? _p.Green : _p.Secondary), T(label, 11, null, ok ? _p.Green : _p.Secondary)));
     }
 

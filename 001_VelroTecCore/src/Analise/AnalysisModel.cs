@@ -311,11 +311,11 @@ namespace VelroTec.Core.Analise;
 	    // The lap colours not yet in use that do not clash with a colour still displayed, so that two
 	    // laps on screen never share it — even a lap taking another's after it was turned off.
 	    var shown = _selected.Where(x => x != k).Select(CustomColor).OfType<string>().ToHashSet();
-	    var free = LapColors.All.Length;
+	    var paletteSize = LapColors.All.Length;
 	    // Picks the first palette index that is unused and not equal to a custom colour of another
 	    // shown lap. Once the palette is used up, an index past its end is taken; ColorHex wraps
 	    // it with a modulo, so colours start to repeat.
-	    _colorIndex[k] = Enumerable.Range(0, free).Cast<int?>()
+	    _colorIndex[k] = Enumerable.Range(0, paletteSize).Cast<int?>()
 		    .FirstOrDefault(i => !used.Contains(i!.Value) && !shown.Contains(LapColors.All[i!.Value]))
 		    ?? Enumerable.Range(0, int.MaxValue).First(i => !used.Contains(i));
     }

@@ -33,12 +33,12 @@ public sealed record DiscoveryReply(
         b[4] = 2;
         // The address is written only when it has four parts that each fit a byte; otherwise bytes
         // 8 to 11 stay zero.
-        var three = ReportedIp.Split('.').Select(v => byte.TryParse(v, out var h) ? (byte?)h : null).ToList();
-        if (three.Count == 4 && three.All(x => x.HasValue))
+        var octets = ReportedIp.Split('.').Select(v => byte.TryParse(v, out var h) ? (byte?)h : null).ToList();
+        if (octets.Count == 4 && octets.All(x => x.HasValue))
         {
             for (var i = 0; i < 4; i++)
             {
-                b[8 + i] = three[i]!.Value;
+                b[8 + i] = octets[i]!.Value;
             }
         }
 

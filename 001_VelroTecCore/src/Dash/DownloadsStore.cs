@@ -106,7 +106,7 @@ public sealed class DownloadsStore
         if (!IsDownloading) return;
         DashLog.Write("download cancelado pelo usuário");
         CancelRequested = true;
-        foreach (var url in _transfers.Values) url.Cancel();
+        foreach (var cts in _transfers.Values) cts.Cancel();
     }
     public bool AutoDownloadEnabled { get; private set; }
     public AutoDownloadActivity AutoActivity { get => _autoActivity; internal set { _autoActivity = value; Notify(); } }
@@ -706,7 +706,7 @@ public sealed class DownloadsStore
             DisconnectedDeviceIds.Add(deviceId);
             // The running transfer is cancelled before taking the gate, since the download holds
             // it until it ends.
-            if (_transfers.TryGetValue(deviceId, out var url)) url.Cancel();
+            if (_transfers.TryGetValue(deviceId, out var cts)) cts.Cancel();
             AutoDownload?.AbortVisit(deviceId);
             await AcquireGate();
             bool left;
@@ -894,8 +894,8 @@ public sealed class DownloadsStore
             // A slow client gets at least size / rate plus the slack. Example: 600000 bytes at
             // 2000 B/s with 30 s slack gives 330 s if the normal budget is shorter.
             if (client is ISlowTransfer slow) total = TimeSpan.FromSeconds(Math.Max(total.TotalSeconds, session.Size / slow.BytesPerSecond + Timeouts.TotalSlack.TotalSeconds));
-            using var url = new CancellationTokenSource();
-            _transfers[plan.Info.Id] = url;
+            using var cts = new CancellationTokenSource();
+            _transfers[plan.Info.Id] = cts;
             // The previous index record is kept so a failure after marking can restore it rather
             // than leave the session marked as downloaded.
             var previous = Index.Record(session, plan.Info.Id);
@@ -911,7 +911,7 @@ public sealed class DownloadsStore
                         // Progress callbacks may come from another thread, so the row update is
                         // posted to the interface context.
                         Post(() => SetProgress(rowId, fraction));
-                    }, ct), url.Token);
+                    }, ct), cts.Token);
                 // A disconnect that lands after the bytes arrived still discards the file, so
                 // nothing is stored for a device the operator released.
                 if (DisconnectedDeviceIds.Contains(plan.Info.Id)) { TryDelete(temp); throw new OperationCanceledException(); }
@@ -1010,17 +1010,17 @@ public sealed class DownloadsStore
     /// o <c>.xrk</c> descompactado (<see cref="Zlib.Inflate"/>); se não der, fica só o arquivo do dash.</summary>
     (string Path, string? Xrk) StoreFile(string temp, DeviceInfo info, DashSession session, string folder)
     {
-        var cliente = Path.Combine(Root, folder, session.DayFolder);
-        var path = Path.Combine(cliente, session.FileName);
+        var dayFolder = Path.Combine(Root, folder, session.DayFolder);
+        var path = Path.Combine(dayFolder, session.FileName);
         // The day folder and file name come from the device, so the final path must stay inside
         // both the library root and the day folder; otherwise the temporary file is removed and
         // the session fails.
-        if (!IsUnder(Root, path) || !IsUnder(cliente, path))
+        if (!IsUnder(Root, path) || !IsUnder(dayFolder, path))
         {
             TryDelete(temp);
             throw new IOException($"Caminho da sessão fora da biblioteca: {session.DayFolder}/{session.FileName}");
         }
-        Directory.CreateDirectory(cliente);
+        Directory.CreateDirectory(dayFolder);
         // The file is moved in under a ".part" name first, then renamed, so the final name only
         // ever appears complete.
         var part = path + ".part";

@@ -28,7 +28,7 @@ public sealed partial class WiFiException : Exception
     /// <summary>
     /// Whether the join was refused for a wrong password.
     /// </summary>
-    public static bool IsWrongPassword(Exception e) => e is WiFiException dash && dash.Failure == WiFiFailure.InvalidCredential;
+    public static bool IsWrongPassword(Exception e) => e is WiFiException wifi && wifi.Failure == WiFiFailure.InvalidCredential;
 
     /// <summary>
     /// False only where the failure names a cause other than the password.
@@ -100,13 +100,13 @@ public static class AimSsid
     /// The SSID's serial field, when it is a number.
     /// </summary>
     public static string? NumericSerial(string ssid) =>
-        Serial(ssid) is { } hex && uint.TryParse(hex, out var n) ? hex : null;
+        Serial(ssid) is { } serial && uint.TryParse(serial, out var n) ? serial : null;
 
     /// <summary>
     /// The SSID's serial as a number, or the SSID itself when it carries none.
     /// </summary>
     public static string PasswordAccount(string ssid) =>
-        Serial(ssid) is { } hex && uint.TryParse(hex, out var n)
+        Serial(ssid) is { } serial && uint.TryParse(serial, out var n)
             ? n.ToString(System.Globalization.CultureInfo.InvariantCulture)
             : ssid;
 }

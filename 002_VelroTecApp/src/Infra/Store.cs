@@ -355,13 +355,13 @@ public sealed class Store
         var math = Database.MathChannels.ToList();
         Task.Run(() =>
         {
-            var loaded = new List<(int Lap, DatabaseEntry Entry, AnalysisData Data)>();
-            foreach (var (lap, e) in found)
+            var loaded = new List<(int Session, DatabaseEntry Entry, AnalysisData Data)>();
+            foreach (var (session, e) in found)
             {
                 // Sessions after the first are read against the first loaded session's origin so
                 // they align for comparison; if the first file fails, the next one that opens
                 // becomes the reference.
-                try { loaded.Add((lap, e, AnalysisModel.Read(e, loaded.Count > 0 ? loaded[0].Data.Origin : null, math))); }
+                try { loaded.Add((session, e, AnalysisModel.Read(e, loaded.Count > 0 ? loaded[0].Data.Origin : null, math))); }
                 // Arquivo removido ou ilegível: a relembrança continua com o que abre.
                 catch (Exception ex) { Log.Write("Análise: não reabriu " + e.Id + ": " + ex.Message); }
             }

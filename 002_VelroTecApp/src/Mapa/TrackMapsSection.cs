@@ -154,7 +154,7 @@ public sealed class TrackMapsSection
         Render();
         if (data is null) return;
         var lapNumber = await ReferenceLapChooser.Show(root, _p, entry, data, Db.MapOffsetFor(_track));
-        if (lapNumber is not { } best) return;
+        if (lapNumber is not { } lap) return;
         // Track and database are captured in locals so the corner-name callback uses the same
         // values for the whole build, without reading the fields again.
         var track = _track;
@@ -162,8 +162,8 @@ public sealed class TrackMapsSection
         var map = TrackMap.FromSession(
             track,
             db.MapsFor(track).Count,
-            $"{entry.Session.FileName} · {entry.Session.Date} · volta {best}",
-            data, best,
+            $"{entry.Session.FileName} · {entry.Session.Date} · volta {lap}",
+            data, lap,
             (_, g) => db.CornerName(track, g.Lat, g.Lon));
         // The suggested map is saved only if the editor returns a result; cancelling leaves the
         // database untouched.

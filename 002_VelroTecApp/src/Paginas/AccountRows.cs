@@ -197,9 +197,9 @@ public sealed class AccountRows
 
     void UpdatePassword()
     {
-        var (six, upper, digit) = CloudLogin.PasswordChecks(_newPassword.Password);
+        var (length, letter, number) = CloudLogin.PasswordChecks(_newPassword.Password);
         // Saving needs all three password rules and no operation in progress.
-        _savePassword.IsEnabled = six && upper && digit && !_busy;
+        _savePassword.IsEnabled = length && letter && number && !_busy;
     }
 
     async System.Threading.Tasks.Task SavePassword()

@@ -94,7 +94,7 @@ public sealed partial class AnalysisPage
             // An early return leaves the list empty.
             _pins.Clear();
             if (w <= Left + 4 || h <= 8) return;
-            var vis = _page.ByTime;
+            var byTime = _page.ByTime;
             var (lo, hi) = Range;
             List<(LapKey k, double[] xs, double?[] vs)> series = Curves();
             var isPhases = _ch.Id == "phase";
@@ -213,7 +213,7 @@ public sealed partial class AnalysisPage
                 }
                 foreach (var (k, note) in notes)
                 {
-                    var v = M.CursorAt(k, note.Time, vis);
+                    var v = M.CursorAt(k, note.Time, byTime);
                     // Notes are only placed when their mapped time falls inside the window and the
                     // lap has a value there. Everything else is skipped, and they get no hit entry
                     // in _pins.

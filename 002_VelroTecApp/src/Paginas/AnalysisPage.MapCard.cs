@@ -244,10 +244,10 @@ public sealed partial class AnalysisPage : IPage
         var card = CardTransform(w, h);
         foreach (var seg in M.Segments)
         {
-            if (M.Middle(seg) is not (var dist, var side)) continue;
+            if (M.Middle(seg) is not (var x, var y)) continue;
             // The offset of 16 must match the one used when the number is drawn, otherwise clicks
             // would miss the visible labels.
-            var (px, py) = fit.OffsetPoint(dist, side, seg.Middle, trace, 16);   // o mesmo pulo do número
+            var (px, py) = fit.OffsetPoint(x, y, seg.Middle, trace, 16);   // o mesmo pulo do número
             // Positions are turned into screen coordinates with the card rotation, because
             // MarkerAt compares them with raw pointer positions.
             list.Add((seg.Index, Vector2.Transform(MapDraw.V((px, py)), card)));

@@ -214,7 +214,7 @@ public sealed partial class AnalysisPage : IPage {
             var scaleKey = lap is { } key ? M.SessionId(key) ?? $"#{key.S}" : null;
             if (scaleKey != _scaleFor) {
                 _scaleFor = scaleKey;
-                if (lap is { } msf) _scale = M.OnboardScaleOf(msf.S);
+                if (lap is { } shownLap) _scale = M.OnboardScaleOf(shownLap.S);
             }
             // A null path also counts as a change, so removing the video reloads the player with
             // null.

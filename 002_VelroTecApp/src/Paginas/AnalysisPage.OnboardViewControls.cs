@@ -30,7 +30,7 @@ public sealed partial class AnalysisPage : IPage
         {
             StackPanel Body = Ui.V(6, Ui.T("Medidores", 13, FontWeights.SemiBold));
             // Only the lap's own session is checked. With no lap, RPM stays enabled.
-            bool NoRpm = Lap is { } LapKey && M.RpmChannel(LapKey.S) is null;
+            bool NoRpm = Lap is { } Key && M.RpmChannel(Key.S) is null;
             foreach (OnboardStat Stat in OnboardStats.All)
             {
                 // This is a per-iteration copy for the click closure.
