@@ -10,8 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Interop;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.XamlTypeInfo;
-using LoginIn = VelroTec.Core.Nuvem.CloudLogin;
-using LoginOut = VelroTec.Core.Nuvem.CloudEntry.SignIn;
 
 namespace VelroTec.App;
 
@@ -22,7 +20,7 @@ namespace VelroTec.App;
 public sealed class App : Application, IXamlMetadataProvider
 {
     private Window? _window;
-    private LoginIn? _login;
+    private CloudLogin? _login;
 
     private readonly XamlControlsXamlMetaDataProvider _xamlTypes = new();
     public IXamlType GetXamlType(Type type) => _xamlTypes.GetXamlType(type);
@@ -43,7 +41,7 @@ public sealed class App : Application, IXamlMetadataProvider
         foreach (var key in new[] { "SystemAccentColor", "SystemAccentColorLight1", "SystemAccentColorLight2", "SystemAccentColorDark1", "SystemAccentColorDark2" })
             Resources[key] = Palette.OrangeColor;
 
-        _login = new LoginIn(Store.CloudSettings, new Cofre("VelroTec · nuvem"));
+        _login = new CloudLogin(Store.CloudSettings, new Cofre("VelroTec · nuvem"));
         Open();
     }
 
@@ -58,7 +56,7 @@ public sealed class App : Application, IXamlMetadataProvider
         try { entry = CloudEntry.Decide(SessionDatabase.DefaultRoot, login.StoredSession); }
         catch (NucleoException e)
         {
-            entry = new LoginOut();
+            entry = new CloudEntry.SignIn();
             notice = e.Message;
         }
 

@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using UiSettings = Windows.UI.ViewManagement.UISettings;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Graphics;
 using Windows.Storage.Pickers;
@@ -388,7 +387,7 @@ public sealed class MainWindow : Window
         Rebuild();
     }
 
-    readonly UiSettings uiSettings = new();
+    readonly Windows.UI.ViewManagement.UISettings uiSettings = new();
 
     void ApplyTheme()
     {

@@ -21,7 +21,6 @@ using System.Numerics;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI;
-using R = VelroTec.App.Paginas.AnalysisPage;
 
 namespace VelroTec.App.Paginas;
 
@@ -114,7 +113,7 @@ public sealed partial class AnalysisPage
             }
             if (!double.IsFinite(ymin)) { ymin = 0; ymax = 1; }     // nada visível: escala padrão
             // se o canal é comparável, a reta do zero tem que aparecer
-            if (R.IsComparison(_ch.Id)) { ymin = Math.Min(ymin, 0); ymax = Math.Max(ymax, 0); }
+            if (AnalysisPage.IsComparison(_ch.Id)) { ymin = Math.Min(ymin, 0); ymax = Math.Max(ymax, 0); }
             // A flat channel would otherwise divide by zero in Y(). For example, a constant 5
             // becomes the range 4..6 before padding.
             if (ymax - ymin < 1e-9) { ymin -= 1; ymax += 1; }
@@ -143,7 +142,7 @@ public sealed partial class AnalysisPage
                     ds.DrawLine(Px(tt), 0, Px(tt), h, Palette.WithAlpha(grade, 0.12), 0.5f, grid);
                 ds.DrawLine(Left, 0, Left, h, P.LineColor, 1);   // o eixo do tempo separa o título e os rótulos do Y do gráfico
                 DrawTitle(ds, h, text);
-                if (R.IsComparison(_ch.Id))
+                if (AnalysisPage.IsComparison(_ch.Id))
                     ds.DrawLine(Left, Y(0), w, Y(0), Palette.WithAlpha(grade, 0.45), 0.8f);
                 using (ds.CreateLayer(1f, new Rect(Left, 0, w - Left, h)))
                 {

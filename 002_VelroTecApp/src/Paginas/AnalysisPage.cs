@@ -3,7 +3,6 @@ using VelroTec.App.Mapa;
 using VelroTec.Core.Analise;
 using VelroTec.Core.Database;
 using VelroTec.Core.Telemetria;
-using TmLap = VelroTec.Core.Telemetria.LapTrace;
 using FontWeights = Microsoft.UI.Text.FontWeights;
 using static VelroTec.App.Infra.Ui;
 using Microsoft.Graphics.Canvas;
@@ -252,7 +251,7 @@ public sealed partial class AnalysisPage : IPage
     }
 
     // Cabeçalhos das colunas da régua ao vivo: o tempo de cada volta, na cor dela.
-    private FrameworkElement LapTitles(List<(LapKey Key, TmLap Lap)> laps)
+    private FrameworkElement LapTitles(List<(LapKey Key, LapTrace Lap)> laps)
     {
         var row = new Grid();
         Ui.Col(row, Star(1));
