@@ -124,7 +124,7 @@ public static class Library
                 // LastWriteTime is local time; it is only a fallback date, which Fill replaces
                 // when the .xrk carries a valid date.
                 var modified = fi.LastWriteTime;
-                var baseSession = new DashSession(
+                var session = new DashSession(
                     FileName: name,
                     Size: size,
                     Date: modified.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture),
@@ -136,7 +136,6 @@ public static class Library
                     "");
 
                 var extension = Path.GetExtension(src).ToLowerInvariant();
-                var session = baseSession;
                 // A .xrz is filled only after it has been copied and inflated below, because only
                 // the inflated .xrk can be read.
                 if (extension == ".xrk")
@@ -210,13 +209,12 @@ public static class Library
             };
         }
         var best = info.BestLap;
-        var filled = s with
+        return s with
         {
             Laps = info.Laps.Count,
             BestLapNumber = best?.Number,
             BestLapMs = best is null ? null : (long)Math.Round(best.Duration * 1000.0, MidpointRounding.AwayFromZero),
         };
-        return filled;
     }
 
     // ---- remoção ------------------------------------------------------

@@ -28,7 +28,7 @@ public static class MathEngine
         var frame = session.CopyWith(
             session.Channels.Where(c => needs.Contains(c.Name.ToLowerInvariant())).ToList(),
             session.Gps.Count <= 2 ? session.Gps : new List<GpsSample> { session.Gps[0], session.Gps[^1] });
-        var (comp, errs) = Nucleo.Nucleo.Value(
+        return Nucleo.Nucleo.Value(
             Op.MathEvaluate,
             w => { Nucleo.Codec.Maths(w, list); Nucleo.Codec.Session(w, frame); },
             r =>
@@ -40,7 +40,6 @@ public static class MathEngine
                 foreach (var (k, v) in r.List(x => (x.Str(), x.Str()))) errs[k] = v;
                 return (comp, errs);
             });
-        return (comp, errs);
     }
 
     // ---------------------------------------------------- import .ajmc

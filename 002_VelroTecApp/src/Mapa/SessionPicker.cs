@@ -72,12 +72,9 @@ public static class SessionPicker
                     foreach (var t in stats.Children.OfType<TextBlock>()) t.HorizontalAlignment = HorizontalAlignment.Right;
                     Ui.Add(row, Ui.At(stats, 0, 2));
                 }
-                // The current entry goes into a local before the click lambda so each button picks
-                // its own session.
-                var entry = e;
                 // The flyout is hidden before pick runs, so the picker is already closed when the
                 // picked session is handled.
-                var button = Ui.Wide(Ui.Plain(row, () => { f!.Hide(); pick(entry); }));
+                var button = Ui.Wide(Ui.Plain(row, () => { f!.Hide(); pick(e); }));
                 button.HorizontalContentAlignment = HorizontalAlignment.Stretch;
                 list.Children.Add(button);
             }

@@ -118,13 +118,11 @@ public sealed class AdminPage : IPage
         _side.Children.Add(Ui.Pad(Ui.Heading(_p, "Admin"), 0, 18, 0, 8));
         foreach (var s in All)
         {
-            // Local copy so each click handler keeps its own section.
-            var sec = s;
             _side.Children.Add(Ui.SidebarItem(_p, Title(s), Glyph(s), s == _section && Unlocked,
                 // O número de contas aparece ao lado de Usuários.
                 s == AdminSection.Users && _users.Count > 0 ? _users.Count : null, () =>
                 {
-                    _section = sec;
+                    _section = s;
                     _selected = null;
                     _error = null;
                     // Leaving a section drops the open account and the old error before anything
@@ -311,12 +309,11 @@ public sealed class AdminPage : IPage
             // Matches runs on the cached _users, so filtering needs no trip to the cloud.
             foreach (var u in _users.Where(x => x.Matches(_search, _plan)))
             {
-                var user = u;
                 var state = u.Disabled ? "Desativada" : u.IsAdmin ? "Admin" : "";
                 var row = Row(false,
                     u.Name is { Length: > 0 } ? $"{u.Email} · {u.Name}" : u.Email,
                     u.PlanLabel, u.Sessions.ToString(), $"{Size(u.Bytes)} de {Size(u.LimitBytes)}", Date(u.LastSync), state);
-                list.Children.Add(Ui.Wide(Ui.Plain(row, () => { _selected = user; Redraw(); })));
+                list.Children.Add(Ui.Wide(Ui.Plain(row, () => { _selected = u; Redraw(); })));
             }
         }
     }

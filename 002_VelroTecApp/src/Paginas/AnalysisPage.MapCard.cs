@@ -142,14 +142,13 @@ public sealed partial class AnalysisPage : IPage
         m.Items.Add(new MenuFlyoutItem { Text = "Fundo do mapa", IsEnabled = false, FontWeight = FontWeights.SemiBold });
         foreach (var val in new[] { MapBackground.None, MapBackground.Satellite, MapBackground.Osm })
         {
-            var v = val;
             var r = new RadioMenuFlyoutItem { Text = MapBackgrounds.Title(val),
                 IsChecked = MapSetting.Current == val, GroupName = "fundo", IsEnabled = MapSetting.Available(val) };
             // An unavailable background stays listed but disabled, and its tooltip says why.
             if (!MapSetting.Available(val)) ToolTipService.SetToolTip(r, "Ainda sem imagens de satélite no Windows");
             // The backdrop is cleared so the image of the previous background is not drawn while
             // the new one loads.
-            r.Click += (_, _) => { MapSetting.Set(v); _backdrop?.Clear(); Redraw(); };
+            r.Click += (_, _) => { MapSetting.Set(val); _backdrop?.Clear(); Redraw(); };
             m.Items.Add(r);
         }
         b.Flyout = m;

@@ -33,8 +33,6 @@ public sealed partial class AnalysisPage : IPage
             bool NoRpm = Lap is { } Key && M.RpmChannel(Key.S) is null;
             foreach (OnboardStat Stat in OnboardStats.All)
             {
-                // This is a per-iteration copy for the click closure.
-                OnboardStat S = Stat;
                 CheckBox Box = new()
                 {
                     Content = OnboardStats.Title(Stat),
@@ -52,7 +50,7 @@ public sealed partial class AnalysisPage : IPage
                     // The list is built from _card.Stats rather than Shown, so that a toggle
                     // applies to the saved card state. It is saved to the layout before the card,
                     // then the overlay is redrawn.
-                    List<string> Stats = OnboardStats.Toggled(_card.Stats, S, Box.IsChecked == true);
+                    List<string> Stats = OnboardStats.Toggled(_card.Stats, Stat, Box.IsChecked == true);
                     _page._layout.SetStats(_id, Stats);
                     _card.Stats = Stats;
                     _overlay.Invalidate();
@@ -60,8 +58,7 @@ public sealed partial class AnalysisPage : IPage
                 Body.Children.Add(Box);
             }
             Body.Padding = new Thickness(4);
-            Flyout Flyout = new() { Content = Body, Placement = FlyoutPlacementMode.Bottom };
-            return Flyout;
+            return new Flyout { Content = Body, Placement = FlyoutPlacementMode.Bottom };
         }
 
         /// <summary>O que está na tela depende de se há vídeo, se o arquivo pode ser tocado e se o vídeo já está preso a uma
@@ -201,13 +198,13 @@ public sealed partial class AnalysisPage : IPage
             Panel.Children.Add(Detach(_slider));
             Grid Row = new();
             Ui.Col(Row, Ui.Auto, Ui.Auto, Ui.Star(1), Ui.Auto, Ui.Auto);
-            Ui.Add(Row, Ui.At((ButtonBase)Icon12(_syncPlayIcon, TogglePlay, "Tocar / pausar"), 0, 0));
+            Ui.Add(Row, Ui.At(Icon12(_syncPlayIcon, TogglePlay, "Tocar / pausar"), 0, 0));
             _clock.VerticalAlignment = VerticalAlignment.Center;
             _clock.Margin = new Thickness(4, 0, 0, 0);
             Detach(_clock);
             Ui.Add(Row, Ui.At(_clock, 0, 1));
-            Ui.Add(Row, Ui.At((ButtonBase)Icon12(Ui.I("\uE892", 12, P.Text), () => { _player.Step(-1); ShowClocks(); }, "Quadro anterior (segure para continuar)", true), 0, 3));
-            Ui.Add(Row, Ui.At((ButtonBase)Icon12(Ui.I("\uE893", 12, P.Text), () => { _player.Step(1); ShowClocks(); }, "Próximo quadro (segure para continuar)", true), 0, 4));
+            Ui.Add(Row, Ui.At(Icon12(Ui.I("\uE892", 12, P.Text), () => { _player.Step(-1); ShowClocks(); }, "Quadro anterior (segure para continuar)", true), 0, 3));
+            Ui.Add(Row, Ui.At(Icon12(Ui.I("\uE893", 12, P.Text), () => { _player.Step(1); ShowClocks(); }, "Próximo quadro (segure para continuar)", true), 0, 4));
             Panel.Children.Add(Row);
             Panel.Children.Add(Ui.T("Pare no quadro em que o kart cruza a linha de chegada e escolha a volta que começa ali.", 11, null, P.Secondary, true));
             // The sync choice is used before the current lap. The index is checked because the
@@ -281,8 +278,8 @@ public sealed partial class AnalysisPage : IPage
             SyncLabel.VerticalAlignment = VerticalAlignment.Center;
             SyncLabel.Margin = new Thickness(0, 0, 4, 0);
             Ui.Add(Grid, Ui.At(SyncLabel, 0, 3));
-            Ui.Add(Grid, Ui.At((ButtonBase)Icon12(Ui.I("\uE892", 12, P.Text), () => Nudge(-1.0 / _player.Fps), "Mostrar o quadro anterior neste ponto (segure para continuar)", true), 0, 4));
-            Ui.Add(Grid, Ui.At((ButtonBase)Icon12(Ui.I("\uE893", 12, P.Text), () => Nudge(1.0 / _player.Fps), "Mostrar o próximo quadro neste ponto (segure para continuar)", true), 0, 5));
+            Ui.Add(Grid, Ui.At(Icon12(Ui.I("\uE892", 12, P.Text), () => Nudge(-1.0 / _player.Fps), "Mostrar o quadro anterior neste ponto (segure para continuar)", true), 0, 4));
+            Ui.Add(Grid, Ui.At(Icon12(Ui.I("\uE893", 12, P.Text), () => Nudge(1.0 / _player.Fps), "Mostrar o próximo quadro neste ponto (segure para continuar)", true), 0, 5));
             return Grid;
         }
 

@@ -75,9 +75,7 @@ public sealed class ConfigPage : IPage
         _side.Children.Add(Ui.Pad(Ui.Heading(_p, "Configuração"), 0, 18, 0, 8));
         foreach (var s in All)
         {
-            var sec = s;
-            // The loop variable is copied so each sidebar click sets its own section.
-            _side.Children.Add(Ui.SidebarItem(_p, Title(s), Glyph(s), s == _section, null, () => { _section = sec; Refresh(); }));
+            _side.Children.Add(Ui.SidebarItem(_p, Title(s), Glyph(s), s == _section, null, () => { _section = s; Refresh(); }));
         }
     }
 

@@ -153,10 +153,8 @@ public sealed class DatabasePages : IPage
         stack.Children.Add(Ui.Heading(_p, "Database"));
         foreach (DbSection section in DbSectionText.All)
         {
-            // Copy of the loop variable for the lambda, so each item opens its own section.
-            DbSection s = section;
             stack.Children.Add(Ui.SidebarItem(_p, DbSectionText.Title(section), DbSectionText.Glyph(section),
-                _section == section, Count(section), () => { _section = s; Redraw(); }));
+                _section == section, Count(section), () => { _section = section; Redraw(); }));
         }
 
         // "Organizar por" só vale para a seção de sessões.
@@ -173,13 +171,12 @@ public sealed class DatabasePages : IPage
         MenuFlyout order = new();
         foreach (DatabaseGrouping option in DatabaseGroupingText.All)
         {
-            DatabaseGrouping g = option;
             ToggleMenuFlyoutItem item = new()
             {
                 Text = DatabaseGroupingText.Title(option), IsChecked = option == _grouping,
             };
             // A new grouping makes the old group key meaningless, so the open group is closed.
-            item.Click += (_, _) => { _grouping = g; _groupKey = null; Redraw(); };
+            item.Click += (_, _) => { _grouping = option; _groupKey = null; Redraw(); };
             order.Items.Add(item);
         }
 
@@ -309,9 +306,8 @@ public sealed class DatabasePages : IPage
         _sortText = Ui.T(DatabaseGroupingText.Title(_sort), 13);
         foreach (DatabaseSort s in new[] { DatabaseSort.Newest, DatabaseSort.OldestFirst })
         {
-            DatabaseSort sort = s;
             sortMenu.Items.Add(Ui.Item(DatabaseGroupingText.Title(s), () =>
-            { _sort = sort; _sortText.Text = DatabaseGroupingText.Title(sort); Redraw(); }));
+            { _sort = s; _sortText.Text = DatabaseGroupingText.Title(s); Redraw(); }));
         }
         StackPanel sortFace = Ui.H(8, _sortText, Ui.I("\uE8CB", 10, _p.Secondary));
         Button sortButton = new()
