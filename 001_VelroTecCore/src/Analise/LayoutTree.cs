@@ -129,25 +129,25 @@ public sealed class LayoutNode
     {
         // These minimums match the board's fixed sizes: 34 for a collapsed card, and 100 high or
         // 150 wide for an open one.
-        if (Card != null) return Card.Minimized ? 34 : vertical ? 100 : 150;
+        if (Card != null) return Card.Minimized ? AnalysisLayout.HeaderHeight : vertical ? AnalysisLayout.MinHeight : AnalysisLayout.MinWidth;
         var minimos = Children.Select(c => c.Minimum(vertical)).ToList();
         // Across the cut, children sit side by side, so the widest minimum wins. Along the cut,
         // the minimums add up plus one 12-unit gap between each pair.
         if (Vertical != vertical) return minimos.DefaultIfEmpty(0).Max();
-        return minimos.Sum() + 12 * (minimos.Count - 1);
+        return minimos.Sum() + AnalysisLayout.Gap * (minimos.Count - 1);
     }
 
     public double[] Lengths(double total)
     {
         var livres = new SortedSet<int>(Enumerable.Range(0, Children.Count));
         // Collapsed children get a fixed 34 and take no share of the weights.
-        var resto = total - 12 * (Children.Count - 1);
+        var resto = total - AnalysisLayout.Gap * (Children.Count - 1);
         var outv = new double[Children.Count];
         for (var i = 0; i < Children.Count; i++)
         {
             if (Children[i].Card?.Minimized ?? false)
             {
-                outv[i] = 34;
+                outv[i] = AnalysisLayout.HeaderHeight;
                 resto -= outv[i];
                 livres.Remove(i);
             }
@@ -237,7 +237,7 @@ public sealed class BoardPlacement
             {
                 // The divider fills the 12-unit gap just before child i. At that point start
                 // already includes the gap.
-                double gap = 12;
+                double gap = AnalysisLayout.Gap;
                 // Every divider of a node shares the same lens array, so a drag can read and
                 // change the whole row.
                 Dividers.Add(new Divider(n.Id, i - 1, n.Vertical,
@@ -245,7 +245,7 @@ public sealed class BoardPlacement
                     lens, n.Children.Select(c => c.Minimum(n.Vertical)).ToArray(), fixes));
             }
             Place(n.Children[i], n.Vertical ? new Box(r.X, r.Y + start, r.W, lens[i]) : new Box(r.X + start, r.Y, lens[i], r.H));
-            start += lens[i] + 12;
+            start += lens[i] + AnalysisLayout.Gap;
         }
     }
 }

@@ -33,7 +33,7 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
         // Com o PIN guardado, senão o da fábrica. Errado, o Dash desconecta;
         // pede outro ou lança PinRejected.
         var saved = _pins?.Get(Name);
-        var pin = saved ?? "000000";
+        var pin = saved ?? AlfanoProtocol.DefaultPin;
         var typed = false;
         // Up to 4 PINs are tried. typed tells the prompt whether the rejected PIN was one the user
         // entered.
@@ -43,7 +43,7 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
             {
                 // Guarda o PIN só depois de o Dash confirmar; se o da fábrica passou,
                 // o guardado sobra.
-                if (pin != "000000") _pins?.Set(pin, Name);
+                if (pin != AlfanoProtocol.DefaultPin) _pins?.Set(pin, Name);
                 else if (saved is not null) _pins?.Delete(Name);
                 return;
             }
@@ -117,16 +117,16 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
     async Task<byte[]> Pages(long address, long bytes, CancellationToken ct,
                              Action<long>? progress = null)
     {
-        var output = new List<byte>((int)Math.Min(bytes + 256, int.MaxValue));
+        var output = new List<byte>((int)Math.Min(bytes + AlfanoProtocol.PageSize, int.MaxValue));
         // Round up to whole 256-byte pages. For example, 600 bytes needs 3 pages (768 bytes), and
         // the extra 168 are trimmed at the end.
-        long total = (bytes + 256 - 1) / 256;
+        long total = (bytes + AlfanoProtocol.PageSize - 1) / AlfanoProtocol.PageSize;
         for (long done = 0; done < total;)
         {
             ct.ThrowIfCancellationRequested();
             // Each request asks for at most 8 pages, so the last request may be shorter.
-            var n = (int)Math.Min(8, total - done);
-            output.AddRange(await ReadPages(AlfanoCommand.Pages(address + done * 256, n), n, ct));
+            var n = (int)Math.Min(AlfanoProtocol.MaxPagesPerRead, total - done);
+            output.AddRange(await ReadPages(AlfanoCommand.Pages(address + done * AlfanoProtocol.PageSize, n), n, ct));
             done += n;
             // Progress is capped at the requested size, because the last page can run past it.
             progress?.Invoke(Math.Min(output.Count, bytes));
@@ -161,7 +161,7 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
         await Session(() => Task.FromResult(0), ct);
         // Without a reported serial, the name after the "ALFANO-" prefix is used. If the name is
         // no longer than the prefix, the whole name is used.
-        var serial = Link.Serial(Id) ?? (Name.Length > "ALFANO-".Length ? Name["ALFANO-".Length..] : Name);
+        var serial = Link.Serial(Id) ?? (Name.Length > AlfanoProtocol.NamePrefix.Length ? Name[AlfanoProtocol.NamePrefix.Length..] : Name);
         var digits = serial.Length > 8 ? serial[^8..] : serial;
         // Use the last 8 characters as a hex uint. If they do not parse or give zero, fall back to
         // the hash, so the id is never zero.
@@ -189,7 +189,7 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
         lock (_lock) if (_downloading > 0 && _lastList is not null) return _lastList;
         return await Session(async () =>
         {
-            var dir = AlfanoDirectory.Parse(await Block(15, ct));
+            var dir = AlfanoDirectory.Parse(await Block(AlfanoDirectory.Block, ct));
             if (dir is null) return [];
             var found = new List<AlfanoEntry>();
             foreach (var index in dir.Entries)

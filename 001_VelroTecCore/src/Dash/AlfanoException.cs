@@ -40,7 +40,7 @@ public sealed partial class AlfanoException : Exception, IDeviceGoneError
         {
             return body();
         }
-        catch (NucleoException e) when (e.Domain == 3u)
+        catch (NucleoException e) when (e.Domain == NucleoException.Alfano)
         {
             // Only core errors of domain 3 are translated; other domains propagate unchanged, and
             // any code other than 1 or 2 becomes InvalidFile.

@@ -14,7 +14,7 @@ public static class AdminMirror
         // Only ASCII letters, digits and hyphens pass, so the id can hold no separator, dot or
         // drive colon and cannot climb out of the cache root.
         if (account.Length <= 0 || !account.All(c => char.IsAsciiLetterOrDigit(c) || c == '-'))
-            throw new NucleoException(7u, 10u, "conta inválida");
+            throw new NucleoException(NucleoException.Conta, (uint)CloudError.BadResponse, "conta inválida");
         return Path.Combine(cacheRoot, account);
     }
 
@@ -40,7 +40,7 @@ public static class AdminMirror
         {
             progress?.Report($"Baixando arquivo {i + 1} de {files.Count}…");
             var data = await api.Cloud.DownloadSigned(files[i].Url)
-                ?? throw new NucleoException(7u, 1u, $"{files[i].Name}: a nuvem não entregou o arquivo");
+                ?? throw new NucleoException(NucleoException.Conta, (uint)CloudError.Offline, $"{files[i].Name}: a nuvem não entregou o arquivo");
             Nucleo.Nucleo.Call(Op.EspelhoGravar, w => { w.Str(folder); w.Str(files[i].Name); w.Data(data); w.Str(files[i].Sha); }, _ => 0);
         }
         return folder;

@@ -38,7 +38,7 @@ public sealed class CloudLogin
         _secrets.Set(s.Text, Config.Base);
     }
 
-    static NucleoException NoLogin(string m) => new(7, 10, m);
+    static NucleoException NoLogin(string m) => new(NucleoException.Conta, (uint)CloudError.BadResponse, m);
 
     /// <summary>Open the door with an account that already has a password.</summary>
     public async Task SignIn(string email, string password)
@@ -84,7 +84,7 @@ public sealed class CloudLogin
     public async Task SetPassword(string password)
     {
         // Without a session this fails with domain 7, code 2 before any request is made.
-        CloudSession s = Session ?? throw new NucleoException(7, 2, "Entre na sua conta primeiro.");
+        CloudSession s = Session ?? throw new NucleoException(NucleoException.Conta, (uint)CloudError.Expired, "Entre na sua conta primeiro.");
         await CloudCore.Account(_http, Config, "nova_senha", s.Text, password);
     }
 

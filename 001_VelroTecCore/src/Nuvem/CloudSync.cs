@@ -96,7 +96,7 @@ public sealed class CloudSync : IDisposable
         StateChanged?.Invoke();
     }
 
-    private CloudConfig Cfg => Config ?? throw new NucleoException(7, 8, "Sem servidor da nuvem configurado.");
+    private CloudConfig Cfg => Config ?? throw new NucleoException(NucleoException.Conta, (uint)CloudError.Refused, "Sem servidor da nuvem configurado.");
 
     public void Configure(CloudConfig? config)
     {
@@ -119,7 +119,7 @@ public sealed class CloudSync : IDisposable
     public async Task SignIn(string email, string password)
     {
         var result = await CloudCore.Account(_http, Cfg, "entrar", null, new[] { email, password });
-        if (result.Session is null) throw new NucleoException(7, 10, "Entrada sem login.");
+        if (result.Session is null) throw new NucleoException(NucleoException.Conta, (uint)CloudError.BadResponse, "Entrada sem login.");
         await SignedInWith(result.Session);
     }
 
@@ -146,7 +146,7 @@ public sealed class CloudSync : IDisposable
             _ => "recovery",
         };
         var result = await CloudCore.Account(_http, Cfg, "confirmar_codigo", null, new[] { email, code, type });
-        if (result.Session is null) throw new NucleoException(7, 10, "Código sem login.");
+        if (result.Session is null) throw new NucleoException(NucleoException.Conta, (uint)CloudError.BadResponse, "Código sem login.");
         await SignedInWith(result.Session);
     }
 
@@ -224,7 +224,7 @@ public sealed class CloudSync : IDisposable
             catch (NucleoException) { }
         }
         return TotpEnrollment.FromJson((await Authed("fator_criar", name)).Json ?? "{}")
-            ?? throw new NucleoException(7, 10, "Cadastro do app autenticador sem QR.");
+            ?? throw new NucleoException(NucleoException.Conta, (uint)CloudError.BadResponse, "Cadastro do app autenticador sem QR.");
     }
 
     public async Task VerifyTotp(string factorId, string code)
@@ -232,7 +232,7 @@ public sealed class CloudSync : IDisposable
         var challenge = JsonDocument.Parse((await Authed("fator_desafio", factorId)).Json ?? "{}")
             .RootElement.TryGetProperty("id", out var id) ? id.GetString() : null;
         var session = (await Authed("fator_verificar", factorId, challenge ?? "", code)).Session;
-        if (session is null) throw new NucleoException(7, 10, "Segunda etapa sem login.");
+        if (session is null) throw new NucleoException(NucleoException.Conta, (uint)CloudError.BadResponse, "Segunda etapa sem login.");
         SetSession(session);
         await LoadProfile();
     }
@@ -269,7 +269,7 @@ public sealed class CloudSync : IDisposable
     private async Task<CloudCore.Result> Authed(string action, params string[] args)
     {
         var config = Cfg;
-        var session = _session ?? throw new NucleoException(7, 2, "Entre na conta.");
+        var session = _session ?? throw new NucleoException(NucleoException.Conta, (uint)CloudError.Expired, "Entre na conta.");
         // A token known to be expiring is renewed before the call. One that is rejected as expired
         // anyway is renewed once and the call is retried; a second expiry propagates.
         if (session.Expiring) session = await Renew(session, config);
@@ -289,7 +289,7 @@ public sealed class CloudSync : IDisposable
         try
         {
             var renewed = (await CloudCore.Account(_http, config, "renovar", session.Text, Array.Empty<string>())).Session
-                ?? throw new NucleoException(7, 10, "Renovação sem login.");
+                ?? throw new NucleoException(NucleoException.Conta, (uint)CloudError.BadResponse, "Renovação sem login.");
             SetSession(renewed);
             return renewed;
         }

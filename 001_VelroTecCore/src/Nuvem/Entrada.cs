@@ -9,7 +9,7 @@ public static class CloudErrors
     /// Only a NucleoException from domain 7 counts as a cloud failure; its Code is cast straight to
     /// CloudError, and every other exception gives null.
     /// </summary>
-    public static CloudError? Kind(Exception e) => e is NucleoException { Domain: 7 } n ? (CloudError)n.Code : null;
+    public static CloudError? Kind(Exception e) => e is NucleoException { Domain: NucleoException.Conta } n ? (CloudError)n.Code : null;
 }
 
 /// <summary>Where the app should start, and as whom, the first decision of the app.</summary>

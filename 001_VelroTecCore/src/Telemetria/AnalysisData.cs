@@ -55,8 +55,8 @@ public sealed class AnalysisData
     /// <remarks>The inverse of <see cref="Telemetry.Xy"/>.</remarks>
     public (double lat, double lon) Coordinate(double x, double y)
         => Origin is not { } o ? (0, 0)
-            : (o.Lat + y / 111320.0,
-               o.Lon + x / (111320.0 * Math.Cos(o.Lat * Math.PI / 180.0)));
+            : (o.Lat + y / MapRegion.MetersPerDegree,
+               o.Lon + x / (MapRegion.MetersPerDegree * Math.Cos(o.Lat * Math.PI / 180.0)));
 
     /// <summary>A channel's least value at a corner of a lap, at the reference's distances.</summary>
     /// <remarks>Null where the lap has no trace, the corner's start maps past its end, or the

@@ -22,8 +22,8 @@ public static class Telemetry
 
     /// <summary>Local tangent plane, in metres.</summary>
     public static (double x, double y) Xy(GpsSample p, GpsSample origin)
-        => ((p.Lon - origin.Lon) * 111320.0 * Math.Cos(origin.Lat * Math.PI / 180.0),
-            (p.Lat - origin.Lat) * 111320.0);
+        => ((p.Lon - origin.Lon) * MapRegion.MetersPerDegree * Math.Cos(origin.Lat * Math.PI / 180.0),
+            (p.Lat - origin.Lat) * MapRegion.MetersPerDegree);
 
     /// <summary>
     /// Measured in the plane tangent at b, so accurate only while the two fixes are close together.

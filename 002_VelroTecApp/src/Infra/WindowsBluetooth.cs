@@ -36,7 +36,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
         watcher.Received += (_, a) =>
         {
             var name = a.Advertisement.LocalName ?? "";
-            if (!name.StartsWith("ALFANO-",
+            if (!name.StartsWith(AlfanoProtocol.NamePrefix,
                     StringComparison.OrdinalIgnoreCase)) return;
             // Keyed by address, so repeated advertisements from one unit collapse into a single
             // entry and the latest name wins.

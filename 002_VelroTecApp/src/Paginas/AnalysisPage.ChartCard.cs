@@ -218,7 +218,7 @@ public sealed partial class AnalysisPage : IPage
             var ds = a.DrawingSession;
             // The first 74 pixels line up with the value column of the charts. Axes narrower than
             // 4 pixels draw nothing.
-            float w = (float)c.ActualWidth - 74, left = 74;
+            float w = (float)c.ActualWidth - ChartView.Left, left = ChartView.Left;
             if (w <= 4) return;
             var (lo, hi) = M.Visible(ByTime);
             var ticks = Fmt.Ticks(lo, hi);

@@ -135,7 +135,7 @@ public sealed partial class AnalysisPage : IPage
     // opcional e os controles à extrema-direita.
     private Grid CardHeader(AnalysisCard card, FrameworkElement? title, FrameworkElement? middle = null, FrameworkElement? trailing = null)
     {
-        var grid = new Grid { Height = 34, Padding = new Thickness(10, 0, 10, 0), ColumnSpacing = 8 };
+        var grid = new Grid { Height = AnalysisLayout.HeaderHeight, Padding = new Thickness(10, 0, 10, 0), ColumnSpacing = 8 };
         // Columns: grip, title, a stretching middle, trailing, then the controls, so the controls
         // always sit at the far right.
         Ui.Col(grid, Auto, Auto, Star(1), Auto, Auto);
@@ -172,7 +172,7 @@ public sealed partial class AnalysisPage : IPage
 
         var grid = new Grid();
         // Row 0 holds the 34 px header, matching CardHeader's height; the body takes the rest.
-        Ui.Row(grid, Px(34), Star(1));
+        Ui.Row(grid, Px(AnalysisLayout.HeaderHeight), Star(1));
 
         switch (card.Kind)
         {
