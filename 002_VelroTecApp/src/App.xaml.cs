@@ -14,7 +14,7 @@ using Microsoft.UI.Xaml.XamlTypeInfo;
 namespace VelroTec.App;
 
 /// <summary>
-/// Ponto de entrada da janela de sessão (PLANOS-APP/PLANO-A). O App decide a tela inicial — entrar ou criar —
+/// Ponto de entrada da janela de sessão. O App decide a tela inicial — entrar ou criar —
 /// e, depois disso, a janela de sessão, que é a mesma em todos os papéis.
 /// </summary>
 public sealed class App : Application, IXamlMetadataProvider

@@ -5,7 +5,7 @@ using VelroTec.Core.Telemetria;
 namespace VelroTec.Core.Tests;
 
 /// <summary>
-/// Writes an <see cref="XrkSession"/> as a MyChron .xrk by the public layout (shared/notes/formats.md §1):
+/// Writes an <see cref="XrkSession"/> as a MyChron .xrk by the public layout:
 /// a CNF with one CHS+CDE per channel, the text tags, then `(M` bursts (evenly spaced channels) or `(S` samples, LAP markers and GPS records
 /// in time order. Reads back the same when the session starts at time 0, times are whole ms, channel
 /// ids are the names in lower case, values fit a float (stepped channels: whole numbers), the first

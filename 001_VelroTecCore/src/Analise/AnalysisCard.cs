@@ -9,7 +9,7 @@ using static VelroTec.Core.Formato.J;
 
 namespace VelroTec.Core.Analise;
 
-/// Um cartão da aba de análise, pronto para guardar o que vai a disco (C-08).
+/// Um cartão da aba de análise, pronto para guardar o que vai a disco.
 /// Cada card é o espaço de uma resposta: gráfico do canal, mapa da pista, vídeo da volta
 /// e parciais.
 public sealed class AnalysisCard

@@ -44,7 +44,7 @@ public static class ShownChannels
     }
 }
 
-/// Do que o canal sabe de si (C-08): a entrada no catálogo, pelo id ou pelo nome, e a categoria.
+/// Do que o canal sabe de si: a entrada no catálogo, pelo id ou pelo nome, e a categoria.
 public static class ChannelFacts
 {
     public static CatalogChannel Entry(this AnalysisModel.Channel c) =>
@@ -83,7 +83,7 @@ public static class ChannelFacts
     }
 }
 
-/// Um grupo de canais na ordem da tela e o nome que o usuário lhe pôs (C-04).
+/// Um grupo de canais na ordem da tela e o nome que o usuário lhe pôs.
 public sealed record ChannelGroup(string Id, string Name, List<string> Channels)
 {
     public string Name { get; set; } = Name;
@@ -183,7 +183,7 @@ public sealed class ChannelGroups
         return [.. order.Where(byId.ContainsKey).Select(o => byId[o]), .. fresh];
     }
 
-    /// O grupo de fábrica de um canal, ou None quando esse grupo não está mais na lista (C-04).
+    /// O grupo de fábrica de um canal, ou None quando esse grupo não está mais na lista.
     private string Home(AnalysisModel.Channel c)
     {
         // A user channel with no catalog entry has no factory group and goes to "Sem categoria".
@@ -193,7 +193,7 @@ public sealed class ChannelGroups
         return _list.Any(g => g.Id == id) ? id : None;
     }
 
-    /// Troca o id de um canal por outro em todos os grupos (C-04 #377).
+    /// Troca o id de um canal por outro em todos os grupos.
     public void Replace(string old, string @new)
     {
         for (var i = 0; i < _list.Count; i++)
@@ -202,7 +202,7 @@ public sealed class ChannelGroups
     }
 
     /// Coloca na conta o que veio do catálogo e a conta não tinha, antes de mexer: sem isso o
-    /// arrasto toma a conta que ali está como a ordem inteira e se perde (#379).
+    /// arrasto toma a conta que ali está como a ordem inteira e se perde.
     private void Freeze(IReadOnlyList<AnalysisModel.Channel> all)
     {
         // Every group's extras are collected before any are appended. Appending while still
@@ -212,7 +212,7 @@ public sealed class ChannelGroups
         for (var i = 0; i < _list.Count; i++) _list[i].Channels.AddRange(extra[i]);
     }
 
-    /// Leva um canal para dentro de um grupo, na posição de target (null = no fim) (C-04).
+    /// Leva um canal para dentro de um grupo, na posição de target (null = no fim).
     public void Move(string channel, string group, string? target, IReadOnlyList<AnalysisModel.Channel> all)
     {
         // Dropping a channel onto itself, or into an unknown group, changes nothing.
@@ -243,7 +243,7 @@ public sealed class ChannelGroups
         _list.Insert(to, g);
     }
 
-    /// Uma categoria nova entra no topo; devolve o id dela (C-04).
+    /// Uma categoria nova entra no topo; devolve o id dela.
     public string Add()
     {
         // A fresh GUID keeps new ids from ever matching a factory id or None.
@@ -259,7 +259,7 @@ public sealed class ChannelGroups
         if (n.Length > 0 && _list.FirstOrDefault(g => g.Id == id) is { } g) g.Name = n;
     }
 
-    /// Apaga uma categoria: os canais dela voltam aos "Sem categoria" (#380).
+    /// Apaga uma categoria: os canais dela voltam aos "Sem categoria".
     public void Remove(string id, IReadOnlyList<AnalysisModel.Channel> all)
     {
         // "Sem categoria" can never be removed, since it receives the channels of removed groups.

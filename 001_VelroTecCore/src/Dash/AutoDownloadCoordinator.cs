@@ -154,7 +154,7 @@ namespace VelroTec.Core.Dash
         private string? Password(WiFiNetwork n) =>
             n.Secured == false ? null : Passwords.Get(AimSsid.PasswordAccount(n.Ssid));
 
-        /// C2.3.2: conexão voluntária a partir de uma rede AiM vista pelo scan.
+        /// Conexão voluntária a partir de uma rede AiM vista pelo scan.
         /// Após a conexão, lista o conteúdo do painel e fica conectado até o
         /// Desconectar. Devolve o resumo da listagem ou <c>null</c> se falta a
         /// autorização de Localização, a rede pede uma senha que não está salva,

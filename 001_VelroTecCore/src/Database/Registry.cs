@@ -9,7 +9,7 @@ public sealed class DriverRecord : IRegistryRecord
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; } = "";
-    /// <summary>Número do piloto — o campo que casa com o Mychron (§8).</summary>
+    /// <summary>Número do piloto — o campo que casa com o Mychron.</summary>
     public string Number { get; set; } = "";
     public string Category { get; set; } = "";
     public string WeightKg { get; set; } = "";
@@ -94,7 +94,7 @@ public sealed class TrackRecord : IRegistryRecord
     };
 }
 
-/// <summary>Um campeonato (preenchido na Etapa 8 com a base da CBA).</summary>
+/// <summary>Um campeonato.</summary>
 public sealed class ChampionshipRecord : IRegistryRecord
 {
     public Guid Id { get; set; } = Guid.NewGuid();
