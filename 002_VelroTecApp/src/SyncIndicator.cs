@@ -92,11 +92,11 @@ public sealed class SyncIndicator : Grid
     /// <summary>Relê o estado — chamado quando ele muda.</summary>
     public void Update()
     {
-        var bad = _cloud.Badge;
-        Visibility = bad is SyncBadge.Hidden ? Visibility.Collapsed : Visibility.Visible;
+        var badge = _cloud.Badge;
+        Visibility = badge is SyncBadge.Hidden ? Visibility.Collapsed : Visibility.Visible;
         // Starts only if not already running, so repeated updates while working do not restart the
         // cycle.
-        if (bad is SyncBadge.Syncing) { if (!_timer.IsRunning) _timer.Start(); }
+        if (badge is SyncBadge.Syncing) { if (!_timer.IsRunning) _timer.Start(); }
         else { _timer.Stop(); _lit = -1; }
         ToolTipService.SetToolTip(_button, _cloud.BadgeTooltip);
         AutomationProperties.SetName(_button, "Sincronização: " + _cloud.BadgeTooltip);
@@ -108,19 +108,19 @@ public sealed class SyncIndicator : Grid
 
     private void Paint()
     {
-        var bad = _cloud.Badge;
+        var badge = _cloud.Badge;
         for (var i = 0; i < 3; i++)
         {
             _sectors[i].Stroke = i == _lit ? Palette.Orange : Gray;
             _sectors[i].Opacity = i == _lit ? 1 : 0.7;
         }
         _slash.Stroke = Gray;
-        _slash.Visibility = bad is SyncBadge.Offline ? Visibility.Visible : Visibility.Collapsed;
-        _dot.Fill = bad is SyncBadge.Error ? _p.Red : Palette.Orange;
+        _slash.Visibility = badge is SyncBadge.Offline ? Visibility.Visible : Visibility.Collapsed;
+        _dot.Fill = badge is SyncBadge.Error ? _p.Red : Palette.Orange;
         // The dot's stroke uses the sidebar color, giving it a ring that separates it from the
         // sectors below.
         _dot.Stroke = _p.Sidebar;
-        _dot.Visibility = bad is SyncBadge.Error or SyncBadge.Pending ? Visibility.Visible : Visibility.Collapsed;
+        _dot.Visibility = badge is SyncBadge.Error or SyncBadge.Pending ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void RenderSummary()

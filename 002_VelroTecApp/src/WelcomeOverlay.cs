@@ -30,14 +30,14 @@ public sealed class WelcomeOverlay : Grid
         _cloud = cloud;
         Background = new SolidColorBrush(Palette.WithAlpha(p.BackgroundColor, 0.97));
 
-        var moto = new Grid { Width = 120, Height = 120, HorizontalAlignment = HorizontalAlignment.Center };
-        moto.Children.Add(new Ellipse { Stroke = p.Line, StrokeThickness = 8 });
+        var emblem = new Grid { Width = 120, Height = 120, HorizontalAlignment = HorizontalAlignment.Center };
+        emblem.Children.Add(new Ellipse { Stroke = p.Line, StrokeThickness = 8 });
         _ring = new Microsoft.UI.Xaml.Shapes.Path { StrokeThickness = 8, Stroke = Palette.Orange, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round };
-        moto.Children.Add(_ring);
+        emblem.Children.Add(_ring);
         var marca = EntryWindow.Marca(48, p.Text);
         marca.HorizontalAlignment = HorizontalAlignment.Center;
         marca.VerticalAlignment = VerticalAlignment.Center;
-        moto.Children.Add(marca);
+        emblem.Children.Add(marca);
 
         _status = Ui.T("", 13, null, p.Secondary);
 
@@ -46,7 +46,7 @@ public sealed class WelcomeOverlay : Grid
             Width = 220, Height = 44, HorizontalAlignment = HorizontalAlignment.Center };
         continuar.Click += (_, _) => close();
 
-        var card = Ui.V(18, moto,
+        var card = Ui.V(18, emblem,
             Ui.T("Bem-vindo ao VelroTec", 22, FontWeights.SemiBold),
             _status,
             Ui.T("Pode começar a usar agora: o resto continua descendo em segundo plano.", 12, null, p.Secondary),

@@ -445,15 +445,15 @@ namespace VelroTec.App.Paginas
                 }
                 // The file could not be read: falls back to the lap times kept in the record.
                 _laps.Children.RemoveAt(1);
-                List<int> cut = e.Record.LapTimesMs;
-                if (cut != null && cut.Count > 0)
+                List<int> lapTimes = e.Record.LapTimesMs;
+                if (lapTimes != null && lapTimes.Count > 0)
                 {
-                    for (int i = 0; i < cut.Count; i++)
+                    for (int i = 0; i < lapTimes.Count; i++)
                     {
                         // Stored times are in milliseconds, so 83456 becomes 83.456 seconds before
                         // formatting. These rows have no checkboxes, so laps cannot be excluded
                         // without a readable file.
-                        _laps.Children.Add(Ui.Num(Ui.T($"{i + 1}   {Fmt.Lap(cut[i] / 1000d)}", 12, null, _p.Text)));
+                        _laps.Children.Add(Ui.Num(Ui.T($"{i + 1}   {Fmt.Lap(lapTimes[i] / 1000d)}", 12, null, _p.Text)));
                     }
                     return;
                 }

@@ -619,7 +619,7 @@ public sealed class RegistryPage
                 var r = _categories[i];
                 // An empty Old marks the "Sem categoria" row. It cannot be renamed, moved or
                 // deleted, and it is left out when saving.
-                var global = r.Old == "";
+                var uncategorized = r.Old == "";
                 var sessions = r.Stats?.Sessions ?? 0;
 
                 var name = new Grid { ColumnSpacing = 2 };
@@ -644,13 +644,13 @@ public sealed class RegistryPage
                 }
                 else
                 {
-                    var label = Ui.T(global ? "Sem categoria" : r.Name.Length == 0 ? "Nova categoria" : r.Name,
-                        13, color: global || r.Name.Length == 0 ? _p.Secondary : _p.Text);
-                    if (global) { label.FontStyle = Windows.UI.Text.FontStyle.Italic; }
+                    var label = Ui.T(uncategorized ? "Sem categoria" : r.Name.Length == 0 ? "Nova categoria" : r.Name,
+                        13, color: uncategorized || r.Name.Length == 0 ? _p.Secondary : _p.Text);
+                    if (uncategorized) { label.FontStyle = Windows.UI.Text.FontStyle.Italic; }
                     label.TextTrimming = TextTrimming.CharacterEllipsis;
                     label.VerticalAlignment = VerticalAlignment.Center;
                     var text = new Border { Background = Palette.Clear, Child = label, MinHeight = 18 };
-                    if (!global)
+                    if (!uncategorized)
                     {
                         Ui.Tip(text, "Clique para renomear");
                         text.Tapped += (_, _) => { editing = r; Render(); };
@@ -668,7 +668,7 @@ public sealed class RegistryPage
                     b.Visibility = Visibility.Collapsed;
                     return b;
                 }
-                if (!global)
+                if (!uncategorized)
                 {
                     // The index is captured per row. It stays valid because every move or delete
                     // redraws the whole list from _categories.
