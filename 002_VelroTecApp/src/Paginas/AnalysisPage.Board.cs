@@ -180,7 +180,7 @@ public sealed partial class AnalysisPage : IPage
         readonly Dictionary<string, Divider> _dividers = [];
         BoardPlacement? _placed;
         double _w, _h;
-        AnalysisLayout L => _page._layout;
+        AnalysisLayout Layout => _page._layout;
         Guid? _dragTarget;
         DropSide? _dragSide;
         bool _dragEdge;
@@ -210,7 +210,7 @@ public sealed partial class AnalysisPage : IPage
                     var p = board.Position(e);
                     // Vertical dividers resize along Y and the others along X, which matches the
                     // cursor shape set in the constructor.
-                    board.L.Drag(div, div.Lengths, (div.Vertical ? p.Y : p.X) - start);
+                    board.Layout.Drag(div, div.Lengths, (div.Vertical ? p.Y : p.X) - start);
                     board.Place();
                 };
                 // Saving happens once at release or capture loss, not on every move.
@@ -218,7 +218,7 @@ public sealed partial class AnalysisPage : IPage
                 PointerCaptureLost += (_, _) => { _drag = null; board._page.FlushSave(); };
                 DoubleTapped += (_, _) =>
                 {
-                    board.L.Equalize(_d);
+                    board.Layout.Equalize(_d);
                     board.Place();
                     board._page.FlushSave();
                 };
@@ -250,11 +250,11 @@ public sealed partial class AnalysisPage : IPage
             host.Children.Add(_scroll);
             // The hint is added only when the board is built. A card added later leads to a
             // rebuild through LayoutChanged, so the hint goes away.
-            if (L.View.Cards.Count == 0)
+            if (Layout.View.Cards.Count == 0)
                 host.Children.Add(new TextBlock
                 { Text = "Use o botão Cartão para montar esta view.", Foreground = page._p.Secondary, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center });
             Root = host;
-            foreach (var card in L.View.Cards)
+            foreach (var card in Layout.View.Cards)
             {
                 var f = page.CardFrame(card);
                 _cards[card.Id] = f;
@@ -278,7 +278,7 @@ public sealed partial class AnalysisPage : IPage
             // boxes.
             if (_w <= 0) return;
             Ui.CloseToolTips(_scroll.XamlRoot); // ToolTips vivem no popup global: colunas que zeram somem do layout e deixavam o do mouse preso no canto
-            var root = L.View.Root;
+            var root = Layout.View.Root;
             // A página se estica para caber o conteúdo (cota mínima das caixas): nunca overflow.
             var height = Math.Max(_h, root?.Minimum(true) ?? 0);
             _canvas.Width = _w;
@@ -362,7 +362,7 @@ public sealed partial class AnalysisPage : IPage
 
             if (_dragEdge)
             {
-                L.MoveToEdge(card, side);
+                Layout.MoveToEdge(card, side);
             }
             else
             {
@@ -371,7 +371,7 @@ public sealed partial class AnalysisPage : IPage
                     return;
                 }
 
-                L.Move(card, side, target);
+                Layout.Move(card, side, target);
             }
             _page.LayoutChanged();
         }
