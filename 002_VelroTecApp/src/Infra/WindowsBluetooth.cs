@@ -94,7 +94,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
             var services = await device.GetGattServicesForUuidAsync(
                 AlfanoProtocol.Service, BluetoothCacheMode.Uncached).AsTask(timeout.Token);
             if (services.Status != GattCommunicationStatus.Success || services.Services.Count == 0)
-            { device.Dispose(); throw new AlfanoException(AlfanoErrorKind.NotConnected); }
+            throw new AlfanoException(AlfanoErrorKind.NotConnected);
 
             var chars = await services.Services[0].GetCharacteristicsAsync(
                 BluetoothCacheMode.Uncached).AsTask(timeout.Token);
@@ -103,7 +103,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
             var notify = chars.Characteristics.FirstOrDefault(
                 c => c.Uuid == AlfanoProtocol.NotifyCharacteristic);
             if (write is null || notify is null)
-            { device.Dispose(); throw new AlfanoException(AlfanoErrorKind.NotConnected); }
+            throw new AlfanoException(AlfanoErrorKind.NotConnected);
 
             notify.ValueChanged += (_, e) => Received(e.CharacteristicValue);
             var status = await notify
@@ -111,7 +111,7 @@ public sealed class WindowsBluetooth : IAlfanoLink
                     GattClientCharacteristicConfigurationDescriptorValue.Notify)
                 .AsTask(timeout.Token);
             if (status != GattCommunicationStatus.Success)
-            { device.Dispose(); throw new AlfanoException(AlfanoErrorKind.NotConnected); }
+            throw new AlfanoException(AlfanoErrorKind.NotConnected);
 
             var link = new Link { Device = device, Write = write, Notify = notify };
             link.Serial = await ReadSerial(device, timeout.Token);
