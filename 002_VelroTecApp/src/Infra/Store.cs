@@ -252,12 +252,13 @@ public sealed class Store
     /// <summary>Abre a conta do cliente: a análise recomeça sobre ela.</summary>
     public void StartViewing(string account, string email, string root)
     {
+        // Saved before the sessions are cleared; afterwards Viewing is set and SaveAnalysis would
+        // skip, losing the owner's analysis. While a customer is already viewed it skips itself,
+        // so the owner's analysis saved on entering stays.
+        SaveAnalysis();
         // Switching straight from one viewed account to another closes the previous mirror first
         // without reopening the owner's analysis in between.
         if (Viewing is not null) StopViewing(reopen: false);
-        // Saved before the sessions are cleared; afterwards Viewing is set and SaveAnalysis would
-        // skip, losing the owner's analysis.
-        SaveAnalysis();
         // Bumping the id discards any opening still running against the previous database.
         _loadId++;
         AnalysisLoading = false;

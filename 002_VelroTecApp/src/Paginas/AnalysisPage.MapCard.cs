@@ -55,6 +55,8 @@ public sealed partial class AnalysisPage : IPage
         // O cabeçalho ganha os botões de zoom quando o mapa está ampliado.
         var trailing = new Microsoft.UI.Xaml.Controls.Grid();
         var head = Ui.H(4);
+        // The Reset and Rx buttons do what the double tap on the map does.
+        void FitAndRedraw() { MapFitAll(); map.Invalidate(); _rebuildMapHeader?.Invoke(); }
         // This is kept in a field so the wheel, drag and double-tap handlers can refresh the
         // header without rebuilding the card.
         _rebuildMapHeader = () =>
@@ -67,9 +69,12 @@ public sealed partial class AnalysisPage : IPage
                 // Invariant culture makes the label always use a dot as the decimal separator,
                 // whatever the user's locale.
                 string s = _mapZoom.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                head.Children.Add(Ui.Plain(Ui.T("Reset", 11), MapFitAll, $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
-                head.Children.Add(Ui.Plain(Ui.T($"Rx{s}", 11), MapFitAll, $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
+                head.Children.Add(Ui.Plain(Ui.T("Reset", 11), FitAndRedraw, $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
+                head.Children.Add(Ui.Plain(Ui.T($"Rx{s}", 11), FitAndRedraw, $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
             }
+            head.Children.Add(RotateButton(-5, Icon.RotateLeft, "anti-horário"));
+            head.Children.Add(RotateButton(5, Icon.RotateRight, "horário"));
+            head.Children.Add(MapMenuButton(true, true));
         };
         trailing.Children.Add(head);
         // The header is filled on Loaded, so it reflects the zoom at the moment the card actually
