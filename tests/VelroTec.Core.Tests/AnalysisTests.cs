@@ -84,6 +84,8 @@ public class AnalysisTests
         var m = new AnalysisModel();
         m.Show(d);
         Assert.Equal(new LapKey(0, 1), m.Reference);
+        // No acceleration inside a timed lap: the G gauge keeps its default scale.
+        Assert.Equal(new OnboardScale().G, m.OnboardScaleOf(0).G);
     }
 
     [Fact]
@@ -111,6 +113,24 @@ public class AnalysisTests
         alone.Show(second);
         Assert.Equal(alone.Reference, m.Reference);
         Assert.Equal(alone.Segments, m.Segments);
+    }
+
+    [Fact]
+    public void ReplacingTheSecondSessionHandsTheReferenceBackToTheFirst()
+    {
+        var first = Open(Session(Times));
+        var m = new AnalysisModel();
+        m.Show(first);
+        m.Compare(Open(Session([35, 29, 31, 35], dx: 4, dy: -3), first.Origin));
+        m.SetReference(new(1, 2));
+        var third = Open(Session([35, 33, 26, 35]), first.Origin);
+        m.Compare(third);
+        var fresh = new AnalysisModel();
+        fresh.Show(first);
+        fresh.Compare(third);
+        Assert.Equal(new LapKey(0, 3), m.Reference);
+        Assert.Equal(fresh.Segments, m.Segments);
+        Assert.Equal(fresh.Values("delta", new(1, 3))[^1], m.Values("delta", new(1, 3))[^1]);
     }
 
     [Fact]

@@ -175,4 +175,44 @@ public class DatabaseTests : IDisposable
         Assert.Equal(["Interlagos"], db.Tracks.Select(t => t.Name));
         Assert.Equal(["Ana", "Carla Souza"], db.SuggestionsFor(db.Entries(), DatabaseField.Driver));
     }
+
+    /// <summary>Uma sessão baixada cujo chip diz piloto ANA e pista GRANJA, adotada no cadastro.</summary>
+    private SessionDatabase FromTheChip()
+    {
+        var db = new SessionDatabase(_root);
+        db.Index.MarkDownloaded(new DashSession("a_0001.xrk", 1, "25/07/2025", "10:30:00", 3, null, null, "ANA", "GRANJA"),
+            Library.ImportDevice, null, null, null, DateTime.UtcNow);
+        db.Adopt(db.Entries());
+        return db;
+    }
+
+    [Fact]
+    public void RenamingATrackKeepsItsCornerNamesRotationAndOffset()
+    {
+        var db = FromTheChip();
+        db.RenameCorner("GRANJA", -23.7, -46.69, "S do Senna");
+        db.SetMapRotation("GRANJA", 90);
+        db.SetMapOffset("GRANJA", new(3, 4));
+        var track = db.Tracks.Single().Copy();
+        track.Name = "Kartódromo Granja Viana";
+        db.SaveRecord(track);
+        var now = db.Entries()[0].Value(DatabaseField.Track);
+        Assert.Equal("Kartódromo Granja Viana", now);
+        Assert.Equal(("S do Senna", 90.0, new MapOffset(3, 4)),
+            (db.CornerName(now, -23.7, -46.69), db.MapRotation(now), db.MapOffsetFor(now)));
+    }
+
+    [Fact]
+    public void ARenamedRecordDeletedStaysGoneUnderItsDashName()
+    {
+        var db = FromTheChip();
+        var driver = db.Drivers.Single().Copy();
+        driver.Name = "Ana Lima";
+        db.DeleteRecord<DriverRecord>(db.SaveRecord(driver).Id);
+        var track = db.Tracks.Single().Copy();
+        track.Name = "Kartódromo Granja Viana";
+        db.DeleteRecord<TrackRecord>(db.SaveRecord(track).Id);
+        Assert.Equal(0, db.Adopt(db.Entries()));
+        Assert.Empty(db.Drivers);
+    }
 }

@@ -134,6 +134,9 @@ namespace VelroTec.Core.Analise;
 	    foreach (var c in _colorIndex.Keys.Where(k => k.S > 0).ToList()) _colorIndex.Remove(c);
 	    if (BestKey(1) is { } best) { _selected.Add(best); AssignColor(best); }
 	    ResetCaches();
+	    // A reference in the replaced session gives way to the best lap of the first session, as
+	    // when its session is closed.
+	    if (Reference is { S: > 0 } && BestKey(0) is { } first) SetReference(first);
 	    Notify();
     }
 
@@ -919,7 +922,7 @@ namespace VelroTec.Core.Analise;
 	    // Braking is negative longitudinal acceleration, so it is negated to read its top as a
 	    // positive value.
 	    var brake = Top(session.Channel("gpsLonAcc"), x => -x) ?? basic.Brake;
-	    return new OnboardScale(rpm, brake, Ceiling(Math.Max(lat ?? 0, lon ?? 0), 1) ?? basic.G);
+	    return new OnboardScale(rpm, brake, Ceiling(lat is null && lon is null ? null : Math.Max(lat ?? 0, lon ?? 0), 1) ?? basic.G);
     }
 
     public SavedAnalysis Saved => new(_sessions.Select(s => s.Entry?.Id ?? "").ToList(),

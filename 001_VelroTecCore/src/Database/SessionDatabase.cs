@@ -309,10 +309,17 @@ public sealed partial class SessionDatabase
     private void RenameTag(DatabaseField f, string old, string @new)
     {
         if (old.Length == 0 || old == @new) return;
-        // Maps name their track by text, so a track rename must carry them along too.
+        // Maps, corner names, rotations and offsets name their track by text, so a track rename
+        // must carry them along too.
         if (f == DatabaseField.Track)
+        {
             foreach (var m in _f.Maps.Where(m => string.Equals(m.Track, old, StringComparison.OrdinalIgnoreCase)))
                 m.Track = @new;
+            var (from, to) = (CornerKey(old), CornerKey(@new));
+            if (_f.Corners.Remove(from, out var corners)) _f.Corners[to] = corners;
+            if (_f.Rotations.Remove(from, out var rotation)) _f.Rotations[to] = rotation;
+            if (_f.Offsets.Remove(from, out var offset)) _f.Offsets[to] = offset;
+        }
         // The keys are copied first because the loop replaces entries in the dictionary.
         foreach (var id in _f.Tags.Keys.ToList())
         {
@@ -403,6 +410,9 @@ public sealed partial class SessionDatabase
             if (!_f.Dismissed.TryGetValue(key, out var gone))
                 _f.Dismissed[key] = gone = [];
             gone.Add(r.Name.ToLowerInvariant());
+            // The name the chip gives it is dismissed too, or the sessions would bring it back.
+            var dash = r switch { DriverRecord d => d.DashName, TrackRecord t => t.MychronName, _ => "" };
+            if (dash.Length > 0) gone.Add(dash.ToLowerInvariant());
         }
         SetItems(items.Where(x => x.Id != id).ToList());
         Save();
