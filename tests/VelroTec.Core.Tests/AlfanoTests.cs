@@ -31,6 +31,16 @@ public class AlfanoTests
     }
 
     [Fact]
+    public async Task AfterTheFourthRefusalNoPinIsAskedFor()
+    {
+        var answers = new Queue<string?>(["111111", "222222", "333333", "482913"]);
+        var (_, client) = Make("482913", (_, _) => Task.FromResult(answers.Dequeue()));
+        var e = await Assert.ThrowsAsync<AlfanoException>(() => client.DeviceInfoAsync());
+        Assert.Equal(AlfanoErrorKind.PinRejected, e.Kind);
+        Assert.Equal("482913", Assert.Single(answers));
+    }
+
+    [Fact]
     public async Task DirectoryListsTheUnitsSessions()
     {
         var (unit, client) = Make();

@@ -90,6 +90,9 @@ public class CloudTests
     }
 
     [Fact]
+    public void AProfileReplyThatIsNotAnObjectReadsAsNoProfile() => Assert.Null(CloudProfile.FromJson("null"));
+
+    [Fact]
     public async Task SignInChecksThePassword()
     {
         await using var cloud = await Cloud.Start();

@@ -79,6 +79,38 @@ public sealed class MyChronTests : IDisposable
         Assert.Empty((await store.DownloadNew()).Downloaded);
     }
 
+    /// <summary>O dublê como o painel responde na rede dele: com o endereço do ponto de acesso.</summary>
+    private sealed class OnItsNetwork(IDashClient dash) : IDashClient
+    {
+        public async Task<DeviceInfo> DeviceInfoAsync(CancellationToken ct = default) =>
+            await dash.DeviceInfoAsync(ct) with { Host = AimProtocol.AccessPointHost };
+        public Task<List<DashSession>> ListSessionsAsync(CancellationToken ct = default) => dash.ListSessionsAsync(ct);
+        public Task<bool> IsRecordingAsync(CancellationToken ct = default) => dash.IsRecordingAsync(ct);
+        public Task<string> DownloadAsync(DashSession session, Action<long, long> progress, CancellationToken ct = default) =>
+            dash.DownloadAsync(session, progress, ct);
+    }
+
+    [Fact]
+    public async Task HoppingVisitsEveryDashThoughEachIsDisconnectedWhenDone()
+    {
+        var folder = Directory.CreateTempSubdirectory("mychron-2-").FullName;
+        File.Copy(Path.Combine(_dir, "a_0001.xrk"), Path.Combine(folder, "a_0009.xrk"));
+        using var second = new MyChronDash(folder, 6020001) { Stride = 64 };
+        second.Start();
+        // Da rede do box nenhum painel é visto: só o salto entre as redes deles alcança os dois. Criada fora do
+        // contexto do xunit, a loja recebe o progresso na hora, em ordem, como na janela de um só thread.
+        var store = await Task.Run(() => new DownloadsStore(new SessionDatabase(_lib)) { DisconnectWhenDone = true });
+        var scanner = new MockWiFiScanner([new("Paddock", -50, true), new("AiM-MYC6-6013123", -55, false), new("AiM-MYC6-6020001", -60, false)]);
+        store.AutoDownload = new AutoDownloadCoordinator(store, AutoDownloadMode.AccessPointHopping, scanner: scanner,
+            location: new MockLocationAuthorizer(), timing: HopTiming.Instant,
+            makeClient: n => new OnItsNetwork(new AimDashClient(n.Ssid.EndsWith("6020001")
+                ? Config with { TcpPort = second.TcpPort, UdpPort = second.UdpPort } : Config)));
+        var visits = await store.AutoDownload.RunOnce();
+        Assert.Equal([3, 1], visits!.Select(v => v.Downloaded.Count));
+        Assert.Equal("Paddock", await scanner.CurrentSsidAsync());
+        Directory.Delete(folder, true);
+    }
+
     [Fact]
     public async Task RenameAndForgetTheDashAndItsDownloads()
     {

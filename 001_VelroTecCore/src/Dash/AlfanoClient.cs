@@ -50,6 +50,8 @@ public sealed class AlfanoClient : IDashClient, ISlowTransfer, IClosableClient, 
             DashLog.Write($"alfano: PIN recusado em {Name}");
             // A saved PIN that fails is removed so it is not offered again.
             if (pin == saved) _pins?.Delete(Name);
+            // The fourth refusal ends the tries without asking for a PIN that would not be sent.
+            if (attempt == 3) break;
             var next = _askPin is null ? null : await _askPin(Name, typed);
             if (next is null or "") throw new AlfanoException(AlfanoErrorKind.PinRejected);
             pin = next; typed = true;

@@ -695,7 +695,9 @@ public sealed class DownloadsStore
 
     static TimeSpan Min(TimeSpan a, TimeSpan b) => a < b ? a : b;
 
-    public async Task Disconnect(string id)
+    /// <param name="abortVisit">False for the run's own scheduled disconnect, which must not stop
+    /// the access-point hop that is visiting the dash.</param>
+    public async Task Disconnect(string id, bool abortVisit = true)
     {
         var deviceId = Devices.FirstOrDefault(d => d.Id == id || AvailableDashFor(d)?.Id == id)?.Id ?? id;
         DashLog.Write($"desconectar {deviceId}");
@@ -707,7 +709,7 @@ public sealed class DownloadsStore
             // The running transfer is cancelled before taking the gate, since the download holds
             // it until it ends.
             if (_transfers.TryGetValue(deviceId, out var cts)) cts.Cancel();
-            AutoDownload?.AbortVisit(deviceId);
+            if (abortVisit) AutoDownload?.AbortVisit(deviceId);
             await AcquireGate();
             bool left;
             DeviceEntry? d;
@@ -783,7 +785,7 @@ public sealed class DownloadsStore
                 DashLog.Write($"{id}: tudo baixado, desconectando");
                 // An automatic run still holds the gate, which Disconnect needs, so awaiting it
                 // here would deadlock; it is started detached.
-                if (automatic) TaskForget.Detach(Disconnect(id));
+                if (automatic) TaskForget.Detach(Disconnect(id, abortVisit: false));
                 else await Disconnect(id);
             }
         }

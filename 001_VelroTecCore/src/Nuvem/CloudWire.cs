@@ -58,6 +58,8 @@ public sealed record CloudProfile(
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
+            // A reply that is not an object, such as null for an empty body, is no profile.
+            if (root.ValueKind != JsonValueKind.Object) return null;
             Dictionary<string, string>? config = null;
             // Only string values are kept; numbers, booleans and nested objects under "config" are
             // dropped without error.
