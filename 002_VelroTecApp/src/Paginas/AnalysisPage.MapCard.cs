@@ -55,8 +55,6 @@ public sealed partial class AnalysisPage : IPage
         // O cabeçalho ganha os botões de zoom quando o mapa está ampliado.
         var trailing = new Microsoft.UI.Xaml.Controls.Grid();
         var head = Ui.H(4);
-        // The Reset and Rx buttons do what the double tap on the map does.
-        void FitAndRedraw() { MapFitAll(); map.Invalidate(); _rebuildMapHeader?.Invoke(); }
         // This is kept in a field so the wheel, drag and double-tap handlers can refresh the
         // header without rebuilding the card.
         _rebuildMapHeader = () =>
@@ -69,8 +67,8 @@ public sealed partial class AnalysisPage : IPage
                 // Invariant culture makes the label always use a dot as the decimal separator,
                 // whatever the user's locale.
                 string s = _mapZoom.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                head.Children.Add(Ui.Plain(Ui.T("Reset", 11), FitAndRedraw, $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
-                head.Children.Add(Ui.Plain(Ui.T($"Rx{s}", 11), FitAndRedraw, $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
+                head.Children.Add(Ui.Plain(Ui.T("Reset", 11), () => MapFitAndRedraw(map), $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
+                head.Children.Add(Ui.Plain(Ui.T($"Rx{s}", 11), () => MapFitAndRedraw(map), $"Voltar a caber todo o traçado (Rx{s})").M(0, 1));
             }
             head.Children.Add(RotateButton(-5, Icon.RotateLeft, "anti-horário"));
             head.Children.Add(RotateButton(5, Icon.RotateRight, "horário"));
@@ -232,8 +230,12 @@ public sealed partial class AnalysisPage : IPage
         // When capture is lost, for example to another window, the gesture is dropped without
         // renaming and without moving the pan further.
         c.PointerCaptureLost += (_, _) => { _mapPress = null; _mapPanStart = null; _mapPanning = false; };
-        c.DoubleTapped += (_, _) => { MapFitAll(); c.Invalidate(); _rebuildMapHeader?.Invoke(); }; // volta a caber o traçado inteiro
+        c.DoubleTapped += (_, _) => MapFitAndRedraw(c); // volta a caber o traçado inteiro
     }
+
+    /// <summary>Volta a caber o traçado inteiro, redesenha o mapa e refaz o cabeçalho: o duplo
+    /// toque e os botões Reset e Rx.</summary>
+    void MapFitAndRedraw(CanvasControl c) { MapFitAll(); c.Invalidate(); _rebuildMapHeader?.Invoke(); }
 
     /// <summary>Onde cada número de setor fica na tela, já com o giro do card. Lista vazia sem
     /// referência (ou com menos de 8 pontos).</summary>
